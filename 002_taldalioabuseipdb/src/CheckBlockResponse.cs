@@ -40,6 +40,18 @@ namespace taldalio.abuseipdb
 	}
 
 
+	public class CheckBlockData
+	{
+		public string networkAddress { get; set; }
+		public string netmask { get; set; }
+		public string minAddress { get; set; }
+		public string maxAddress { get; set; }
+		public long numPossibleHosts { get; set; }
+		public string? addressSpaceDesc { get; set; }
+		public Reportedaddress[] reportedAddress { get; set; } = [];
+	}
+
+
 	public class Reportedaddress
 	{
 		public string ipAddress { get; set; }

@@ -43,6 +43,35 @@ namespace taldalio.abuseipdb
 		*/
 	}
 
+	public class CheckResponseData
+	{
+		public string ipAddress { get; set; }
+		public bool isPublic { get; set; }
+		public int ipVersion { get; set; }
+		public bool? isWhitelisted { get; set; }
+		public int abuseConfidenceScore { get; set; }
+		public string? countryCode { get; set; }
+		public string? usageType { get; set; }
+		public string? isp { get; set; }
+		public string? domain { get; set; }
+		public string[] hostnames { get; set; } = [];
+		public bool isTor { get; set; }
+		public int totalReports { get; set; }
+		public int numDistinctUsers { get; set; }
+		public DateTime? lastReportedAt { get; set; }
+		public ReportItem[] reports { get; set; } = [];
+	}
 
-
+	/// <summary>
+	/// One report, as listed by the check and reports calls.
+	/// </summary>
+	public class ReportItem
+	{
+		public DateTime reportedAt { get; set; }
+		public string? comment { get; set; }
+		public int[] categories { get; set; } = [];
+		public int reporterId { get; set; }
+		public string? reporterCountryCode { get; set; }
+		public string? reporterCountryName { get; set; }
+	}
 }

@@ -13,4 +13,16 @@ namespace taldalio.abuseipdb
 			return JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true });
 		}
 	}
+
+	public class ReportsResponseData
+	{
+		public int total { get; set; }
+		public int page { get; set; }
+		public int count { get; set; }
+		public int perPage { get; set; }
+		public int lastPage { get; set; }
+		public string? nextPageUrl { get; set; }
+		public string? previousPageUrl { get; set; }
+		public ReportItem[] results { get; set; } = [];
+	}
 }

@@ -352,6 +352,12 @@ namespace taldalio.data
             return accounts;
         }
 
+        public int FindDomainGroupIndexByDomainGroupId(string id)
+        {
+            // The index is the group's position in the list of domain groups, or -1 when not found.
+            return GetDistinctDomainGroupsAsync().GetAwaiter().GetResult().FindIndex(g => String.Compare(g, id, true) == 0);
+        }
+
         public async Task<List<string>> GetDistinctDomainGroupsAsync()
         {
             List<string> domainGroups = new List<string>();

@@ -252,7 +252,7 @@ public class AddressFilters : IAddressFilters
             // The entry type is decided once, when it is added, and stored with the row; later
             // lookups select rows by that stored type.
             var filterType = IpUtils.GetIpFilterType(address);
-            if (filterType == IpFilterType.None)
+            if (filterType == IpFilterType.Unknown)
             {
                 _logger.LogError("Invalid IP address, domain name or CIDR notation: {Address}", address);
                 // This ArgumentException is caught below and rethrown wrapped in

@@ -4,18 +4,6 @@ using Microsoft.Extensions.Logging;
 namespace taldalio.services;
 
 
-public interface IConnectionStats
-{
-    Dictionary<ServerProtocols, ConnStatsItem> ConnStats { get; set; }
-    Task IncrementSuccessful(ServerProtocols protocol);
-    Task IncrementTotal(ServerProtocols protocol);
-    Task LoadAsync();
-    Task ResetAsync();
-
-    Task ResetAsync(ServerProtocols protocol);
-}
-
-
 /// <summary>
 /// Keeps per-protocol connection counters in memory and mirrors each change to the ConnectionStats
 /// table. The constructor loads the stored values before the instance is returned.

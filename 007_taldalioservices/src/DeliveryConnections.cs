@@ -5,12 +5,6 @@ using System.Collections.Generic;
 namespace taldalio.services;
 
 
-public interface IDeliveryConnections
-{
-    List<IDeliveryItem> DeliveryItems { get; set; }
-}
-
-
 /// <summary>
 /// Items currently being delivered. Its count limits how many new items the delivery loop fetches.
 /// </summary>

@@ -12,16 +12,6 @@ using taldalio.utils;
 namespace taldalio.services;
 
 
-public interface IDeliveryHandler : IObjIdentity
-{
-    /// <summary>
-    /// Delivers mail asynchronously to a server configured using MX records
-    /// </summary>
-    /// <param name="item">Delivery details</param>
-    Task DeliverItemAsync(IDeliveryItem item);
-}
-
-
 /// <summary>
 /// Delivers one queued item. lastError keeps the most recent failure text, which is appended to the
 /// item's History. Id is used only as a log prefix.

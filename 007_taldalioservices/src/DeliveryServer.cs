@@ -6,15 +6,6 @@ using taldalio.data;
 namespace taldalio.services;
 
 
-public interface IDeliveryServer : IObjIdentity
-{
-    /// <summary>
-    /// Main loop.
-    /// </summary>
-    Task StartAsync(CancellationToken stopToken);
-}
-
-
 /// <summary>
 /// Polls the delivery queue and starts one thread per fetched item.
 /// </summary>

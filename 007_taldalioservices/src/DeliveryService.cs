@@ -5,27 +5,6 @@ using Microsoft.Extensions.Logging;
 namespace taldalio.services;
 
 
-public interface IDeliveryService
-{
-    // Number of minutes to wait before the next delivery attempt
-    int NextAttempt { get; set; }
-
-    // Seconds to delay between queue checks.
-    int DeliveryQueuePeriod { get; set; }
-
-    // Maximum number of concurrent delivery attempts. i.e Number of delivery threads.
-    int MaxDeliveryThreads { get; set; }
-
-    // Maximum delivery attempts before non delivery receipt is sent
-    int MaxDeliveryAttempts { get; set; }
-
-    // Maximum mailbag delivery attempts before non delivery receipt is sent
-    int MaxMailbagDeliveryAttempts { get; set; }
-
-    Task UpdateAsync();
-}
-
-
 /// <summary>
 /// Delivery settings loaded from the delivery table. The defaults below stay in effect when the
 /// table has no row.

@@ -1867,7 +1867,7 @@ namespace taldalio.services
             }
 
             int imapLimit = services.Imap.Limit;
-            if (imapLimit > 0 && connectionList.GetCount(ProtocolType) >= imapLimit)
+            if (imapLimit > 0 && connectionList.GetCount(ProtocolType) > imapLimit)
             {
                 SendLine("BAD Server busy, please try later");
                 logger.LogWarning("IMAP server is busy: allowed {Allowed}, current {Current}", imapLimit, connectionList.GetCount(ProtocolType));

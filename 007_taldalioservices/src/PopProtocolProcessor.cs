@@ -190,7 +190,7 @@ namespace taldalio.services
             // number of POP connections currently in the list.
             var allowed = services.Pop.Limit;
 
-            if (allowed > 0 && connectionList.GetCount(ProtocolType) >= allowed)
+            if (allowed > 0 && connectionList.GetCount(ProtocolType) > allowed)
             {
                 SendLine("-ERR Server busy, please try later");
                 logger.LogWarning("POP server is busy: allowed {Allowed}, current {Current}", allowed, connectionList.GetCount(ProtocolType));
@@ -308,7 +308,7 @@ namespace taldalio.services
                                     SendLine("+OK Mailbox ready");
                                     // Blocks synchronously on the async counter, because Execute
                                     // itself is synchronous.
-                                    _ = connectionStats.IncrementSuccessful(ProtocolType).GetAwaiter().GetResult();
+                                    connectionStats.IncrementSuccessful(ProtocolType).GetAwaiter().GetResult();
                                     popItems = mailHandler.RetrievePopItems(Account);
 
                                     logger.LogInformation("User {AccountId}/{GroupId} has been logged in as {UserName}. Mailbox contains {Count} messages", Account.Id, Account.ParentGroupId, ssUserName, popItems.Count);
@@ -380,7 +380,7 @@ namespace taldalio.services
                                     if (Account != null)
                                     {
                                         SendLine("+OK Mailbox ready");
-                                        _ = connectionStats.IncrementSuccessful(ProtocolType).GetAwaiter().GetResult();
+                                        connectionStats.IncrementSuccessful(ProtocolType).GetAwaiter().GetResult();
 
                                         popItems = mailHandler.RetrievePopItems(Account);
 

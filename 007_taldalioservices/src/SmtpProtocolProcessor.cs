@@ -503,7 +503,7 @@ namespace taldalio.services
                 logger.LogInformation("Connection from trusted IP address {ipAddress}", Peer);
             }
             int maxConnections = services.Smtp.Limit;
-            if (maxConnections > 0 && connectionList.GetCount(ProtocolType) >= maxConnections)
+            if (maxConnections > 0 && connectionList.GetCount(ProtocolType) > maxConnections)
             {
                 this.SendLine("500 Server busy, please try later");
                 logger.LogWarning("SMTP server is busy: allowed {Allowed}, current {Current}", maxConnections, connectionList.GetCount(ProtocolType));
@@ -821,7 +821,7 @@ namespace taldalio.services
                                     SendLine("550 SpamAssassin reported spam. Rejecting.");
                                     break;
                                 }
-                                else if (saSettings.SpamAction == SpamAction.Deliver) {
+                                else if (saSettings.SpamAction == SpamAction.Quarantine) {
                                     deliverToSpam = true;
                                 }
                                 autoLockout.HandleAutoLockout(Peer, LockReason.Attempts, "Attempts to hack a password", false);
@@ -833,7 +833,7 @@ namespace taldalio.services
                                     SendLine("550 OpenAI reported spam. Rejecting.");
                                     break;
                                 }
-                                else if (openAISettings.SpamAction == SpamAction.Deliver) {
+                                else if (openAISettings.SpamAction == SpamAction.Quarantine) {
                                     deliverToSpam = true;
                                 }
                                 autoLockout.HandleAutoLockout(Peer, LockReason.Attempts, "Attempts to hack a password", false);

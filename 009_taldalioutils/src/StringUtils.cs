@@ -116,7 +116,7 @@ namespace taldalio.utils
             return sb.ToString();
         }
 
-        public static string GetExtendedExceptionMessage(Exception ex)
+        public static string GetExtendedExceptionMessage(this Exception ex)
         {
             if (ex == null)
                 return string.Empty;
@@ -304,7 +304,7 @@ namespace taldalio.utils
         /// The first of '@', '%', '#' or '$' splits user from domain, so "a%b@c" gives the domain
         /// "b@c". With no separator the result is "".
         /// </summary>
-        public static string PickDomain(string address)
+        public static string PickDomain(this string address)
 		{
             var chars = new char[] { '@', '%', '#', '$' };
             int i = address.IndexOfAny(chars);
@@ -370,7 +370,7 @@ namespace taldalio.utils
 		/// Turns backslashes into '/', merges runs of slashes and adds a trailing '/' unless
 		/// fileName is true. Example: "a\\\\b" becomes "a/b/".
 		/// </summary>
-		public static string NormalizePath(string folderName, bool fileName = false)
+		public static string NormalizePath(this string folderName, bool fileName = false)
 		{
             if (string.IsNullOrEmpty(folderName))
                 return string.Empty;
@@ -616,7 +616,7 @@ namespace taldalio.utils
             return str[..(i + 1)];
         }
 
-        public static string NormalizeText(string str)
+        public static string NormalizeText(this string str)
 		{
             if (string.IsNullOrEmpty(str))
                 return string.Empty;

@@ -507,7 +507,7 @@ namespace taldalio.models
 		{
 			// Reads the accounts from the older file through AccountList using the same
 			// configuration. This is called only while the connection is open.
-			var accounList = AccountList.Load(config);
+			var accounList = (AccountList)AccountList.Load(config);
 
 			logger?.LogInformation("Moving the domain groups to the database.");
 

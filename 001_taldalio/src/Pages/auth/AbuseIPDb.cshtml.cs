@@ -56,7 +56,7 @@ public class AbuseIPDbModel : PageModel
       catch( Exception ex )
       {
          _logger.LogError( ex, "Error updating AbuseIPDb settings" );
-         return new JsonResult( new { success = false, error = ex.Message } );
+         return new JsonResult( new { success = false, message = ex.Message } );
       }
    }
 }

@@ -60,7 +60,7 @@ public class DkimModel : PageModel
       }
       catch (Exception e)
       {
-         return new JsonResult(new { success = false, error = e.Message });
+         return new JsonResult(new { success = false, message = e.Message });
       }
    }
 
@@ -74,12 +74,14 @@ public class DkimModel : PageModel
             throw new Exception("Domain cannot be empty");
 
          var match = _qualetroApiInterface.TestkDomainKeys(selectedDomain, dkimSelector, privateKey);
-         return new JsonResult(new { success = true });
+         if (!match)
+            return new JsonResult(new { success = false, message = "The key published in DNS does not match the private key." });
+         return new JsonResult(new { success = true, message = "DKIM keys are valid." });
       }
       catch (Exception e)
       {
          _logger.LogError(e, "Error testing DKIM for domain: {SelectedDomain}", selectedDomain);
-         return new JsonResult(new { success = false, error = e.Message });
+         return new JsonResult(new { success = false, message = e.Message });
       }
       
    }
@@ -96,12 +98,12 @@ public class DkimModel : PageModel
 
          var dkimResult = _qualetroApiInterface.GenerateDkimResult(Domain, Selector, keyLength);
          var controlEntry = $"v=DKIM1; k=rsa; p={dkimResult.PublicKey}";
-         return new JsonResult(new { success = true, dkimResult, controlEntry });
+         return new JsonResult(new { success = true, dkim = dkimResult, dnsrecord = controlEntry });
       }
       catch (Exception ex)
       {
          _logger.LogError(ex, "Error generating DKIM for domain: {Domain}", Domain);
-         return new JsonResult(new { success = false, error = ex.Message });
+         return new JsonResult(new { success = false, message = ex.Message });
       }
    }
 
@@ -112,12 +114,12 @@ public class DkimModel : PageModel
       try
       {
          var recordValue = await _qualetroApiInterface.GetDnsDkimRecordAsync(domain, selector);
-         return new JsonResult( new { success = true, recordValue } );
+         return new JsonResult( new { success = true, dnsrecord = recordValue } );
       }
       catch (Exception e)
       {
          _logger.LogError( e, "Error retrieving DKIM record for {Selector}._domainkey.{Domain}", selector, domain );
-         return new JsonResult( new { success = false, error = e.Message } );
+         return new JsonResult( new { success = false, message = e.Message } );
       }
    }
 }

@@ -55,9 +55,9 @@ namespace taldalio.Pages.auth
 
 			ServerInfo = _qualetroApiInterface.GetServerInfo();
             SpamStats = await _qualetroApiInterface.GetSpamStatsAsync();
-            PopConnectionStats = await _qualetroApiInterface.GetConnectionStatsAsync(ServerProtocols.POP3);
-			SmtpConnectionStats = await _qualetroApiInterface.GetConnectionStatsAsync(ServerProtocols.SMTP);
-			ImapConnectionStats = await _qualetroApiInterface.GetConnectionStatsAsync(ServerProtocols.IMAP);
+            PopConnectionStats = await _qualetroApiInterface.GetConnectionStatsAsync(ServerProtocols.Pop);
+			SmtpConnectionStats = await _qualetroApiInterface.GetConnectionStatsAsync(ServerProtocols.Smtp);
+			ImapConnectionStats = await _qualetroApiInterface.GetConnectionStatsAsync(ServerProtocols.Imap);
 
 		}
 
@@ -94,9 +94,9 @@ namespace taldalio.Pages.auth
 
             try
             {
-				ConnStatsItem popConnectionStats = await _qualetroApiInterface.GetConnectionStatsAsync(ServerProtocols.POP3);
-				ConnStatsItem smtpConnectionStats = await _qualetroApiInterface.GetConnectionStatsAsync(ServerProtocols.SMTP);
-				ConnStatsItem imapConnectionStats = await _qualetroApiInterface.GetConnectionStatsAsync(ServerProtocols.IMAP);
+				ConnStatsItem popConnectionStats = await _qualetroApiInterface.GetConnectionStatsAsync(ServerProtocols.Pop);
+				ConnStatsItem smtpConnectionStats = await _qualetroApiInterface.GetConnectionStatsAsync(ServerProtocols.Smtp);
+				ConnStatsItem imapConnectionStats = await _qualetroApiInterface.GetConnectionStatsAsync(ServerProtocols.Imap);
 				return new JsonResult(new
 				{
 					success = true, 
@@ -120,9 +120,9 @@ namespace taldalio.Pages.auth
 			try
 			{
 				await _qualetroApiInterface.ResetConnectionStatsAsync();
-				ConnStatsItem popConnectionStats = await _qualetroApiInterface.GetConnectionStatsAsync(ServerProtocols.POP3);
-				ConnStatsItem smtpConnectionStats = await _qualetroApiInterface.GetConnectionStatsAsync(ServerProtocols.SMTP);
-				ConnStatsItem imapConnectionStats = await _qualetroApiInterface.GetConnectionStatsAsync(ServerProtocols.IMAP);
+				ConnStatsItem popConnectionStats = await _qualetroApiInterface.GetConnectionStatsAsync(ServerProtocols.Pop);
+				ConnStatsItem smtpConnectionStats = await _qualetroApiInterface.GetConnectionStatsAsync(ServerProtocols.Smtp);
+				ConnStatsItem imapConnectionStats = await _qualetroApiInterface.GetConnectionStatsAsync(ServerProtocols.Imap);
 				return new JsonResult(new
                 {
 					success = true,

@@ -36,12 +36,12 @@ namespace taldalio.Pages.auth
         {
             ServicesList.Clear();
             ServicesList.Add(_qualetroApiInterface.GetServiceByProtocol(services.ServerProtocols.Smtp));
-            ServicesList.Add(_qualetroApiInterface.GetServiceByProtocol(services.ServerProtocols.Pop3));
+            ServicesList.Add(_qualetroApiInterface.GetServiceByProtocol(services.ServerProtocols.Pop));
             ServicesList.Add(_qualetroApiInterface.GetServiceByProtocol(services.ServerProtocols.Imap));
 
             BindingsList.Clear();
             BindingsList.Add(_qualetroApiInterface.GetBindingsByProtocol(services.ServerProtocols.Smtp));
-            BindingsList.Add(_qualetroApiInterface.GetBindingsByProtocol(services.ServerProtocols.Pop3));
+            BindingsList.Add(_qualetroApiInterface.GetBindingsByProtocol(services.ServerProtocols.Pop));
             BindingsList.Add(_qualetroApiInterface.GetBindingsByProtocol(services.ServerProtocols.Imap));
 
             LocalIPAddresses.Add("::");
