@@ -1,6 +1,15 @@
 #!/bin/bash
-# Builds and runs the tests. Starts the servers the tests use and stops them at the end.
+# Builds and runs the tests. Starts the servers the tests use on loopback addresses (DNS on
+# 127.0.0.2:53 with the records of tests/dns.conf, and the others below) and stops them at the end.
 set -u
 cd "$(dirname "$0")/.."
+pids=()
+trap 'kill "${pids[@]}" 2>/dev/null' EXIT
+
+# DNS: dnsmasq answers only the records that the tests need
+dnsmasq --keep-in-foreground --no-resolv --no-hosts --no-dhcp-interface= --bind-interfaces \
+    --listen-address=127.0.0.2 --port=53 --user=root --conf-file=tests/dns.conf &
+pids+=($!)
+
 dotnet test tests/taldalio.Tests 2>&1 | tee /tmp/taldalio-test.log
 exit ${PIPESTATUS[0]}
