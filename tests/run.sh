@@ -11,5 +11,12 @@ dnsmasq --keep-in-foreground --no-resolv --no-hosts --no-dhcp-interface= --bind-
     --listen-address=127.0.0.2 --port=53 --user=root --conf-file=tests/dns.conf &
 pids+=($!)
 
+# Stand-ins for the OpenAI and AbuseIPDB services (stubs/), on fixed loopback ports
+for stub in openai:18081 abuseipdb:18082; do
+    dotnet build "stubs/${stub%:*}" -v q -nologo | grep " error "
+    dotnet "stubs/${stub%:*}/bin/Debug/net10.0/${stub%:*}.dll" "${stub#*:}" >"/tmp/taldalio-stub-${stub%:*}.log" 2>&1 &
+    pids+=($!)
+done
+
 dotnet test tests/taldalio.Tests 2>&1 | tee /tmp/taldalio-test.log
 exit ${PIPESTATUS[0]}

@@ -1,4 +1,5 @@
 using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using taldalio.data;
 using taldalio.utils;
@@ -21,7 +22,7 @@ namespace taldalio.abuseipdb
 
 		//https://api.abuseipdb.com/api/v2/check?ipAddress=118.25.6.39&maxAgeInDays=90
 		//BaseUrl https://api.abuseipdb.com/api/v2/
-		private readonly string baseUrl = "https://api.abuseipdb.com/api/v2/";
+		private readonly string baseUrl;
 
 		private readonly HttpClient httpClient;
 		private readonly ILogger<AbuseIPDBHandler> logger;
@@ -31,9 +32,11 @@ namespace taldalio.abuseipdb
 		private readonly SpamStatsItem spamStatsItem;
 
 
-		public AbuseIPDBHandler(ILogger<AbuseIPDBHandler> logger, IAbuseIPDbSettings abSettings, SqliteConnection conn, IServerStats serverStats, HttpClient httpClient, IHelpers helpers)
+		public AbuseIPDBHandler(ILogger<AbuseIPDBHandler> logger, IAbuseIPDbSettings abSettings, SqliteConnection conn, IServerStats serverStats, HttpClient httpClient, IHelpers helpers, IConfiguration configuration)
 		{
 			this.logger = logger;
+			// The setting AbuseIPDB:BaseUrl points the handler at another server, such as a stand-in.
+			this.baseUrl = configuration["AbuseIPDB:BaseUrl"] ?? "https://api.abuseipdb.com/api/v2/";
 			this.abSettings = abSettings;
 			this.conn = conn;
 			// Throws at construction if the server stats have no "AbuseIPDb" entry, so that key
