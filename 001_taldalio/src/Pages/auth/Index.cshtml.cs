@@ -100,10 +100,10 @@ namespace taldalio.Pages.auth
 				return new JsonResult(new
 				{
 					success = true, 
-					smtpConnectionStats,
-					imapConnectionStats,
-					popConnectionStats,
-					lastReset = StringUtils.GetAgoString(smtpConnectionStats.LastReset, true)
+					smtp = smtpConnectionStats,
+					imap = imapConnectionStats,
+					pop = popConnectionStats,
+					resetdate = StringUtils.GetAgoString(smtpConnectionStats.LastReset, true)
 				});
 			}
 			catch (Exception ex)
@@ -126,10 +126,10 @@ namespace taldalio.Pages.auth
 				return new JsonResult(new
                 {
 					success = true,
-					smtpConnectionStats,
-					imapConnectionStats,
-					popConnectionStats,
-					lastReset = StringUtils.GetAgoString(smtpConnectionStats.LastReset, true)
+					smtp = smtpConnectionStats,
+					imap = imapConnectionStats,
+					pop = popConnectionStats,
+					resetdate = StringUtils.GetAgoString(smtpConnectionStats.LastReset, true)
 				});
 			}
 			catch (Exception ex)
@@ -155,7 +155,7 @@ namespace taldalio.Pages.auth
                 return new JsonResult(new
                 {
 					success = true,
-					stats,
+					spamstats = stats,
                     lastReset = StringUtils.GetShortAgoString(stats.LastResetDateTime, true)
 				});
             }

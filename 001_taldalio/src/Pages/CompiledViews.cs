@@ -1,0 +1,10 @@
+// The already-compiled Razor views in Pages/auth (classes Pages_auth_X): one line each makes the page reachable.
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(taldalio.Pages.auth.Pages_auth_Index), @"mvc.1.0.razor-page", @"/Pages/auth/Index.cshtml")]
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(taldalio.Pages.auth.Pages_auth_SmartServer), @"mvc.1.0.razor-page", @"/Pages/auth/SmartServer.cshtml")]
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(taldalio.Pages.auth.Pages_auth_Options), @"mvc.1.0.razor-page", @"/Pages/auth/Options.cshtml")]
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(taldalio.Pages.auth.Pages_auth_AbuseIPDbHelp), @"mvc.1.0.razor-page", @"/Pages/auth/AbuseIPDbHelp.cshtml")]
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(taldalio.Pages.auth.Pages_auth_DkimHelp), @"mvc.1.0.razor-page", @"/Pages/auth/DkimHelp.cshtml")]
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(taldalio.Pages.auth.Pages_auth_OpenAIHelp), @"mvc.1.0.razor-page", @"/Pages/auth/OpenAIHelp.cshtml")]
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(taldalio.Pages.auth.Pages_auth_OptionsHelp), @"mvc.1.0.razor-page", @"/Pages/auth/OptionsHelp.cshtml")]
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(taldalio.Pages.auth.Pages_auth_ServicesHelp), @"mvc.1.0.razor-page", @"/Pages/auth/ServicesHelp.cshtml")]
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(taldalio.Pages.auth.Pages_auth_SmartServerHelp), @"mvc.1.0.razor-page", @"/Pages/auth/SmartServerHelp.cshtml")]
