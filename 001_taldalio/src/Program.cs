@@ -18,10 +18,10 @@ public class Program
 {
     public static async Task Main(string[] args)
     {
-        IConfiguration configuration = new ConfigurationBuilder()
-            .SetBasePath(AppContext.BaseDirectory)
-            .AddJsonFile("appsettings.json")
-            .Build();
+        // The bootstrap logger reads the host's configuration, so both read the same appsettings.json
+        // (the one in the content root).
+        var builder = WebApplication.CreateBuilder(args);
+        IConfiguration configuration = builder.Configuration;
 
         // Configure logging with Serilog so we have a bootstrap logger
         Log.Logger = new LoggerConfiguration()
@@ -31,8 +31,6 @@ public class Program
         // Registers the bundled SQLite native provider. This must run before any SqliteConnection
         // is opened, including the DbManager calls below.
         Batteries.Init();
-
-        var builder = WebApplication.CreateBuilder(args);
 
         string? certPath = Environment.GetEnvironmentVariable("CERT_PATH");
         string? certKeyPath = Environment.GetEnvironmentVariable("CERT_KEY_PATH");

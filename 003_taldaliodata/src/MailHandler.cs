@@ -296,14 +296,15 @@ public class MailHandler : IMailHandler
     public async Task<string> DeliverMailToMailboxAsync(Account account, string folderName, string mailData, string mailFrom = "")
     {
         string UIDL = Guid.NewGuid().ToString("n");
-        // Put to the messages table
-        await PutToMessagesTableAsync(account, folderName, mailData, UIDL);
-        // Save to folder
+        // The folder must exist before PutToMessagesTableAsync saves its folderinfo.json
         string mailFolder = helpers.GenerateFolderName(account, folderName, true);
         if (!Directory.Exists(mailFolder))
         {
             Directory.CreateDirectory(mailFolder);
         } // if
+        // Put to the messages table
+        await PutToMessagesTableAsync(account, folderName, mailData, UIDL);
+        // Save to folder
         File.WriteAllText(helpers.GenerateEmailFileName(account, UIDL, folderName), mailData.NormalizeText());
 
         return UIDL;

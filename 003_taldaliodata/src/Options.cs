@@ -29,6 +29,13 @@ namespace taldalio.data
         public List<string> SslProtocols { get; set; }
         public string SpamFolderName { get; set; }
 
+        public Options(ILogger<Options> logger, SqliteConnection conn)
+        {
+            this.logger = logger;
+            this.conn = conn;
+            LoadFromDatabaseAsync().Wait();
+        }
+
         /// <summary>
         /// Every field is only assigned when a row is found. If there is no row or the read fails,
         /// the reference-type properties stay null.

@@ -293,7 +293,7 @@ namespace taldalio.models
 							// keeps a single settings row per table.
 							cmd.CommandText = @"INSERT INTO options (RecNo, Localhost, ServerName, DnsServers, Timeout, ImapIdleTimeout, AllowRelay, CheckSpf, CheckDKIM, CheckDMARC, BouncesFromName, BouncesFromEmail, SslProtocols, SpamFolderName) VALUES (1, @Localhost, 'taldalio', @DnsServers, @Timeout, @ImapIdleTimeout, @AllowRelay, @CheckSpf, @CheckDKIM, @CheckDMARC, @BouncesFromName, @BouncesFromEmail, @SslProtocols, 'Spam')";
 							cmd.Parameters.AddWithValue("@Localhost", GetLocalhost());
-							cmd.Parameters.AddWithValue("@DnsServers", string.Join(',', dto.DnsServers));
+							cmd.Parameters.AddWithValue("@DnsServers", dto.DnsServers.Replace(" ", ""));
 							cmd.Parameters.AddWithValue("@Timeout", dto.Timeout);
 							cmd.Parameters.AddWithValue("@ImapIdleTimeout", dto.ImapIdleTimeout);
 							cmd.Parameters.AddWithValue("@AllowRelay", dto.AllowRelay);
@@ -302,7 +302,7 @@ namespace taldalio.models
 							cmd.Parameters.AddWithValue("@CheckDMARC", dto.CheckDMARC);
 							cmd.Parameters.AddWithValue("@BouncesFromName", dto.BouncesFromName);
 							cmd.Parameters.AddWithValue("@BouncesFromEmail", dto.BouncesFromEmail);
-							cmd.Parameters.AddWithValue("@SslProtocols", string.Join(',', dto.SslProtocols));
+							cmd.Parameters.AddWithValue("@SslProtocols", dto.SslProtocols.Replace(" ", ""));
 							await cmd.ExecuteNonQueryAsync();
 						}
 					}
