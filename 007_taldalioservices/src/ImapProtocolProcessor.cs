@@ -343,10 +343,10 @@ namespace taldalio.services
             {
                 if (Directory.GetDirectories(dir).Length == 0)
                 {
-                    return "HasNoChildren";
+                    return "\\HasNoChildren";
                 }
 
-                return "HasChildren";
+                return "\\HasChildren";
             }
 
             string userDataPath = helpers.GetMailboxRoot(Account);
@@ -496,12 +496,11 @@ namespace taldalio.services
                 return;
             }
 
-            string mailboxDir, userDataPath;
+            string mailboxDir;
             try
             {
                 mailboxDir = helpers.GenerateFolderName(Account, SanitizeFolderName(imapCommand.Arguments), false);
-                userDataPath = helpers.GetMailboxRoot(Account);
-                string folderName = Path.Combine(userDataPath, mailboxDir, "folderinfo.json");
+                string folderName = Path.Combine(mailboxDir, "folderinfo.json");
                 FolderInfo folderData = FolderInfo.Load(folderName);
                 folderData.Subscribed = false;
                 folderData.Save(folderName);
@@ -953,7 +952,7 @@ namespace taldalio.services
                 bool headersNot = section == "HEADER.FIELDS.NOT";
                 string bpart = PickPartial(MakeHeaderStructure((parts == null || parts.Count == 0) ? headers : GetMessageBody(fileName), parts, parameters, headersNot), partialStart, partialLength, ref part);
                 literalBytes = Encoding.UTF8.GetBytes(bpart);
-                result.Append($"{messageDataItem.ToUpper()}{part} {{{literalBytes.Length}}}\r\n");
+                result.Append($"{messageDataItem[..(messageDataItem.IndexOf(']') + 1)].ToUpper()}{part} {{{literalBytes.Length}}}\r\n");
             }
 
             return StringUtils.NormalizeText(result.ToString());
@@ -1582,13 +1581,14 @@ namespace taldalio.services
 
                 string message = literal;
                 int uidValidity = mailHandler.GetUidlValidity(Account, folderName);
+                int uid = mailHandler.GetUidNext(Account, folderName);
                 string uidl = mailHandler.DeliverMailToMailboxAsync(Account, folderName, message, "").Result;
                 if (flags.Count > 0)
                 {
                     mailHandler.SetTheFlags(Account, folderName, flags.ToArray(), "UIDL='" + uidl + "'", true);
                 }
 
-                string hs = $"[APPENDUID {uidValidity} {uidl}]";
+                string hs = $"[APPENDUID {uidValidity} {uid}]";
                 SendLineTag(imapCommand.Tag, "OK " + hs + " APPEND completed");
                 SendStatusChange($"* {mailHandler.GetCountOfMessages(Account, folderName)} EXISTS");
             }
