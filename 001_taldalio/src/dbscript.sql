@@ -221,3 +221,11 @@ CREATE TABLE IF NOT EXISTS abusedb (
     abuseconfidencescore INTEGER,
     lastreportedat TEXT
 );
+
+-- AutoLockout: one row per failure; the row that locked the address carries LockedUntil.
+CREATE TABLE IF NOT EXISTS autolockout (
+    RecNo INTEGER PRIMARY KEY AUTOINCREMENT,
+    IpAddress TEXT NOT NULL,
+    FailedAt TEXT NOT NULL,
+    LockedUntil TEXT
+);

@@ -11,8 +11,8 @@ namespace taldalio.services
     {
         /// <summary>
         /// Builds a processor for an accepted socket; isSecondary marks a connection on a secondary
-        /// binding.
+        /// binding, isSecure one on an implicit-TLS (Secure) binding.
         /// </summary>
-        IProtocolProcessor CreateProcessor(ServerProtocols protocol, bool isSecondary, Socket socket, CancellationToken cancellationToken);
+        IProtocolProcessor CreateProcessor(ServerProtocols protocol, bool isSecondary, bool isSecure, Socket socket, CancellationToken cancellationToken);
     }
 }

@@ -25,14 +25,15 @@ public class ProtocolProcessorFactory : IProtocolProcessorFactory
     }
 
     /// <summary>
-    /// ASocket is assigned after IsSecondary and before CancellationToken. Its setter builds the
+    /// ASocket is assigned after IsSecondary and IsSecure and before CancellationToken. Its setter builds the
     /// streams and may run the TLS handshake, so a failed handshake shows only as SslError on the
     /// returned processor.
     /// </summary>
-    public IProtocolProcessor CreateProcessor(ServerProtocols protocol, bool isSecondary, Socket socket, CancellationToken cancellationToken)
+    public IProtocolProcessor CreateProcessor(ServerProtocols protocol, bool isSecondary, bool isSecure, Socket socket, CancellationToken cancellationToken)
     {
         var instance = CreateInstance(protocol);
         instance.IsSecondary = isSecondary;
+        instance.IsSecure = isSecure;
         instance.ASocket = socket;
         instance.CancellationToken = cancellationToken;
         return instance;
