@@ -124,11 +124,15 @@ public class AddressFilters : IAddressFilters
     /// <returns>True if the address matches any CIDR range, otherwise false.</returns>
     private bool InCidrList(IPAddress ipAddress, bool isIPv6, bool isTrusted)
     {
-        // CIDR rows are not split by address family, so every stored range is tried against the
-        // address with the matcher for the address's own family.
+        // CIDR rows are not split by address family, so rows of the other family are skipped and
+        // the rest are tried with the matcher for the address's own family.
         var cidrList = GetFiltersByType(IpFilterType.CIDR, isTrusted);
         foreach (var cidr in cidrList)
         {
+            if (cidr.Contains(':') != isIPv6)
+            {
+                continue;
+            }
             // Any parse exception from a stored range propagates out of this loop, so one
             // malformed CIDR row stops the remaining rows from being checked.
             var inRange = isIPv6
