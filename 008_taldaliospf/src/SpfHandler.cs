@@ -447,7 +447,7 @@ namespace taldalio.spf
 
             try
             {
-                return _dnsProcessor.GetHostEntry(targetName) != null;
+                return _dnsProcessor.GetHostEntry(targetName)?.AddressList.Length > 0;
             }
             catch 
             { 
@@ -631,7 +631,7 @@ namespace taldalio.spf
             do
             {
                 //look for {
-                int loc = work.IndexOf("{%");
+                int loc = work.IndexOf("%{");
                 if (loc > -1)
                 {
                     rebuild += work[..loc];
@@ -665,7 +665,7 @@ namespace taldalio.spf
         private string ProcessMacro(string macro)
         {
             string result = "";
-            string work;           //{%xxxxx}
+            string work;           //%{xxxxx}
 
             work = macro[2..(macro.Length - 1)];     //xxxxx
             if (work.Length > 0)
@@ -736,10 +736,10 @@ namespace taldalio.spf
                 chSep = '.';
                 reverse = false;
 
-                while (i < work.Length)
+                while (i <= work.Length)
                 {
                     string digit = "";
-                    while (i < work.Length && char.IsDigit(work[i - 1]))
+                    while (i <= work.Length && char.IsDigit(work[i - 1]))
                     {
                         digit += work[i - 1];
                         i++;
@@ -784,7 +784,7 @@ namespace taldalio.spf
             return result;
         }
 
-        //Remove leftmost __digit__ dot-separated componenst
+        //Keep the rightmost __digit__ dot-separated components
         private static string Truncate(string str, int digit)
         {
             string[] arr = str.Split('.');
@@ -795,10 +795,10 @@ namespace taldalio.spf
                 digit = arr.Length;
             }
 
-            for (int i = arr.Length - 1 - digit; i <= 0; i--)
+            for (int i = arr.Length - digit; i < arr.Length; i++)
             {
                 result += arr[i];
-                if (i != 0)
+                if (i != arr.Length - 1)
                 {
                     result += ".";
                 }
@@ -982,6 +982,7 @@ namespace taldalio.spf
         {
             if (_options.CheckSpf)
             {
+                loopBackCount = 0;
                 SPFResult result = Check_host(peer, senderDomain, mailFrom);
 
                 if (!string.IsNullOrEmpty(LastError))
