@@ -12,7 +12,7 @@ namespace taldalio.mime {
         public EmailAddresses CC { get; set; } = new EmailAddresses();
         public EmailAddresses BCC { get; set; } = new EmailAddresses();
         public String Subject {
-            get { return MimeUtils.InlineDecode(Headers.GetFieldValue("Subject")).Replace('_', ' '); }
+            get { return MimeUtils.InlineDecode(Headers.GetFieldValue("Subject")); }
             set { Headers.AddOrReplace("Subject", value); }
         }
 

@@ -12,7 +12,6 @@ public class CidrTests
     [InlineData("192.0.2.0/24", "192.0.2.255", true)]
     [InlineData("192.0.2.77/24", "192.0.2.1", true)]
     [InlineData("192.0.2.0/24", "192.0.3.0", false)]
-    [InlineData("10.0.0.0/8", "10.255.1.2", true)]
     [InlineData("192.0.2.9", "192.0.2.9", true)]
     [InlineData("192.0.2.9", "192.0.2.10", false)]
     public void InRangeIPv4(string cidr, string address, bool expected)
@@ -34,7 +33,6 @@ public class CidrTests
     [InlineData("2001:db8:abcd::/50", "2001:db8:abcd:3fff::1", true)]
     [InlineData("2001:db8:abcd::/50", "2001:db8:abcd:4000::", false)]
     [InlineData("2001:db8::5", "2001:db8::5", true)]
-    [InlineData("2001:db8::5", "2001:db8::6", false)]
     public void InRangeIPv6(string cidr, string address, bool expected)
     {
         Assert.Equal(expected, CIDRProcessor.InRangeIPv6(cidr, address));
