@@ -141,6 +141,7 @@ public class Program
         builder.Services.AddTransient<ImapProtocolProcessor>();
         builder.Services.AddTransient<Server>();
         builder.Services.AddTransient<DeliveryHandler>();
+        builder.Services.AddTransient<SmtpClient>();
         builder.Services.AddTransient<IDKIMSigner, DKIMSigner>();
         builder.Services.AddTransient<ISpfHandler, SpfHandler>();
         builder.Services.AddTransient<IDMARCProcessor, DMARCProcessor>();

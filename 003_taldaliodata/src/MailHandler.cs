@@ -344,14 +344,16 @@ public class MailHandler : IMailHandler
     public void AppendToDeliveryQueue(string mailFrom, string rcptTo, string msgData)
     {
         string fileName = Path.Combine(outbox, Guid.NewGuid().ToString("n") + ".eml");
+        RetrieveHeadersAndSubject(msgData, out string subject, out _);
         using (var cmd = conn.CreateCommand())
         {
-            cmd.CommandText = "INSERT INTO deliveryqueue (Created,NextAttemptTime,FromAddress,ToAddress,FileName,IsMailbagDelivery) VALUES (@Created,@NextAttemptTime,@FromAddress,@ToAddress,@FileName,0)";
+            cmd.CommandText = "INSERT INTO deliveryqueue (Created,NextAttemptTime,FromAddress,ToAddress,FileName,IsMailbagDelivery,Subject) VALUES (@Created,@NextAttemptTime,@FromAddress,@ToAddress,@FileName,0,@Subject)";
             cmd.Parameters.AddWithValue("@Created", DateTime.Now);
             cmd.Parameters.AddWithValue("@NextAttemptTime", DateTime.Now);
             cmd.Parameters.AddWithValue("@FromAddress", mailFrom);
             cmd.Parameters.AddWithValue("@ToAddress", rcptTo);
             cmd.Parameters.AddWithValue("@FileName", Path.GetFileName(fileName));
+            cmd.Parameters.AddWithValue("@Subject", subject);
 
             cmd.ExecuteNonQuery();
             
@@ -362,9 +364,10 @@ public class MailHandler : IMailHandler
     public void AppendToMailbagDeliveryQueue(string mailFrom, MailbagRecipient recipient, string msgDate)
     {
         string fileName = Path.Combine(outbox, Guid.NewGuid().ToString("n") + ".eml");
+        RetrieveHeadersAndSubject(msgDate, out string subject, out _);
         using (var cmd = conn.CreateCommand())
         {
-            cmd.CommandText = "INSERT INTO deliveryqueue (Created,NextAttemptTime,FromAddress,ToAddress,FileName,IsMailbagDelivery,MailbagServer,MailbagPort) VALUES (@Created,@NextAttemptTime,@FromAddress,@ToAddress,@FileName,1,@MailbagServer,@MailbagPort)";
+            cmd.CommandText = "INSERT INTO deliveryqueue (Created,NextAttemptTime,FromAddress,ToAddress,FileName,IsMailbagDelivery,MailbagServer,MailbagPort,Subject) VALUES (@Created,@NextAttemptTime,@FromAddress,@ToAddress,@FileName,1,@MailbagServer,@MailbagPort,@Subject)";
             cmd.Parameters.AddWithValue("@Created", DateTime.Now);
             cmd.Parameters.AddWithValue("@NextAttemptTime", DateTime.Now);
             cmd.Parameters.AddWithValue("@FromAddress", mailFrom);
@@ -372,6 +375,7 @@ public class MailHandler : IMailHandler
             cmd.Parameters.AddWithValue("@FileName", Path.GetFileName(fileName));
             cmd.Parameters.AddWithValue("@MailbagServer", recipient.Mailbag.DestinationServer);
             cmd.Parameters.AddWithValue("@MailbagPort", recipient.Mailbag.DestinationPort);
+            cmd.Parameters.AddWithValue("@Subject", subject);
 
             cmd.ExecuteNonQuery();
 

@@ -84,12 +84,12 @@ public class ClientBase
     }
 
     /// <summary>
-    /// Builds a PLAIN-style credential: user, NUL, password, NUL, then Base64. Auth must be set
+    /// Builds a PLAIN credential: NUL, user, NUL, password, then Base64. Auth must be set
     /// before calling.
     /// </summary>
     protected string MakeAuthPlainString()
     {
-        string credentials = $"{Auth.UserName}{'\0'}{Auth.Password}{'\0'}";
+        string credentials = $"{'\0'}{Auth.UserName}{'\0'}{Auth.Password}";
         // ASCII encoding turns any non-ASCII character in the user name or password into '?'.
         return Convert.ToBase64String(Encoding.ASCII.GetBytes(credentials));
     }

@@ -1,0 +1,91 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Microsoft.Extensions.Logging.Abstractions;
+using taldalio.net;
+
+namespace taldalio.Tests;
+
+public class DeliveryTests
+{
+    static readonly string AuthPlain = Convert.ToBase64String(Encoding.ASCII.GetBytes("\0user\0pass"));
+
+    // A small SMTP server on a loopback port for one session: answers each command with
+    // reply(command), takes DATA up to "." and returns every line it received.
+    static (SmtpClient client, Task<List<string>> session) Listen(string rcptReply = "250 OK")
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var session = Task.Run(async () =>
+        {
+            var lines = new List<string>();
+            using var tcp = await listener.AcceptTcpClientAsync();
+            listener.Stop();
+            var reader = new StreamReader(tcp.GetStream());
+            var writer = new StreamWriter(tcp.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+            await writer.WriteLineAsync("220 test ready");
+            bool inData = false;
+            string? line;
+            while ((line = await reader.ReadLineAsync()) != null)
+            {
+                lines.Add(line);
+                if (inData)
+                {
+                    inData = line != ".";
+                    if (!inData) await writer.WriteLineAsync("250 Queued");
+                    continue;
+                }
+                string reply = line.Split(' ')[0] switch
+                {
+                    "EHLO" => "250-test\r\n250 AUTH PLAIN",
+                    "AUTH" => line == "AUTH PLAIN " + AuthPlain ? "235 OK" : "535 Bad credentials",
+                    "RCPT" => rcptReply,
+                    "DATA" => "354 Go on",
+                    "QUIT" => "221 Bye",
+                    _ => "250 OK"
+                };
+                inData = reply.StartsWith("354");
+                await writer.WriteLineAsync(reply);
+            }
+            return lines;
+        });
+        var client = new SmtpClient(NullLogger<ClientBase>.Instance) { Host = "127.0.0.1", Port = ((IPEndPoint)listener.LocalEndpoint).Port };
+        return (client, session);
+    }
+
+    [Fact]
+    public async Task SmtpClient_SendsMessage()
+    {
+        var (client, session) = Listen();
+        await client.LoginAsync(5000);
+        await client.SendAsync("a@sender.test", "b@dest.test", "Subject: Hi\r\n\r\n.dot line\r\nbody");
+        await client.LogoutAsync();
+
+        var lines = await session.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(["EHLO localhost", "MAIL FROM:<a@sender.test>", "RCPT TO:<b@dest.test>", "DATA",
+            "Subject: Hi", "", "..dot line", "body", ".", "QUIT"], lines);
+    }
+
+    // DeliveryHandler tells a temporary error from a permanent one by the reply's first digit.
+    [Theory]
+    [InlineData("550 No such user")]
+    [InlineData("451 Try again later")]
+    public async Task SmtpClient_RefusalThrowsWithReply(string reply)
+    {
+        var (client, _) = Listen(reply);
+        await client.LoginAsync(5000);
+        var ex = await Assert.ThrowsAsync<ServerException>(() => client.SendAsync("a@sender.test", "b@dest.test", "body"));
+        await client.LogoutAsync();
+        Assert.Equal(reply, ex.Message);
+    }
+
+    [Fact]
+    public async Task SmtpClient_AuthPlain()
+    {
+        var (client, session) = Listen();
+        client.Auth = new AuthInfo("user", "pass");
+        await client.LoginAsync(5000);
+        await client.LogoutAsync();
+        Assert.Contains("AUTH PLAIN " + AuthPlain, await session.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+}
