@@ -2,7 +2,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
+using taldalio.data;
 using taldalio.net;
+using taldalio.services;
 
 namespace taldalio.Tests;
 
@@ -87,5 +89,41 @@ public class DeliveryTests
         await client.LoginAsync(5000);
         await client.LogoutAsync();
         Assert.Contains("AUTH PLAIN " + AuthPlain, await session.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    static Bouncer MakeBouncer(TestDb db)
+    {
+        var options = new Options(TestDb.Log<Options>(), db.Conn);
+        var helpers = new Helpers(TestDb.Log<IHelpers>(), db.Config, options, db.Conn);
+        var accounts = new DbAccountList(db.Conn, helpers);
+        var mailHandler = new MailHandler(db.Config, helpers, TestDb.Log<MailHandler>(), accounts, db.Conn);
+        return new Bouncer(TestDb.Log<IBouncer>(), options, mailHandler, accounts, helpers);
+    }
+
+    static DeliveryItem Failed(string from) => new() { FromAddress = from, ToAddress = "nobody@remote.test", Attempts = 1, History = "\r\n550 No such user" };
+
+    [Fact]
+    public async Task BounceReachesLocalSenderInbox()
+    {
+        using var db = await TestDb.CreateAsync();
+        await MakeBouncer(db).BounceMessageAsync(Failed("admin@example.com"), DeliveryStatus.PermError);
+
+        string text = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(db.DataFolder, "mail/_default/admin/INBOX"), "*.eml")));
+        Assert.Contains("nobody@remote.test", text);
+        Assert.Contains("550 No such user", text);
+    }
+
+    // A remote sender's bounce is queued with an empty reverse path; a message without a sender is not bounced.
+    [Fact]
+    public async Task BounceToRemoteSenderIsQueuedWithoutSender()
+    {
+        using var db = await TestDb.CreateAsync();
+        Directory.CreateDirectory(Path.Combine(db.DataFolder, "outbox"));
+        var bouncer = MakeBouncer(db);
+        await bouncer.BounceMessageAsync(Failed("joe@remote.test"), DeliveryStatus.TempError);
+        await bouncer.BounceMessageAsync(Failed(""), DeliveryStatus.TempError);
+
+        Assert.Equal(1, db.Count("SELECT COUNT(*) FROM deliveryqueue"));
+        Assert.Equal(1, db.Count("SELECT COUNT(*) FROM deliveryqueue WHERE FromAddress='' AND ToAddress='joe@remote.test' AND Subject='Undeliverable message'"));
     }
 }
