@@ -1,0 +1,56 @@
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+
+namespace taldalio.Tests;
+
+/// <summary>
+/// The program as it starts: the admin site's sign-in and pages, and the listeners on the bindings.
+/// </summary>
+public class StartTests
+{
+    [Fact]
+    public async Task SignInReachesOverviewAndPages()
+    {
+        await using var host = await ProgramHost.StartAsync();
+        using var anonymous = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = host.Http.BaseAddress };
+
+        var denied = await anonymous.GetAsync("/auth/Index");
+        Assert.Equal(HttpStatusCode.Redirect, denied.StatusCode);
+        Assert.StartsWith("/Index", denied.Headers.Location!.PathAndQuery);
+
+        var wrong = await anonymous.PostAsync("/Index", new FormUrlEncodedContent(new Dictionary<string, string> { ["UserName"] = "Admin", ["Password"] = "wrong" }));
+        Assert.Contains("Invalid username or password.", await wrong.Content.ReadAsStringAsync());
+
+        var overview = await host.Http.GetStringAsync("/auth/Index");
+        Assert.Contains("Server Version", overview);
+        Assert.Contains("id=\"smtp-total\"", overview);
+        Assert.Contains("SsEnable", await host.Http.GetStringAsync("/auth/SmartServer"));
+        Assert.Contains("DnsServers", await host.Http.GetStringAsync("/auth/Options"));
+        Assert.Contains("help-content", await host.Http.GetStringAsync("/auth/DkimHelp"));
+    }
+
+    [Fact]
+    public async Task ListenersGreetOnTheirBindings()
+    {
+        await using var host = await ProgramHost.StartAsync();
+
+        Assert.StartsWith("220 ", await GreetingAsync(host.SmtpPort, false));
+        Assert.StartsWith("+OK ", await GreetingAsync(host.PopPort, false));
+        Assert.StartsWith("* OK", await GreetingAsync(host.ImapsPort, true));
+    }
+
+    private static async Task<string> GreetingAsync(int port, bool tls)
+    {
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, port);
+        Stream stream = client.GetStream();
+        if (tls)
+        {
+            var ssl = new SslStream(stream, false, (_, _, _, _) => true);
+            await ssl.AuthenticateAsClientAsync("localhost");
+            stream = ssl;
+        }
+        return await new StreamReader(stream).ReadLineAsync() ?? "";
+    }
+}
