@@ -406,8 +406,10 @@ public class ClientBase
 
         byte[] bytes = encoding.GetBytes(str);
         await WriteBytesAsync(SimpleWriter.BaseStream, bytes, 0, bytes.Length);
-        // The terminator byte count equals the string length only because it is pure ASCII.
-        await SimpleWriter.BaseStream.WriteAsync(Encoding.UTF8.GetBytes("\r\n.\r\n"), 0, "\r\n.\r\n".Length);
+        // The terminator byte count equals the string length only because it is pure ASCII. Data
+        // that ends in CRLF already ends its last line.
+        string terminator = str.EndsWith("\r\n") ? ".\r\n" : "\r\n.\r\n";
+        await SimpleWriter.BaseStream.WriteAsync(Encoding.UTF8.GetBytes(terminator), 0, terminator.Length);
         await SimpleWriter.BaseStream.FlushAsync();
     }
 

@@ -882,7 +882,7 @@ namespace taldalio.services
                         foreach (var item in mailbagRcptTo)
                         {
                             mailHandler.AppendToMailbagDeliveryQueue(reversePath, item, msgData);
-                            logger.LogInformation("The message for mailbag {Address} has been appended to delivery queue", item);
+                            logger.LogInformation("The message for mailbag {Address} has been appended to delivery queue", item.EmailAddress);
                         }
                         break;
                     case "noop":

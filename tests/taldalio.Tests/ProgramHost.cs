@@ -47,7 +47,8 @@ public sealed class ProgramHost : IAsyncDisposable
     {
         var host = new ProgramHost(await TestDb.CreateAsync(settings));
         var db = host.Db;
-        host.MakeCertificate();
+        // Settings that name Certificate:Path (empty: none) stand in for the self-signed certificate
+        if (settings?.ContainsKey("Certificate:Path") != true) host.MakeCertificate();
         using (var cmd = new SqliteCommand($@"DELETE FROM bindings;
 INSERT INTO bindings (ServiceType, IPAddress, Port, Secure, DualMode, Secondary) VALUES
  ('smtp', '127.0.0.1', {host.SmtpPort}, 0, 0, 0), ('smtp', '127.0.0.1', {host.SubmissionPort}, 0, 0, 1),
@@ -59,12 +60,19 @@ UPDATE options SET DnsServers='127.0.0.2';
             cmd.ExecuteNonQuery();
         }
 
-        var psi = new ProcessStartInfo("dotnet")
+        // The program looks host addresses up through the OS: in a mount namespace of its own,
+        // the OS resolver asks the test DNS too.
+        File.WriteAllText(db.DataFolder + "resolv.conf", "nameserver 127.0.0.2\n");
+        var psi = new ProcessStartInfo("unshare")
         {
             WorkingDirectory = db.DataFolder,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
+        foreach (var arg in new[] { "-m", "sh", "-c", "mount --bind \"$0\" /etc/resolv.conf && exec dotnet \"$@\"", db.DataFolder + "resolv.conf" })
+        {
+            psi.ArgumentList.Add(arg);
+        }
         psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "taldalio.dll"));
         psi.ArgumentList.Add($"--contentRoot={Path.Combine(RepoRoot, "001_taldalio", "src")}");
         psi.ArgumentList.Add($"--Urls=http://127.0.0.1:{host.HttpPort}");
