@@ -25,9 +25,10 @@ INSERT INTO logins (Login, GroupId, AccountId) VALUES ('{login}', '_default', '{
     // Receivers trust the sender (127.0.0.1), which skips the checks on incoming mail: DKIM verification is not in yet
     const string Trusted = "INSERT INTO ipfilters (Address, FilterType, Created, IsTrusted) VALUES ('127.0.0.1', 1, '', 1);";
 
-    static async Task SubmitAsync(ProgramHost host, string from, string to, string subject)
+    /// <summary>Sends a message to a port of the host, signed in as the sender when it is local.</summary>
+    static async Task SendAsync(int port, string from, string to, string subject, bool auth = true)
     {
-        var client = new SmtpClient(NullLogger<ClientBase>.Instance) { Host = "127.0.0.1", Port = host.SubmissionPort, Auth = new AuthInfo(from, "secret") };
+        var client = new SmtpClient(NullLogger<ClientBase>.Instance) { Host = "127.0.0.1", Port = port, Auth = auth ? new AuthInfo(from, "secret") : null };
         await client.LoginAsync(5000);
         await client.SendAsync(from, to, $"From: <{from}>\r\nTo: <{to}>\r\nSubject: {subject}\r\n\r\nHello\r\n");
         await client.LogoutAsync();
@@ -65,7 +66,7 @@ INSERT INTO logins (Login, GroupId, AccountId) VALUES ('{login}', '_default', '{
             "INSERT INTO bindings (ServiceType, IPAddress, Port, Secure, DualMode, Secondary) VALUES ('smtp', '127.0.0.25', 25, 0, 0, 0);", NoTls);
         await using var host = await ProgramHost.StartAsync(Delivery + Account("alice", "example.com"));
 
-        await SubmitAsync(host, "alice@example.com", "bob@remote.test", "By MX");
+        await SendAsync(host.SubmissionPort, "alice@example.com", "bob@remote.test", "By MX");
 
         var text = await InboxAsync(remote, "bob", host);
         Assert.Contains("Subject: By MX", text);
@@ -84,7 +85,7 @@ INSERT INTO logins (Login, GroupId, AccountId) VALUES ('{login}', '_default', '{
             ["SmartServer.Port"] = smart.SubmissionPort.ToString(), ["SmartServer.UserName"] = "bob@smart.test", ["SmartServer.Password"] = "secret"
         }));
 
-        await SubmitAsync(host, "alice@example.com", "bob@smart.test", "By smart host");
+        await SendAsync(host.SubmissionPort, "alice@example.com", "bob@smart.test", "By smart host");
 
         Assert.Contains("Subject: By smart host", await InboxAsync(smart, "bob", host));
     }
@@ -97,10 +98,7 @@ INSERT INTO logins (Login, GroupId, AccountId) VALUES ('{login}', '_default', '{
             $"INSERT INTO mailbags (Id, DomainNames, DestinationServer, DestinationPort, AcceptOnlyIfDown, ValidUsers) VALUES ('bag', 'bag.test', '127.0.0.1', {port}, 1, '');");
 
         // The destination is down: the backup MX takes the mail from anyone, queues it and retries
-        var client = new SmtpClient(NullLogger<ClientBase>.Instance) { Host = "127.0.0.1", Port = host.SmtpPort };
-        await client.LoginAsync(5000);
-        await client.SendAsync("joe@sender.test", "carol@bag.test", "Subject: Held\r\n\r\nHello\r\n");
-        await client.LogoutAsync();
+        await SendAsync(host.SmtpPort, "joe@sender.test", "carol@bag.test", "Held", false);
         const string failed = "SELECT COUNT(*) FROM deliveryqueue WHERE IsMailbagDelivery=1 AND Attempts>0";
         await WaitAsync(() => host.Db.Count(failed) == 1);
         Assert.Equal(1, host.Db.Count(failed));
@@ -108,6 +106,10 @@ INSERT INTO logins (Login, GroupId, AccountId) VALUES ('{login}', '_default', '{
         await using var destination = await ProgramHost.StartAsync(Account("carol", "bag.test") + Trusted +
             $"INSERT INTO bindings (ServiceType, IPAddress, Port, Secure, DualMode, Secondary) VALUES ('smtp', '127.0.0.1', {port}, 0, 0, 0);", NoTls);
         Assert.Contains("Subject: Held", await InboxAsync(destination, "carol", host));
+
+        // The destination is up: the backup MX refuses
+        var refused = await Assert.ThrowsAsync<ServerException>(() => SendAsync(host.SmtpPort, "joe@sender.test", "carol@bag.test", "Up", false));
+        Assert.StartsWith("550", refused.Message);
     }
 
     [Fact]
@@ -139,8 +141,8 @@ INSERT INTO logins (Login, GroupId, AccountId) VALUES ('{login}', '_default', '{
         await using var host = await ProgramHost.StartAsync(Delivery + Account("alice", "example.com") +
             $"UPDATE smartserver SET Enable=1, Host='127.0.0.1', Port={((IPEndPoint)listener.LocalEndpoint).Port};");
 
-        await SubmitAsync(host, "alice@example.com", "later@remote.test", "Later");
-        await SubmitAsync(host, "alice@example.com", "nobody@remote.test", "Nobody");
+        await SendAsync(host.SubmissionPort, "alice@example.com", "later@remote.test", "Later");
+        await SendAsync(host.SubmissionPort, "alice@example.com", "nobody@remote.test", "Nobody");
 
         var bounce = await InboxAsync(host, "alice");
         Assert.Contains("Your message to nobody@remote.test could not be delivered.", bounce);
