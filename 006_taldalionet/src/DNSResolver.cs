@@ -86,12 +86,8 @@ public class DnsResolver : IDnsResolver
 
         foreach (TxtRecord record in client.Query(domainName, QueryType.TXT, QueryClass.IN).Answers.TxtRecords())
         {
-            // A single TXT record can hold several strings. Each one becomes its own list entry
-            // and they are not joined.
-            foreach (string value in record.Text)
-            {
-                recordList.Add(value);
-            }
+            // A single TXT record can hold several strings; they make one record.
+            recordList.Add(string.Concat(record.Text));
         }
 
         return recordList;
@@ -103,10 +99,7 @@ public class DnsResolver : IDnsResolver
 
         foreach (TxtRecord record in (await client.QueryAsync(domainName, QueryType.TXT, QueryClass.IN, default)).Answers.TxtRecords())
         {
-            foreach (string value in record.Text)
-            {
-                recordList.Add(value);
-            }
+            recordList.Add(string.Concat(record.Text));
         }
 
         return recordList;

@@ -8,7 +8,10 @@ namespace taldalio.dkim
         None,
         Pass,
         Fail,
-        Neutral,
+        /// <summary>
+        /// A good signature, but not by the sender's domain
+        /// </summary>
+        Policy,
         TempError,
         PermError
     }
