@@ -18,5 +18,5 @@ for stub in openai:18081 abuseipdb:18082; do
     pids+=($!)
 done
 
-dotnet test tests/taldalio.Tests 2>&1 | tee /tmp/taldalio-test.log
+dotnet test tests/taldalio.Tests 2>&1 | tee "${TEST_LOG:-/dev/null}"
 exit ${PIPESTATUS[0]}
