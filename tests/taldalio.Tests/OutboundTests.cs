@@ -22,9 +22,6 @@ public class OutboundTests
 INSERT INTO accounts (AccountId, GroupId, Logins, Password, FirstName, LastName, KeepCopies, ForwardTo) VALUES ('{login}', '_default', '{login}', 'secret', '', '', 0, '');
 INSERT INTO logins (Login, GroupId, AccountId) VALUES ('{login}', '_default', '{login}');";
 
-    // Receivers trust the sender (127.0.0.1), which skips the checks on incoming mail: DKIM verification is not in yet
-    const string Trusted = "INSERT INTO ipfilters (Address, FilterType, Created, IsTrusted) VALUES ('127.0.0.1', 1, '', 1);";
-
     /// <summary>Sends a message to a port of the host, signed in as the sender when it is local.</summary>
     static async Task SendAsync(int port, string from, string to, string subject, bool auth = true)
     {
@@ -59,17 +56,21 @@ INSERT INTO logins (Login, GroupId, AccountId) VALUES ('{login}', '_default', '{
     }
 
     [Fact]
-    public async Task DeliversThroughMxToSecondInstance()
+    public async Task DeliversThroughMxSignedWithDkim()
     {
-        // dns.conf: remote.test's exchanger mx.remote.test is 127.0.0.25; delivery by MX uses port 25
-        await using var remote = await ProgramHost.StartAsync(Account("bob", "remote.test") + Trusted +
+        // dns.conf: remote.test's exchanger mx.remote.test is 127.0.0.25 (delivery by MX uses port 25),
+        // and sel._domainkey.example.test publishes the public half of tests/dkim-test.key
+        await using var remote = await ProgramHost.StartAsync(Account("bob", "remote.test") + "UPDATE options SET CheckDKIM=1;" +
             "INSERT INTO bindings (ServiceType, IPAddress, Port, Secure, DualMode, Secondary) VALUES ('smtp', '127.0.0.25', 25, 0, 0, 0);", NoTls);
-        await using var host = await ProgramHost.StartAsync(Delivery + Account("alice", "example.com"));
+        await using var host = await ProgramHost.StartAsync(Delivery + Account("alice", "example.test") +
+            "INSERT INTO dkim (DomainName, Enable, Algorithm, Canonicalization, PrivateKey, Selector) VALUES ('example.test', 1, 'rsa-sha256', 'relaxed/relaxed', '" +
+            File.ReadAllText(Path.Combine(ProgramHost.RepoRoot, "tests", "dkim-test.key")) + "', 'sel');");
 
-        await SendAsync(host.SubmissionPort, "alice@example.com", "bob@remote.test", "By MX");
+        await SendAsync(host.SubmissionPort, "alice@example.test", "bob@remote.test", "By MX");
 
         var text = await InboxAsync(remote, "bob", host);
         Assert.Contains("Subject: By MX", text);
+        Assert.Contains("dkim=pass", text);
         Assert.EndsWith("\r\n\r\nHello\r\n", text);
     }
 
@@ -77,7 +78,7 @@ INSERT INTO logins (Login, GroupId, AccountId) VALUES ('{login}', '_default', '{
     public async Task DeliversThroughSmartHostWithAuth()
     {
         // smart.test has no MX record: only the smart host (its submission binding needs AUTH) takes it
-        await using var smart = await ProgramHost.StartAsync(Account("bob", "smart.test") + Trusted, NoTls);
+        await using var smart = await ProgramHost.StartAsync(Account("bob", "smart.test"), NoTls);
         await using var host = await ProgramHost.StartAsync(Delivery + Account("alice", "example.com"));
         Assert.Contains("true", await host.PostAsync("/auth/SmartServer", "UpdateSettings", new()
         {
@@ -103,7 +104,7 @@ INSERT INTO logins (Login, GroupId, AccountId) VALUES ('{login}', '_default', '{
         await WaitAsync(() => host.Db.Count(failed) == 1);
         Assert.Equal(1, host.Db.Count(failed));
 
-        await using var destination = await ProgramHost.StartAsync(Account("carol", "bag.test") + Trusted +
+        await using var destination = await ProgramHost.StartAsync(Account("carol", "bag.test") +
             $"INSERT INTO bindings (ServiceType, IPAddress, Port, Secure, DualMode, Secondary) VALUES ('smtp', '127.0.0.1', {port}, 0, 0, 0);", NoTls);
         Assert.Contains("Subject: Held", await InboxAsync(destination, "carol", host));
 
