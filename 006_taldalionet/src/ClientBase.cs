@@ -506,7 +506,7 @@ public class ClientBase
 
     /// <summary>
     /// A timeout of 0 means no limit and tries Host as an IP literal first. Any other timeout, in
-    /// milliseconds, always resolves Host through DNS.
+    /// milliseconds, resolves a host name through DNS.
     /// </summary>
     public void Connect(int timeout = 0)
     {
@@ -538,9 +538,9 @@ public class ClientBase
         try
         {
             // A synchronous lookup that only uses the first address, so other addresses are never
-            // tried. The lookup itself does not count toward the timeout.
-            var dns = Dns.GetHostEntry(host);
-            Task connectTask = client.ConnectAsync(dns.AddressList[0], port);
+            // tried. The lookup itself does not count toward the timeout. An IP literal is taken as
+            // it is, without looking its name up.
+            Task connectTask = client.ConnectAsync(Dns.GetHostAddresses(host)[0], port);
             if (await Task.WhenAny(connectTask, Task.Delay(timeout, cts.Token)) == connectTask)
             {
                 cts.Cancel();

@@ -116,8 +116,8 @@ INSERT INTO logins (Login, GroupId, AccountId) VALUES ('{login}', '_default', '{
     [Fact]
     public async Task RetriesOn4xxAndBouncesOn5xx()
     {
-        // The smart host is the test's own listener: 451 for later@, 550 for nobody@
-        var listener = new TcpListener(IPAddress.Loopback, 0);
+        // The smart host is the test's own listener, at an address without a name: 451 for later@, 550 for nobody@
+        var listener = new TcpListener(IPAddress.Parse("127.0.0.26"), 0);
         listener.Start();
         _ = Task.Run(async () =>
         {
@@ -140,7 +140,7 @@ INSERT INTO logins (Login, GroupId, AccountId) VALUES ('{login}', '_default', '{
             }
         });
         await using var host = await ProgramHost.StartAsync(Delivery + Account("alice", "example.com") +
-            $"UPDATE smartserver SET Enable=1, Host='127.0.0.1', Port={((IPEndPoint)listener.LocalEndpoint).Port};");
+            $"UPDATE smartserver SET Enable=1, Host='127.0.0.26', Port={((IPEndPoint)listener.LocalEndpoint).Port};");
 
         await SendAsync(host.SubmissionPort, "alice@example.com", "later@remote.test", "Later");
         await SendAsync(host.SubmissionPort, "alice@example.com", "nobody@remote.test", "Nobody");
