@@ -68,8 +68,7 @@ public class AccountsModel : PageModel
 
          if( string.IsNullOrEmpty( groupId ) )
          {
-            ModelState.AddModelError( string.Empty, "Group ID cannot be empty." );
-            return Page();
+            return new JsonResult( new { success = false, message = "Group ID cannot be empty." } );
          }
 
          await _qualetroApiInterface.DeleteDomainGroupAsync( groupId );
@@ -78,7 +77,7 @@ public class AccountsModel : PageModel
       catch( Exception ex )
       {
          _logger.LogError( ex, "Error fetching accounts" );
-         return new JsonResult( new { success = false, error = ex.Message } );
+         return new JsonResult( new { success = false, message = ex.Message } );
       }
    }
 
@@ -90,8 +89,7 @@ public class AccountsModel : PageModel
 
          if( string.IsNullOrEmpty( domainName ) || string.IsNullOrEmpty( groupId ) )
          {
-            ModelState.AddModelError( string.Empty, "Domain name and group ID cannot be empty." );
-            return Page();
+            return new JsonResult( new { success = false, message = "Domain name and group ID cannot be empty." } );
          }
 
          await _qualetroApiInterface.DeleteDomainAsync( groupId, domainName );
@@ -100,7 +98,7 @@ public class AccountsModel : PageModel
       catch( Exception ex )
       {
          _logger.LogError( ex, "Error deleting domain" );
-         return new JsonResult( new { success = false, error = ex.Message } );
+         return new JsonResult( new { success = false, message = ex.Message } );
       }
    }
 
@@ -108,7 +106,7 @@ public class AccountsModel : PageModel
    {
       if( string.IsNullOrEmpty( groupId ) || string.IsNullOrEmpty( domainName ) )
       {
-         return new JsonResult( new { success = false, error = "Group ID and domain name are required." } );
+         return new JsonResult( new { success = false, message = "Group ID and domain name are required." } );
       }
 
       try
@@ -119,7 +117,7 @@ public class AccountsModel : PageModel
       catch( Exception ex )
       {
          _logger.LogError( ex, "Error adding domain" );
-         return new JsonResult( new { success = false, error = "An error occurred while adding the domain." } );
+         return new JsonResult( new { success = false, message = "An error occurred while adding the domain." } );
       }
    }
 
@@ -128,12 +126,12 @@ public class AccountsModel : PageModel
    {
       if (string.IsNullOrEmpty(groupId) || string.IsNullOrEmpty(logins) || string.IsNullOrEmpty(password) || string.IsNullOrEmpty(confirmPassword))
       {
-         return new JsonResult(new { success = false, error = "Logins, Password, ConfirmPassword are required." });
+         return new JsonResult(new { success = false, message = "Logins, Password, ConfirmPassword are required." });
       }
 
       if (password != confirmPassword)
       {
-         return new JsonResult(new { success = false, error = "Passwords do not match." });
+         return new JsonResult(new { success = false, message = "Passwords do not match." });
       }
 
       try
@@ -157,7 +155,7 @@ public class AccountsModel : PageModel
       catch (Exception ex)
       {
          _logger.LogError(ex, "Error adding account");
-         return new JsonResult(new { success = false, error = ex.Message });
+         return new JsonResult(new { success = false, message = ex.Message });
       }
    }
 
@@ -165,7 +163,7 @@ public class AccountsModel : PageModel
    {
       if (string.IsNullOrEmpty(groupId) || string.IsNullOrEmpty(accountId) || string.IsNullOrEmpty(logins))
       {
-         return new JsonResult(new { success = false, error = "Group ID, Account ID, and Logins are required." });
+         return new JsonResult(new { success = false, message = "Group ID, Account ID, and Logins are required." });
       }
 
       try
@@ -189,7 +187,7 @@ public class AccountsModel : PageModel
       catch (Exception ex)
       {
          _logger.LogError(ex, "Error updating account");
-         return new JsonResult(new { success = false, error = ex.Message });
+         return new JsonResult(new { success = false, message = ex.Message });
       }
    }
 
@@ -198,7 +196,7 @@ public class AccountsModel : PageModel
    {
       if( string.IsNullOrEmpty( groupId ) || string.IsNullOrEmpty( accountId ) )
       {
-         return new JsonResult( new { success = false, error = "Group ID and Account ID are required." } );
+         return new JsonResult( new { success = false, message = "Group ID and Account ID are required." } );
       }
 
       try
@@ -210,7 +208,7 @@ public class AccountsModel : PageModel
       catch( Exception ex )
       {
          _logger.LogError( ex, "Error deleting account" );
-         return new JsonResult( new { success = false, error = ex.Message } );
+         return new JsonResult( new { success = false, message = ex.Message } );
       }
    }
 
@@ -218,7 +216,7 @@ public class AccountsModel : PageModel
    {
       if( string.IsNullOrWhiteSpace( domainGroupId ) )
       {
-         return new JsonResult( new { success = false, error = "Domain Group ID is required." } );
+         return new JsonResult( new { success = false, message = "Domain Group ID is required." } );
       }
 
       try
@@ -228,7 +226,7 @@ public class AccountsModel : PageModel
       }
       catch( Exception ex )
       {
-         return new JsonResult( new { success = false, error = ex.Message } );
+         return new JsonResult( new { success = false, message = ex.Message } );
       }
    }
 

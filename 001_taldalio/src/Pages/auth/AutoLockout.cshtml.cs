@@ -51,7 +51,7 @@ public class AutoLockoutModel : PageModel
       catch( Exception ex )
       {
          _logger.LogError( ex, "Error updating AutoLockout settings." );
-         return new JsonResult( new { success = false, error = ex.Message } );
+         return new JsonResult( new { success = false, message = ex.Message } );
       }
 
       return new JsonResult( new { success = true } );

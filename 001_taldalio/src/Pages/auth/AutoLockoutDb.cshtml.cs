@@ -50,7 +50,7 @@ public class AutoLockoutDbModel : PageModel
 
       if( model?.RecNos == null || !model.RecNos.Any() )
       {
-         return new JsonResult( new { success = false, error = "No IPs selected." } );
+         return new JsonResult( new { success = false, message = "No IPs selected." } );
       }
 
       await _qualetroApiInterface.DeleteLockedOutIpAddressesAsync(model.RecNos );

@@ -50,7 +50,7 @@ public class DeliveryQueueModel : PageModel
       }
       catch (Exception ex)
       {
-         return new JsonResult(new { success = false, error = ex.Message });
+         return new JsonResult(new { success = false, message = ex.Message });
       }
    }
 
@@ -63,7 +63,7 @@ public class DeliveryQueueModel : PageModel
       }
       catch( Exception ex )
       {
-         return new JsonResult( new { success = false, error = ex.Message } );
+         return new JsonResult( new { success = false, message = ex.Message } );
       }
    }
 }

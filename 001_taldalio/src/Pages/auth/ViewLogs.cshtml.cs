@@ -37,7 +37,7 @@ namespace taldalio.Pages.auth
             {
                 string fileContent = await System.IO.File.ReadAllTextAsync(fileName);
 
-                return File(Encoding.UTF8.GetBytes(fileContent), "text/plain", fileName);
+                return File(Encoding.UTF8.GetBytes(fileContent), "text/plain", Path.GetFileName(fileName));
             }
             catch (IOException ioEx) when ((ioEx.HResult & 0xFFFF) == 32) // ERROR_SHARING_VIOLATION
             {
