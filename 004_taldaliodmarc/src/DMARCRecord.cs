@@ -104,7 +104,7 @@ namespace taldalio.dmarc
                 var arr = inString.Split(';');
                 foreach (string item in arr)
                 {
-                    if (item == "")
+                    if (item.Trim() == "")
                         continue;
                     var arr2 = item.Trim().Split('=');
                     if (arr2.Length != 2)
