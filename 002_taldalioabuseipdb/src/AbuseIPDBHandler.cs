@@ -46,9 +46,16 @@ namespace taldalio.abuseipdb
 			//Add an Accept header for JSON format.
 			httpClient.DefaultRequestHeaders.Accept.Add(
 						new MediaTypeWithQualityHeaderValue("application/json"));
-			//Add the Authorization header with your AbuseIPDB API Key
-			httpClient.DefaultRequestHeaders.Add("Key", abSettings.Key);
 			this.helpers = helpers;
+		}
+
+		// The Key header carries the AbuseIPDB API key as it is set now, so a key saved on the
+		// AbuseIPDb page is used from the next request on.
+		private Task<HttpResponseMessage> SendAsync(HttpMethod method, string requestUrl)
+		{
+			var request = new HttpRequestMessage(method, requestUrl);
+			request.Headers.Add("Key", abSettings.Key);
+			return httpClient.SendAsync(request);
 		}
 
 		// ------ For some reasone in some cases remote ip address is in some kind of special format
@@ -180,7 +187,7 @@ namespace taldalio.abuseipdb
 			{
 				// maxAgeInDays is fixed at 90 here; an empty verbose value is sent as given.
 				var requestUrl = baseUrl + "check?ipAddress=" + WebUtility.UrlEncode(ipAddress) + "&maxAgeInDays=90&verbose=";
-				var response = await httpClient.GetAsync(requestUrl);
+				var response = await SendAsync(HttpMethod.Get, requestUrl);
 				// Non-success status codes throw into the catch below and come back as null.
 				response.EnsureSuccessStatusCode();
 				var responseBodyString = await response.Content.ReadAsStringAsync();
@@ -200,7 +207,7 @@ namespace taldalio.abuseipdb
 			try
 			{
 				var requestUrl = $"{baseUrl}blacklist?confidenceMinimum={confidenceMinimum}";
-				var response = await httpClient.GetAsync(requestUrl);
+				var response = await SendAsync(HttpMethod.Get, requestUrl);
 				response.EnsureSuccessStatusCode();
 				var responseBodyString = await response.Content.ReadAsStringAsync();
 				BlacklistResponse? result = JsonSerializer.Deserialize<BlacklistResponse>(responseBodyString);
@@ -221,7 +228,7 @@ namespace taldalio.abuseipdb
 				ipAddress = AdjustIpAddress(ipAddress);
 				//https://api.abuseipdb.com/api/v2/reports?ipAddress=118.25.6.39&maxAgeInDays=30&page=1&perPage=25
 				var requestUrl = $"{baseUrl}reports?ipAddress={ipAddress}&maxAgeInDays={maxAgeInDays}&page={page}&perPage={perPage}";
-				var response = await httpClient.GetAsync(requestUrl);
+				var response = await SendAsync(HttpMethod.Get, requestUrl);
 				response.EnsureSuccessStatusCode();
 				var responseBodyString = await response.Content.ReadAsStringAsync();
 				ReportsResponse? result = JsonSerializer.Deserialize<ReportsResponse>(responseBodyString);
@@ -241,7 +248,7 @@ namespace taldalio.abuseipdb
 			{
 				// https://api.abuseipdb.com/api/v2/check-block?network=127.0.0.1/24&maxAgeInDays=30
 				var requestUrl = $"{baseUrl}check-block?network={network}&maxAgeInDays={maxAgeInDays}";
-				var response = await httpClient.GetAsync(requestUrl);
+				var response = await SendAsync(HttpMethod.Get, requestUrl);
 				response.EnsureSuccessStatusCode();
 				var responseBodyString = await response.Content.ReadAsStringAsync();
 				CheckBlockResponse? result = JsonSerializer.Deserialize<CheckBlockResponse>(responseBodyString);
@@ -266,7 +273,7 @@ namespace taldalio.abuseipdb
 				{
 					requestUrl += "&comment=" + WebUtility.UrlEncode(comment);
 				}
-				var response = await httpClient.PostAsync(requestUrl, null);
+				var response = await SendAsync(HttpMethod.Post, requestUrl);
 				response.EnsureSuccessStatusCode();
 				// EnsureSuccessStatusCode has already thrown for non-2xx codes, so the else branch
 				// handles only other 2xx codes.
@@ -315,7 +322,7 @@ namespace taldalio.abuseipdb
 				{
 					requestUrl += "&comment=" + WebUtility.UrlEncode(comment);
 				}
-				var response = await httpClient.PostAsync(requestUrl, null);
+				var response = await SendAsync(HttpMethod.Post, requestUrl);
 				response.EnsureSuccessStatusCode();
 				if (response.StatusCode == HttpStatusCode.OK)
 				{
