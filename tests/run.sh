@@ -18,5 +18,10 @@ for stub in openai:18081 abuseipdb:18082; do
     pids+=($!)
 done
 
+# SpamAssassin: Debian's spamd on 127.0.0.1:7830, local tests only (no DNS lookups)
+spamd --listen=127.0.0.1:7830 --allowed-ips=127.0.0.1 -u debian-spamd --local --nouser-config \
+    --max-children=2 --syslog=stderr >/tmp/taldalio-spamd.log 2>&1 &
+pids+=($!)
+
 dotnet test tests/taldalio.Tests 2>&1 | tee "${TEST_LOG:-/dev/null}"
 exit ${PIPESTATUS[0]}
