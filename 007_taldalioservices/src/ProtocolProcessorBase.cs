@@ -492,7 +492,7 @@ public abstract class ProtocolProcessorBase : IProtocolProcessor
     public void SendLineSync(string str)
     {
         // Send the response to the client
-        Writer.WriteLine(str);
+        Writer.Write(str + "\r\n");
 
         // Log the response
         WriteToLog(str);

@@ -117,7 +117,7 @@ namespace taldalio.services
             StringBuilder sb = new();
             while (true)
             {
-                var line = Reader.ReadLine();
+                var line = ReceiveLine(true);
                 if (line == null || line == ".")
                 {
                     break;
@@ -649,6 +649,9 @@ namespace taldalio.services
                             quitCommandReceived = true;
                             break;
                         }
+                        rcptTo.Clear();
+                        remoteRcptTo.Clear();
+                        mailbagRcptTo.Clear();
                         if (cmd.Arguments.Count > 0)
                         {
                             try
@@ -791,7 +794,7 @@ namespace taldalio.services
                             break;
                         }
                         SendLine("354 Enter mail, end with \".\" on a line by itself");
-                        string? msgData = ReceiveDotEndString(0);
+                        string? msgData = ReceiveDotEndString();
                         if (msgData is null)
                         {
                             SendLine("554 Message not accepted for delivery");
@@ -884,6 +887,7 @@ namespace taldalio.services
                             mailHandler.AppendToMailbagDeliveryQueue(reversePath, item, msgData);
                             logger.LogInformation("The message for mailbag {Address} has been appended to delivery queue", item);
                         }
+                        reversePath = nullReversePath;
                         break;
                     case "noop":
                         SendLine("250 OK");
