@@ -72,25 +72,30 @@ namespace taldalio.services
 
         #region Private methods
         /// <summary>
-        /// Sends at most linesCount lines of the stored message, counting from its very first line,
-        /// headers included. For example, TOP 1 5 on a 3-line file sends all 3 lines. The caller
-        /// writes the "+OK" before this and the closing "." after it.
+        /// Sends the headers, the empty line and at most linesCount lines of the body of the stored
+        /// message, lines beginning with a dot byte-stuffed. For example, TOP 1 5 on a message with
+        /// a 3-line body sends all of it. The caller writes the "+OK" before this and the closing
+        /// "." after it.
         /// </summary>
         private void SendTopNLines(string uidl, int linesCount)
         {
             var fileName = helpers.GenerateEmailFileName(Account, uidl, "INBOX");
 
             int count = 0;
+            bool inBody = false;
             var sb = new StringBuilder();
 
             using (var sr = new StreamReader(fileName))
             {
-                while (count < linesCount && !sr.EndOfStream)
+                while ((!inBody || count < linesCount) && !sr.EndOfStream)
                 {
+                    var line = sr.ReadLine();
                     // AppendLine appends Environment.NewLine, which depends on the platform.
                     // NormalizeText runs on the result before it is sent.
-                    sb.AppendLine(sr.ReadLine());
-                    count++;
+                    sb.AppendLine(line.StartsWith('.') ? "." + line : line);
+                    if (inBody)
+                        count++;
+                    inBody = inBody || line == "";
                 }
             }
 
@@ -118,10 +123,10 @@ namespace taldalio.services
             {
                 asciiStr = asciiStr.Replace("\n", "\r\n");
             }
-            // Byte-stuffs lines that hold only a dot, so the client does not read them as the end
+            // Byte-stuffs lines that begin with a dot, so the client does not read them as the end
             // of the message. For example, "a\r\n.\r\nb" becomes "a\r\n..\r\nb". Only a dot line
-            // that has CRLF on both sides is matched.
-            asciiStr = asciiStr.Replace("\r\n.\r\n", "\r\n..\r\n");
+            // that has CRLF before it is matched.
+            asciiStr = asciiStr.Replace("\r\n.", "\r\n..");
 
             bytes = Encoding.UTF8.GetBytes(asciiStr);
 
