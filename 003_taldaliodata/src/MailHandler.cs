@@ -984,7 +984,7 @@ public class MailHandler : IMailHandler
     public void RenameMailbox(Account account, string oldFolderName, string newFolderName)
     {
         string oldFolder = helpers.GenerateFolderName(account, oldFolderName, true);
-        string newFolder = helpers.GenerateFolderName(account, newFolderName, true);
+        string newFolder = helpers.GenerateFolderName(account, newFolderName, false);
         Directory.Move(oldFolder, newFolder);
 
         using (var cmd = conn.CreateCommand())

@@ -77,7 +77,7 @@ namespace taldalio.data
                     }
                     else
                     {
-                        long valueAsLong = Convert.ToInt64(trimmed);
+                        long valueAsLong = trimmed == "*" ? maxNumber : Convert.ToInt64(trimmed);
 
                         if (imapItems != null)
                         {
@@ -151,7 +151,7 @@ namespace taldalio.data
                     }
                     else
                     {
-                        long valueAsLong = Convert.ToInt64(trimmed);
+                        long valueAsLong = trimmed == "*" ? maxNumber : Convert.ToInt64(trimmed);
 
                         result.Add(valueAsLong); // Add the single number to the result list
                     }
