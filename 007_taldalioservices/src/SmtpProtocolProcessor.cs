@@ -514,7 +514,7 @@ namespace taldalio.services
             commandsReceived = 0;
             string reversePath = nullReversePath;
 
-            spfResultForAuthResultHeader = "spf=none (no checking performed);";
+            spfResultForAuthResultHeader = "spf=none (no checking performed)";
             dkimResultForAuthResultHeader = "dkim=none (no checking performed)";
             dmarcResultForAuthResultHeader = "";
             rcptTo.Clear();
@@ -893,7 +893,7 @@ namespace taldalio.services
                         SendLine("250 OK");
                         break;
                     case "rset":
-                        spfResultForAuthResultHeader = "spf=none (no checking performed);";
+                        spfResultForAuthResultHeader = "spf=none (no checking performed)";
                         dkimResultForAuthResultHeader = "dkim=none (no checking performed)";
                         dmarcResultForAuthResultHeader = "";
                         reversePath = nullReversePath;
