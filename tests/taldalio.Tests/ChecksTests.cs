@@ -105,15 +105,15 @@ public class ChecksTests
         using var stub = new HttpClient { BaseAddress = new Uri(AbuseIPDB) };
         stub.DefaultRequestHeaders.Add("Key", "reporter-key");
 
-        using (var smtp = await Smtp.ConnectAsync(host, "127.0.0.66"))
+        await using (var smtp = await LineClient.OpenAsync(host.SmtpPort, source: "127.0.0.66"))
         {
             Assert.Equal("550 You are not allowed to talk. Pleace leave", smtp.Greeting);
         }
-        using (var smtp = await Smtp.ConnectAsync(host, locked))
+        await using (var smtp = await LineClient.OpenAsync(host.SmtpPort, source: locked))
         {
-            Assert.StartsWith("535 ", await smtp.SendAsync(AuthPlain("admin", "wrong")));
-            Assert.StartsWith("535 ", await smtp.SendAsync(AuthPlain("admin", "wrong")));
-            Assert.Null(await smtp.ReadLineAsync());
+            Assert.StartsWith("535 ", await smtp.SmtpAsync(AuthPlain("admin", "wrong")));
+            Assert.StartsWith("535 ", await smtp.SmtpAsync(AuthPlain("admin", "wrong")));
+            Assert.Null(await smtp.LineAsync());
         }
         Assert.Contains("\"total\":1,", await stub.GetStringAsync($"/api/v2/reports?ipAddress={locked}"));
         Assert.Equal("1/1/0/0", await SpamStatsAsync(host, "AbuseIPDb"));
@@ -137,7 +137,7 @@ public class ChecksTests
             Assert.Contains("\"success\":true", await host.PostAsync("/auth/IpFilters", "AddEntry", new() { ["FilterType"] = type, ["Entry"] = entry }));
         }
 
-        using (var smtp = await Smtp.ConnectAsync(host, "127.0.9.9"))
+        await using (var smtp = await LineClient.OpenAsync(host.SmtpPort, source: "127.0.9.9"))
         {
             Assert.Equal("500 Your IP address is locked out", smtp.Greeting);
         }
@@ -154,16 +154,16 @@ public class ChecksTests
             ["AutoLockoutEnabled"] = "on", ["AutoLockout.ErrorCount"] = "3", ["AutoLockout.TimePeriod"] = "10", ["AutoLockout.LockOutFor"] = "60",
         });
 
-        using (var smtp = await Smtp.ConnectAsync(host))
+        await using (var smtp = await LineClient.OpenAsync(host.SmtpPort))
         {
             for (int i = 0; i < 3; i++)
             {
-                Assert.StartsWith("535 ", await smtp.SendAsync(AuthPlain("admin", "wrong")));
+                Assert.StartsWith("535 ", await smtp.SmtpAsync(AuthPlain("admin", "wrong")));
             }
             // Locked: the server hangs up
-            Assert.Null(await smtp.ReadLineAsync());
+            Assert.Null(await smtp.LineAsync());
         }
-        using (var smtp = await Smtp.ConnectAsync(host))
+        await using (var smtp = await LineClient.OpenAsync(host.SmtpPort))
         {
             Assert.Equal("500 Your IP address is locked out", smtp.Greeting);
         }
@@ -173,7 +173,7 @@ public class ChecksTests
         var deleted = await host.Http.PostAsync("/auth/AutoLockoutDb?handler=DeleteIpAddresses", JsonContent.Create(new { recNos = new[] { recNo } }));
         Assert.Contains("\"success\":true", await deleted.Content.ReadAsStringAsync());
         Assert.Contains("No locked out addresses", await host.Http.GetStringAsync("/auth/AutoLockoutDb"));
-        using (var smtp = await Smtp.ConnectAsync(host))
+        await using (var smtp = await LineClient.OpenAsync(host.SmtpPort))
         {
             Assert.StartsWith("220 ", smtp.Greeting);
         }
@@ -198,13 +198,13 @@ public class ChecksTests
     /// <summary>Sends the message from its From address to the seeded admin@example.com; returns the answer to its end.</summary>
     static async Task<string> SendMailAsync(ProgramHost host, string message, string source = "127.0.0.1")
     {
-        using var smtp = await Smtp.ConnectAsync(host, source);
-        Assert.StartsWith("250 ", await smtp.SendAsync("HELO client.test"));
-        Assert.StartsWith("250 ", await smtp.SendAsync($"MAIL FROM:<{Regex.Match(message, "<(.+?)>").Groups[1].Value}>"));
-        Assert.StartsWith("250 ", await smtp.SendAsync("RCPT TO:<admin@example.com>"));
-        Assert.StartsWith("354 ", await smtp.SendAsync("DATA"));
-        string reply = await smtp.SendAsync(message + ".");
-        Assert.StartsWith("221 ", await smtp.SendAsync("QUIT"));
+        await using var smtp = await LineClient.OpenAsync(host.SmtpPort, source: source);
+        Assert.StartsWith("250 ", await smtp.SmtpAsync("HELO client.test"));
+        Assert.StartsWith("250 ", await smtp.SmtpAsync($"MAIL FROM:<{Regex.Match(message, "<(.+?)>").Groups[1].Value}>"));
+        Assert.StartsWith("250 ", await smtp.SmtpAsync("RCPT TO:<admin@example.com>"));
+        Assert.StartsWith("354 ", await smtp.SmtpAsync("DATA"));
+        string reply = await smtp.SmtpAsync(message + ".");
+        Assert.StartsWith("221 ", await smtp.SmtpAsync("QUIT"));
         return reply;
     }
 
@@ -214,33 +214,4 @@ public class ChecksTests
             .Where(f => Path.GetFileName(Path.GetDirectoryName(f)) == folder).Select(File.ReadAllText), m => m.Contains(text));
 
     static string AuthPlain(string user, string password) => "AUTH PLAIN " + Convert.ToBase64String(Encoding.ASCII.GetBytes($"\0{user}\0{password}"));
-
-    /// <summary>An SMTP session from a loopback address of the test's choice, one reply line per command.</summary>
-    sealed class Smtp : IDisposable
-    {
-        readonly TcpClient client;
-        StreamReader reader = null!;
-        public string Greeting { get; private set; } = "";
-
-        Smtp(string source) => client = new TcpClient(new IPEndPoint(IPAddress.Parse(source), 0));
-
-        public static async Task<Smtp> ConnectAsync(ProgramHost host, string source = "127.0.0.1")
-        {
-            var smtp = new Smtp(source);
-            await smtp.client.ConnectAsync(IPAddress.Loopback, host.SmtpPort);
-            smtp.reader = new StreamReader(smtp.client.GetStream(), Encoding.ASCII);
-            smtp.Greeting = await smtp.reader.ReadLineAsync() ?? "";
-            return smtp;
-        }
-
-        public async Task<string> SendAsync(string line)
-        {
-            await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes(line + "\r\n"));
-            return await reader.ReadLineAsync() ?? "";
-        }
-
-        public async Task<string?> ReadLineAsync() => await reader.ReadLineAsync();
-
-        public void Dispose() => client.Dispose();
-    }
 }

@@ -20,7 +20,7 @@ public class MailTests
         await AddAccountAsync(host, "carol", "bob@example.com", "on");
         await AddAccountAsync(host, "dave", "someone@remote.test");
 
-        await using (var smtp = await Line.OpenAsync(host.SmtpPort))
+        await using (var smtp = await LineClient.OpenAsync(host.SmtpPort))
         {
             Assert.Contains("250-AUTH PLAIN LOGIN", await smtp.SmtpAsync("EHLO client.test"));
             await smtp.SmtpAsync("MAIL FROM:<x@remote.test>");
@@ -42,11 +42,11 @@ public class MailTests
         var uidl = Text(host, "SELECT UIDL FROM messages WHERE UserId='bob' AND FolderName='INBOX' AND Uid=1");
         Assert.EndsWith("\r\n\r\n.leading dot\r\ntrailing  \r\n", File.ReadAllText($"{host.Db.DataFolder}mail/_default/bob/INBOX/{uidl}.eml"));
 
-        await using (var submission = await Line.OpenAsync(host.SubmissionPort))
+        await using (var submission = await LineClient.OpenAsync(host.SubmissionPort))
         {
             Assert.StartsWith("530", await submission.SmtpAsync("MAIL FROM:<bob@example.com>"));
         }
-        await using (var submission = await Line.OpenAsync(host.SubmissionPort))
+        await using (var submission = await LineClient.OpenAsync(host.SubmissionPort))
         {
             Assert.StartsWith("535", await submission.SmtpAsync("AUTH PLAIN " + Base64("\0bob\0wrong")));
             await submission.SmtpAsync("AUTH LOGIN");
@@ -65,12 +65,12 @@ public class MailTests
         await SendAsync(host, "bob@example.com", "Subject: one\r\n\r\n..leading dot\r\nline 2", "Subject: two\r\n\r\nsecond");
         var uidls = Text(host, "SELECT group_concat(UIDL) FROM messages").Split(',');
 
-        await using (var pop = await Line.OpenAsync(host.PopPort))
+        await using (var pop = await LineClient.OpenAsync(host.PopPort))
         {
             Assert.StartsWith("+OK", await pop.PopAsync("AUTH PLAIN " + Base64("\0bob\0pw-bob")));
             Assert.StartsWith("+OK 2 ", await pop.PopAsync("STAT"));
         }
-        await using (var pop = await Line.OpenAsync(host.PopPort))
+        await using (var pop = await LineClient.OpenAsync(host.PopPort))
         {
             await pop.PopAsync("USER bob");
             Assert.StartsWith("+OK", await pop.PopAsync("PASS pw-bob"));
@@ -97,7 +97,7 @@ public class MailTests
         await AddAccountAsync(host, "bob");
         await SendAsync(host, "bob@example.com", "From: X <x@remote.test>\r\nSubject: one\r\n\r\nfirst body");
 
-        await using var imap = await Line.OpenAsync(host.ImapPort);
+        await using var imap = await LineClient.OpenAsync(host.ImapPort);
         Assert.EndsWith("OK LOGIN Completed", await imap.ImapAsync("LOGIN bob pw-bob"));
         Assert.Contains("* LIST (\\HasNoChildren) \".\" \"INBOX\"", await imap.ImapAsync("LIST \"\" *"));
         Assert.Contains("* 1 EXISTS", await imap.ImapAsync("SELECT INBOX"));
@@ -131,7 +131,7 @@ public class MailTests
         Assert.Contains("Subject: two", await imap.ImapAsync("FETCH * (BODY[HEADER.FIELDS (SUBJECT)])"));
 
         // The limit of one IMAP connection turns a second one away
-        await using var second = await Line.OpenAsync(host.ImapPort);
+        await using var second = await LineClient.OpenAsync(host.ImapPort);
         Assert.StartsWith("BAD Server busy", second.Greeting);
     }
 
@@ -141,7 +141,7 @@ public class MailTests
         await using var host = await ProgramHost.StartAsync("UPDATE options SET AllowRelay=1;");
         await AddAccountAsync(host, "bob");
 
-        await using (var smtp = await Line.OpenAsync(host.SmtpPort))
+        await using (var smtp = await LineClient.OpenAsync(host.SmtpPort))
         {
             Assert.Contains("250-STARTTLS", await smtp.SmtpAsync("EHLO client.test"));
             Assert.StartsWith("220", await smtp.SmtpAsync("STARTTLS"));
@@ -154,7 +154,7 @@ public class MailTests
             Assert.StartsWith("250", await smtp.SmtpAsync("Subject: over tls\r\n\r\nhi\r\n."));
             await smtp.SmtpAsync("QUIT");
         }
-        await using (var smtps = await Line.OpenAsync(host.SmtpsPort, true))
+        await using (var smtps = await LineClient.OpenAsync(host.SmtpsPort, true))
         {
             Assert.StartsWith("220", smtps.Greeting);
             Assert.StartsWith("235", await smtps.SmtpAsync("AUTH PLAIN " + Base64("\0bob\0pw-bob")));
@@ -166,7 +166,7 @@ public class MailTests
         }
         Assert.Equal("far@remote.test", Text(host, "SELECT group_concat(ToAddress) FROM deliveryqueue"));
 
-        await using (var pop = await Line.OpenAsync(host.PopPort))
+        await using (var pop = await LineClient.OpenAsync(host.PopPort))
         {
             Assert.StartsWith("+OK", await pop.PopAsync("STLS"));
             await pop.TlsAsync();
@@ -174,14 +174,14 @@ public class MailTests
             await pop.PopAsync("PASS pw-bob");
             Assert.StartsWith("+OK 1 ", await pop.PopAsync("STAT"));
         }
-        await using (var imap = await Line.OpenAsync(host.ImapPort))
+        await using (var imap = await LineClient.OpenAsync(host.ImapPort))
         {
             Assert.Contains(" OK", await imap.ImapAsync("STARTTLS"));
             await imap.TlsAsync();
             Assert.EndsWith("OK LOGIN Completed", await imap.ImapAsync("LOGIN bob pw-bob"));
             Assert.Contains("* 1 EXISTS", await imap.ImapAsync("SELECT INBOX"));
         }
-        await using (var imaps = await Line.OpenAsync(host.ImapsPort, true))
+        await using (var imaps = await LineClient.OpenAsync(host.ImapsPort, true))
         {
             Assert.EndsWith("OK LOGIN Completed", await imaps.ImapAsync("LOGIN bob pw-bob"));
         }
@@ -191,7 +191,7 @@ public class MailTests
     public async Task ProtocolLogsAndRestartFromServicesPage()
     {
         await using var host = await ProgramHost.StartAsync(settings: new() { ["Storage:UseProtocolLogs"] = "true" });
-        await using (var smtp = await Line.OpenAsync(host.SmtpPort))
+        await using (var smtp = await LineClient.OpenAsync(host.SmtpPort))
         {
             await smtp.SmtpAsync("EHLO client.test");
             await smtp.SmtpAsync("QUIT");
@@ -206,9 +206,9 @@ public class MailTests
         {
             await Task.Delay(100);
         }
-        await using var pop = await Line.OpenAsync(host.PopPort);
+        await using var pop = await LineClient.OpenAsync(host.PopPort);
         Assert.StartsWith("+OK", pop.Greeting);
-        await using var imaps = await Line.OpenAsync(host.ImapsPort, true);
+        await using var imaps = await LineClient.OpenAsync(host.ImapsPort, true);
         Assert.StartsWith("* OK", imaps.Greeting);
         Assert.Empty(Directory.GetFiles(host.Db.DataFolder + "proto/", "Smtp-*.txt"));
     }
@@ -236,7 +236,7 @@ public class MailTests
     /// <summary>Sends the messages to one recipient in one SMTP session.</summary>
     private static async Task SendAsync(ProgramHost host, string to, params string[] messages)
     {
-        await using var smtp = await Line.OpenAsync(host.SmtpPort);
+        await using var smtp = await LineClient.OpenAsync(host.SmtpPort);
         foreach (var message in messages)
         {
             await smtp.SmtpAsync("MAIL FROM:<x@remote.test>");
@@ -245,93 +245,5 @@ public class MailTests
             Assert.StartsWith("250", await smtp.SmtpAsync(message + "\r\n."));
         }
         await smtp.SmtpAsync("QUIT");
-    }
-
-    /// <summary>
-    /// A client of a line protocol: each call sends a command and reads the answer up to its last
-    /// line, the lines joined by CRLF.
-    /// </summary>
-    private sealed class Line : IAsyncDisposable
-    {
-        private readonly TcpClient client = new();
-        private Stream stream = null!;
-        private StreamReader reader = null!;
-        private int tag;
-
-        public string Greeting { get; private set; } = "";
-
-        public static async Task<Line> OpenAsync(int port, bool tls = false)
-        {
-            var line = new Line();
-            await line.client.ConnectAsync(IPAddress.Loopback, port);
-            line.stream = line.client.GetStream();
-            line.reader = new StreamReader(line.stream);
-            if (tls) await line.TlsAsync();
-            line.Greeting = await line.LineAsync() ?? "";
-            return line;
-        }
-
-        public async Task TlsAsync()
-        {
-            var ssl = new SslStream(stream, false, (_, _, _, _) => true);
-            await ssl.AuthenticateAsClientAsync("localhost");
-            stream = ssl;
-            reader = new StreamReader(ssl);
-        }
-
-        public async Task<string?> LineAsync()
-        {
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-            return await reader.ReadLineAsync(timeout.Token);
-        }
-
-        public Task WriteAsync(string text) => stream.WriteAsync(Encoding.UTF8.GetBytes(text + "\r\n")).AsTask();
-
-        private async Task<string> ReadAsync(Func<string, bool> last)
-        {
-            var lines = new List<string>();
-            do
-            {
-                lines.Add(await LineAsync() ?? throw new EndOfStreamException(string.Join("\r\n", lines)));
-            }
-            while (!last(lines[^1]));
-            return string.Join("\r\n", lines);
-        }
-
-        public async Task<string> SmtpAsync(string command)
-        {
-            await WriteAsync(command);
-            return await ReadAsync(l => l.Length < 4 || l[3] != '-');
-        }
-
-        public async Task<string> PopAsync(string command, bool multiline = false)
-        {
-            await WriteAsync(command);
-            var first = await ReadAsync(_ => true);
-            return multiline && first.StartsWith("+OK") ? first + "\r\n" + await ReadAsync(l => l == ".") : first;
-        }
-
-        /// <summary>Tagged; a literal is sent after the server's go-ahead. last marks another last line than the tagged one.</summary>
-        public async Task<string> ImapAsync(string command, string? literal = null, string? last = null)
-        {
-            string t = "a" + ++tag + " ";
-            if (literal != null)
-            {
-                await WriteAsync($"{t}{command} {{{Encoding.UTF8.GetByteCount(literal)}}}");
-                await ReadAsync(l => l.StartsWith('+'));
-                await WriteAsync(literal);
-            }
-            else
-            {
-                await WriteAsync(t + command);
-            }
-            return await ReadAsync(l => l.StartsWith(last ?? t));
-        }
-
-        public async ValueTask DisposeAsync()
-        {
-            await stream.DisposeAsync();
-            client.Dispose();
-        }
     }
 }

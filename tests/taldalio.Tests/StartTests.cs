@@ -1,6 +1,4 @@
 using System.Net;
-using System.Net.Security;
-using System.Net.Sockets;
 
 namespace taldalio.Tests;
 
@@ -35,22 +33,12 @@ public class StartTests
     {
         await using var host = await ProgramHost.StartAsync();
 
-        Assert.StartsWith("220 ", await GreetingAsync(host.SmtpPort, false));
-        Assert.StartsWith("+OK ", await GreetingAsync(host.PopPort, false));
-        Assert.StartsWith("* OK", await GreetingAsync(host.ImapsPort, true));
-    }
+        await using var smtp = await LineClient.OpenAsync(host.SmtpPort);
+        await using var pop = await LineClient.OpenAsync(host.PopPort);
+        await using var imaps = await LineClient.OpenAsync(host.ImapsPort, tls: true);
 
-    private static async Task<string> GreetingAsync(int port, bool tls)
-    {
-        using var client = new TcpClient();
-        await client.ConnectAsync(IPAddress.Loopback, port);
-        Stream stream = client.GetStream();
-        if (tls)
-        {
-            var ssl = new SslStream(stream, false, (_, _, _, _) => true);
-            await ssl.AuthenticateAsClientAsync("localhost");
-            stream = ssl;
-        }
-        return await new StreamReader(stream).ReadLineAsync() ?? "";
+        Assert.StartsWith("220 ", smtp.Greeting);
+        Assert.StartsWith("+OK ", pop.Greeting);
+        Assert.StartsWith("* OK", imaps.Greeting);
     }
 }
