@@ -57,7 +57,7 @@ public class Bouncer : IBouncer
         sb.AppendLine($"Attempts: {item.Attempts}");
         sb.AppendLine("Errors:");
         sb.AppendLine(item.History.Trim());
-        string msgData = sb.ToString();
+        string msgData = sb.ToString().NormalizeText();
 
         var account = accountList.FindAccountByEmailAddress(item.FromAddress);
         if (account != null)
