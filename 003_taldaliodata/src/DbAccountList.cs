@@ -693,8 +693,13 @@ namespace taldalio.data
             }
             using (SqliteCommand cmd = connection.CreateCommand())
             {
-                // Every account in the group is removed, but the logins table is not touched here.
                 cmd.CommandText = "DELETE FROM accounts WHERE GroupId=@GroupId";
+                cmd.Parameters.AddWithValue("@GroupId", groupId);
+                await cmd.ExecuteNonQueryAsync();
+            }
+            using (SqliteCommand cmd = connection.CreateCommand())
+            {
+                cmd.CommandText = "DELETE FROM logins WHERE GroupId=@GroupId";
                 cmd.Parameters.AddWithValue("@GroupId", groupId);
                 await cmd.ExecuteNonQueryAsync();
             }

@@ -275,9 +275,10 @@ namespace taldalio.services
         private static string SanitizeFolderName(string folderName)
         {
             folderName = folderName.Trim('\"');
-            if (folderName.Contains("Inbox", StringComparison.InvariantCultureIgnoreCase))
+            int i = folderName.IndexOf("inbox", StringComparison.InvariantCultureIgnoreCase);
+            if (i > -1)
             {
-                return folderName.ToUpper();
+                folderName = folderName.Remove(i, 5).Insert(i, "INBOX");
             }
 
             return folderName.Replace(separator, '/');
@@ -585,7 +586,7 @@ namespace taldalio.services
                 }
 
                 Directory.Delete(mailboxDir, true);
-                mailHandler.DeleteFolderAsync(Account, imapCommand.Arguments).Wait();
+                mailHandler.DeleteFolderAsync(Account, SanitizeFolderName(imapCommand.Arguments)).Wait();
                 SendLineTag(imapCommand.Tag, "OK DELETE completed");
             }
             catch (Exception ex)
@@ -1631,7 +1632,7 @@ namespace taldalio.services
             try
             {
                 imapUtils.ParseRenameCommand(imapCommand.Arguments, out string mailbox, out string newMailbox);
-                mailHandler.RenameMailbox(Account, mailbox, newMailbox);
+                mailHandler.RenameMailbox(Account, SanitizeFolderName(mailbox), SanitizeFolderName(newMailbox));
                 SendLineTag(imapCommand.Tag, "OK RENAME completed");
             }
             catch (Exception ex)

@@ -649,6 +649,9 @@ namespace taldalio.services
                             quitCommandReceived = true;
                             break;
                         }
+                        spfResultForAuthResultHeader = "spf=none (no checking performed)";
+                        dkimResultForAuthResultHeader = "dkim=none (no checking performed)";
+                        dmarcResultForAuthResultHeader = "";
                         rcptTo.Clear();
                         remoteRcptTo.Clear();
                         mailbagRcptTo.Clear();

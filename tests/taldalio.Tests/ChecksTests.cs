@@ -44,11 +44,14 @@ public class ChecksTests
 
         // pass.checks.test allows 127.0.0.0/8 and has no DMARC record; example.test allows only
         // 192.0.2.0/24 and publishes p=reject, so its mail passes on the DKIM signature alone
-        Assert.StartsWith("250 ", await SendMailAsync(host, Sign(Message("bob@pass.checks.test", "Altered", "Hello")).Replace("Hello", "Changed")));
+        // The next message of the session, unsigned, gets no DKIM result of the first
+        Assert.StartsWith("250 ", await SendMailAsync(host, Sign(Message("bob@pass.checks.test", "Altered", "Hello")).Replace("Hello", "Changed"),
+            next: Message("cid@pass.checks.test", "Unsigned", "Hello")));
         Assert.StartsWith("250 ", await SendMailAsync(host, signed));
         Assert.Equal("554 Rejecting according by DMARC policy for domain example.test", await SendMailAsync(host, signed.Replace("Hello", "Changed")));
 
         Assert.Matches(@"\r\n    spf=pass \(.*\) smtp.mailfrom=bob@pass.checks.test;\r\n    dkim=fail \(body hash did not verify\)", Delivered(host, "INBOX", "Altered"));
+        Assert.Contains("\r\n    dkim=none (no checking performed)\r\n", Delivered(host, "INBOX", "Unsigned"));
         Assert.Matches(@"\r\n    spf=fail \(.*\) smtp.mailfrom=ann@example.test;\r\n    dkim=pass \(good signature\) header.d=example.test header.s=sel;\r\n" +
             @"    dmarc=pass \(p=reject dis=none\) header.from=example.test\r\n", Delivered(host, "INBOX", "Signed"));
         Assert.Equal("1/1/0/0", await SpamStatsAsync(host, "DMARC"));
@@ -195,15 +198,20 @@ public class ChecksTests
         $"From: Sender <{from}>\r\nTo: <admin@example.com>\r\nSubject: {subject}\r\nDate: {DateTime.UtcNow:R}\r\n" +
         $"Message-ID: <{Guid.NewGuid():n}@checks.test>\r\n\r\n{body}\r\n";
 
-    /// <summary>Sends the message from its From address to the seeded admin@example.com; returns the answer to its end.</summary>
-    static async Task<string> SendMailAsync(ProgramHost host, string message, string source = "127.0.0.1")
+    /// <summary>Sends the message (and the next one, in the same session) from its From address to the seeded
+    /// admin@example.com; returns the answer to the last one's end.</summary>
+    static async Task<string> SendMailAsync(ProgramHost host, string message, string source = "127.0.0.1", string? next = null)
     {
         await using var smtp = await LineClient.OpenAsync(host.SmtpPort, source: source);
         Assert.StartsWith("250 ", await smtp.SmtpAsync("HELO client.test"));
-        Assert.StartsWith("250 ", await smtp.SmtpAsync($"MAIL FROM:<{Regex.Match(message, "<(.+?)>").Groups[1].Value}>"));
-        Assert.StartsWith("250 ", await smtp.SmtpAsync("RCPT TO:<admin@example.com>"));
-        Assert.StartsWith("354 ", await smtp.SmtpAsync("DATA"));
-        string reply = await smtp.SmtpAsync(message + ".");
+        string reply = "";
+        foreach (string m in next is null ? new[] { message } : new[] { message, next })
+        {
+            Assert.StartsWith("250 ", await smtp.SmtpAsync($"MAIL FROM:<{Regex.Match(m, "<(.+?)>").Groups[1].Value}>"));
+            Assert.StartsWith("250 ", await smtp.SmtpAsync("RCPT TO:<admin@example.com>"));
+            Assert.StartsWith("354 ", await smtp.SmtpAsync("DATA"));
+            reply = await smtp.SmtpAsync(m + ".");
+        }
         Assert.StartsWith("221 ", await smtp.SmtpAsync("QUIT"));
         return reply;
     }

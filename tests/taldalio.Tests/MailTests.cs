@@ -119,6 +119,11 @@ public class MailTests
         await imap.ImapAsync("UID STORE 1 +FLAGS (\\Deleted)");
         Assert.Contains("* 1 EXPUNGE", await imap.ImapAsync("EXPUNGE"));
         Assert.Contains("* SEARCH 2", await imap.ImapAsync("UID SEARCH ALL"));
+        // A folder under INBOX is named the same way by every command
+        Assert.EndsWith("OK CREATE completed", await imap.ImapAsync("CREATE INBOX.Work"));
+        Assert.Contains("APPEND completed", await imap.ImapAsync("APPEND INBOX.Work", "Subject: filed\r\n\r\nbody"));
+        Assert.Contains("* 1 EXISTS", await imap.ImapAsync("SELECT INBOX.Work"));
+        Assert.Contains("\".\" \"INBOX.Work\"", await imap.ImapAsync("LIST \"\" *"));
         await imap.ImapAsync("SELECT INBOX");
         Assert.EndsWith("OK DELETE completed", await imap.ImapAsync("DELETE Job"));
         Assert.DoesNotContain("Job", await imap.ImapAsync("LIST \"\" *"));

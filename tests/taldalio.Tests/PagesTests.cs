@@ -26,6 +26,21 @@ public class PagesTests
     }
 
     [Fact]
+    public async Task DeletedDomainGroupLeavesNoLoginsSoItsLoginsCanBeAddedAgain()
+    {
+        await using var host = await ProgramHost.StartAsync();
+        for (int i = 0; i < 2; i++)
+        {
+            Assert.Equal(Ok, await host.PostAsync("/auth/Accounts", "AddDomainGroup", new() { ["domainGroupId"] = "team" }));
+            Assert.Equal(Ok, await host.PostAsync("/auth/Accounts", "AddDomain", new() { ["groupId"] = "team", ["domainName"] = "team.test" }));
+            Assert.Equal(Ok, await host.PostAsync("/auth/Accounts", "AddAccount", new() { ["groupId"] = "team", ["logins"] = "al", ["password"] = "Secret-1", ["confirmPassword"] = "Secret-1" }));
+            Assert.Equal(1, host.Db.Count("SELECT COUNT(*) FROM accounts WHERE GroupId='team' AND AccountId='al'"));
+            Assert.Equal(Ok, await host.Http.GetStringAsync("/auth/Accounts?handler=DeleteDomainGroup&groupId=team"));
+            Assert.Equal(0, host.Db.Count("SELECT COUNT(*) FROM logins WHERE GroupId='team'"));
+        }
+    }
+
+    [Fact]
     public async Task MailbagIsAddedAndDeleted()
     {
         await using var host = await ProgramHost.StartAsync();
