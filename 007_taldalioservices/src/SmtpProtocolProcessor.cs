@@ -514,12 +514,7 @@ namespace taldalio.services
             commandsReceived = 0;
             string reversePath = nullReversePath;
 
-            spfResultForAuthResultHeader = "spf=none (no checking performed)";
-            dkimResultForAuthResultHeader = "dkim=none (no checking performed)";
-            dmarcResultForAuthResultHeader = "";
-            rcptTo.Clear();
-            remoteRcptTo.Clear();
-            mailbagRcptTo.Clear();
+            ResetTransaction();
             bool quitCommandReceived = false;
             startTlsActive = false;
 
@@ -649,12 +644,7 @@ namespace taldalio.services
                             quitCommandReceived = true;
                             break;
                         }
-                        spfResultForAuthResultHeader = "spf=none (no checking performed)";
-                        dkimResultForAuthResultHeader = "dkim=none (no checking performed)";
-                        dmarcResultForAuthResultHeader = "";
-                        rcptTo.Clear();
-                        remoteRcptTo.Clear();
-                        mailbagRcptTo.Clear();
+                        ResetTransaction();
                         if (cmd.Arguments.Count > 0)
                         {
                             try
@@ -896,13 +886,8 @@ namespace taldalio.services
                         SendLine("250 OK");
                         break;
                     case "rset":
-                        spfResultForAuthResultHeader = "spf=none (no checking performed)";
-                        dkimResultForAuthResultHeader = "dkim=none (no checking performed)";
-                        dmarcResultForAuthResultHeader = "";
+                        ResetTransaction();
                         reversePath = nullReversePath;
-                        rcptTo.Clear();
-                        remoteRcptTo.Clear();
-                        mailbagRcptTo.Clear();
                         SendLine("250 Reset state");
                         break;
                     case "help":
@@ -925,6 +910,17 @@ namespace taldalio.services
                         break;
                 }
             } while (!quitCommandReceived);
+        }
+
+        // A new mail transaction has no recipients and no check results yet
+        private void ResetTransaction()
+        {
+            spfResultForAuthResultHeader = "spf=none (no checking performed)";
+            dkimResultForAuthResultHeader = "dkim=none (no checking performed)";
+            dmarcResultForAuthResultHeader = "";
+            rcptTo.Clear();
+            remoteRcptTo.Clear();
+            mailbagRcptTo.Clear();
         }
 
         private string InsertDKIM(string msgData, string senderDomain)
