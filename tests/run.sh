@@ -1,5 +1,5 @@
 #!/bin/bash
-# Builds and runs the tests. Starts the servers the tests use on loopback addresses (DNS on
+# Builds and runs the tests (arguments go to dotnet test, e.g. --filter). Starts the servers the tests use on loopback addresses (DNS on
 # 127.0.0.2:53 with the records of tests/dns.conf, and the others below) and stops them at the end.
 set -u
 cd "$(dirname "$0")/.."
@@ -23,5 +23,5 @@ spamd --listen=127.0.0.1:7830 --allowed-ips=127.0.0.1 -u debian-spamd --local --
     --max-children=2 --syslog=stderr >/tmp/taldalio-spamd.log 2>&1 &
 pids+=($!)
 
-dotnet test tests/taldalio.Tests 2>&1 | tee "${TEST_LOG:-/dev/null}"
+dotnet test tests/taldalio.Tests "$@" 2>&1 | tee "${TEST_LOG:-/dev/null}"
 exit ${PIPESTATUS[0]}
