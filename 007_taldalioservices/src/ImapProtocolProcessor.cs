@@ -744,6 +744,12 @@ namespace taldalio.services
                         throw new Exception("Error parsing literal");
                     }
 
+                    // Before login no command takes a literal: it is not asked for, and the command answers without it
+                    if (Account == null)
+                    {
+                        return literal;
+                    }
+
                     SendLine("+ Go ahead ...");
                     literal = ReceiveCountChars(count);
                     Reader.ReadLine();

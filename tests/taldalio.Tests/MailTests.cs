@@ -98,6 +98,9 @@ public class MailTests
         await SendAsync(host, "bob@example.com", "From: X <x@remote.test>\r\nSubject: one\r\n\r\nfirst body");
 
         await using var imap = await LineClient.OpenAsync(host.ImapPort);
+        // Before login no command takes a literal: the command answers without asking for it
+        await imap.WriteAsync("a0 LOGIN bob {6}");
+        Assert.Equal("a0 NO LOGIN failed", await imap.LineAsync());
         Assert.EndsWith("OK LOGIN Completed", await imap.ImapAsync("LOGIN bob pw-bob"));
         Assert.Contains("* LIST (\\HasNoChildren) \".\" \"INBOX\"", await imap.ImapAsync("LIST \"\" *"));
         Assert.Contains("* 1 EXISTS", await imap.ImapAsync("SELECT INBOX"));
