@@ -523,6 +523,12 @@ namespace taldalio.services
             }
 
             string name = StringUtils.Unquote(mailboxName.Replace(separator, '/'));
+            if (name.Length == 0)
+            {
+                // An empty name would be the account's mailbox root, which is no mailbox
+                throw new Exception("Invalid folder name");
+            }
+
             return CombineWithinRoot(userDataPath, name);
         }
 

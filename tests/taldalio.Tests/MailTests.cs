@@ -130,6 +130,7 @@ public class MailTests
         await imap.ImapAsync("SELECT INBOX");
         Assert.EndsWith("OK DELETE completed", await imap.ImapAsync("DELETE Job"));
         Assert.DoesNotContain("Job", await imap.ImapAsync("LIST \"\" *"));
+        Assert.Contains("BAD", await imap.ImapAsync("DELETE \"\""));
 
         Assert.StartsWith("+", await imap.ImapAsync("IDLE", last: "+"));
         await SendAsync(host, "bob@example.com", "Subject: two\r\n\r\nnew");
