@@ -783,17 +783,23 @@ namespace taldalio.services
                 return;
             }
 
-            CheckStatus();
-            SendLine("+ idling");
-            idleTag = imapCommand.Tag;
-            InIdleState = true;
+            lock (statusChanges)
+            {
+                CheckStatus();
+                SendLine("+ idling");
+                idleTag = imapCommand.Tag;
+                InIdleState = true;
+            }
         }
 
         private void ProcessDoneCommand()
         {
-            SendLine(idleTag + " OK IDLE completed");
-            idleTag = "";
-            InIdleState = false;
+            lock (statusChanges)
+            {
+                SendLine(idleTag + " OK IDLE completed");
+                idleTag = "";
+                InIdleState = false;
+            }
             imapItems = mailHandler.GetImapItems(Account, CurrentFolder);
         }
 
@@ -820,26 +826,33 @@ namespace taldalio.services
 
         public void ProcessStatusChange(string info)
         {
-            if (InIdleState)
+            // Called from other connections' threads: the list and, while idling, the stream are shared
+            lock (statusChanges)
             {
-                SendLine(info);
-                return;
-            }
+                if (InIdleState)
+                {
+                    SendLine(info);
+                    return;
+                }
 
-            statusChanges.Add(info);
+                statusChanges.Add(info);
+            }
         }
 
         private void CheckStatus()
         {
-            if (statusChanges.Count > 0)
+            lock (statusChanges)
             {
-                imapItems = mailHandler.GetImapItems(Account, CurrentFolder);
-                foreach (string line in statusChanges)
+                if (statusChanges.Count > 0)
                 {
-                    SendLine(line);
-                }
+                    imapItems = mailHandler.GetImapItems(Account, CurrentFolder);
+                    foreach (string line in statusChanges)
+                    {
+                        SendLine(line);
+                    }
 
-                statusChanges.Clear();
+                    statusChanges.Clear();
+                }
             }
         }
 
