@@ -479,10 +479,11 @@ namespace taldalio.data
             }
 
             string accountId = baseId;
-            // Uniqueness is checked against the logins table, not the accounts table. A taken base
+            // Uniqueness is checked against both the logins and the accounts tables, since an
+            // account keeps its id after the login it came from is dropped. A taken base
             // gets an 8-hex-digit suffix, e.g. "alice" becomes "alice_1a2b3c4d". If that is also
             // taken, another suffix is appended to the already-suffixed value.
-            while (this.LoginExists(groupId, accountId))
+            while (this.LoginExists(groupId, accountId) || this.FindAccountById(groupId, accountId) != null)
             {
                 accountId = accountId + "_" + Guid.NewGuid().ToString("n").Substring(0, 8);
             }

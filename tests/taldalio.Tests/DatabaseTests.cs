@@ -1,3 +1,4 @@
+using Microsoft.Data.Sqlite;
 using taldalio.data;
 using taldalio.services;
 
@@ -52,18 +53,41 @@ public class DatabaseTests
         Assert.Equal("s1", (await accounts.FindDKIMByDomainNameAsync("Legacy.example")).Selector);
     }
 
+    static (DbAccountList, MailHandler) Store(TestDb db)
+    {
+        var helpers = new Helpers(TestDb.Log<IHelpers>(), db.Config, new Options(TestDb.Log<Options>(), db.Conn), db.Conn);
+        var accounts = new DbAccountList(db.Conn, helpers);
+        return (accounts, new MailHandler(db.Config, helpers, TestDb.Log<MailHandler>(), accounts, db.Conn));
+    }
+
     [Fact]
     public async Task FirstDeliveryIntoNewFolderLandsAsFileAndRow()
     {
         using var db = await TestDb.CreateAsync();
-        var helpers = new Helpers(TestDb.Log<IHelpers>(), db.Config, new Options(TestDb.Log<Options>(), db.Conn), db.Conn);
-        var accounts = new DbAccountList(db.Conn, helpers);
-        var mailHandler = new MailHandler(db.Config, helpers, TestDb.Log<MailHandler>(), accounts, db.Conn);
+        var (accounts, mailHandler) = Store(db);
         var admin = accounts.FindAccountById("_default", "admin")!;
 
         string uidl = await mailHandler.DeliverMailToMailboxAsync(admin, "Spam", "Subject: Hello\r\n\r\nBody\r\n");
 
         Assert.True(File.Exists(Path.Combine(db.DataFolder, "mail/_default/admin/Spam", uidl + ".eml")));
         Assert.Equal(1, db.Count($"SELECT COUNT(*) FROM messages WHERE FolderName='Spam' AND UIDL='{uidl}' AND Subject='Hello'"));
+    }
+
+    // "admin" stays the seeded account's id after its login "admin" is dropped; a new account with that login needs another id.
+    [Fact]
+    public async Task NewAccountWhoseLoginIsAnotherAccountsIdGetsAnIdOfItsOwn()
+    {
+        using var db = await TestDb.CreateAsync();
+        var (accounts, _) = Store(db);
+        var admin = accounts.FindAccountById("_default", "admin")!;
+        admin.Logins = ["postmaster", "root"];
+        await accounts.UpdateAccountAsync(admin);
+
+        var account = new Account { Id = "", Logins = ["admin"], Password = "pw" };
+        await accounts.AddAccountAsync(account);
+
+        Assert.NotEqual("admin", account.Id);
+        Assert.Equal(account.Id, accounts.FindAccount("admin", "example.com")?.Id);
+        Assert.Equal("admin", accounts.FindAccount("root", "example.com")?.Id);
     }
 }
