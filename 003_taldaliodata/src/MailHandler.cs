@@ -468,7 +468,7 @@ public class MailHandler : IMailHandler
                 await cmd.ExecuteNonQueryAsync();
                 Logger.LogInformation("Delivery item {recNo} has been deleted from outbox", item.RecNo);
             } // using
-            File.Delete(item.FileName);
+            File.Delete(Path.Combine(outbox, item.FileName));
         } // else
     } // EndDeliveryAsync
 

@@ -126,4 +126,20 @@ public class DeliveryTests
         Assert.Equal(1, db.Count("SELECT COUNT(*) FROM deliveryqueue"));
         Assert.Equal(1, db.Count("SELECT COUNT(*) FROM deliveryqueue WHERE FromAddress='' AND ToAddress='joe@remote.test' AND Subject='Undeliverable message'"));
     }
+
+    [Fact]
+    public async Task DeliveryItemEndedWithDeletingLeavesNoOutboxFile()
+    {
+        using var db = await TestDb.CreateAsync();
+        string outbox = Path.Combine(db.DataFolder, "outbox");
+        Directory.CreateDirectory(outbox);
+        var helpers = new Helpers(TestDb.Log<IHelpers>(), db.Config, new Options(TestDb.Log<Options>(), db.Conn), db.Conn);
+        var mailHandler = new MailHandler(db.Config, helpers, TestDb.Log<MailHandler>(), new DbAccountList(db.Conn, helpers), db.Conn);
+        mailHandler.AppendToDeliveryQueue("admin@example.com", "joe@remote.test", "Subject: Hi\r\n\r\nBody\r\n");
+
+        await mailHandler.EndDeliveryAsync(Assert.Single(await mailHandler.GetDeliveryItemsAsync(5)), true);
+
+        Assert.Empty(Directory.GetFiles(outbox));
+        Assert.Equal(0, db.Count("SELECT COUNT(*) FROM deliveryqueue"));
+    }
 }
