@@ -914,10 +914,11 @@ public class MailHandler : IMailHandler
     {
         fetchItems = new List<FetchItem>();
         orphanedItems = new List<int>();
-        string cmdText = "SELECT RecNo, Uid, Uidl, Received, Size, Answered, Flagged, Deleted, Draft, Recent, Seen, Headers FROM messages WHERE UserId=@UserId AND FolderName=@FolderName AND " + sqlCondition + " ORDER BY Uid"; 
+        string cmdText = "SELECT RecNo, Uid, Uidl, Received, Size, Answered, Flagged, Deleted, Draft, Recent, Seen, Headers FROM messages WHERE GroupId=@GroupId AND UserId=@UserId AND FolderName=@FolderName AND " + sqlCondition + " ORDER BY Uid"; 
         using (var cmd = conn.CreateCommand())
         {
             cmd.CommandText = cmdText;
+            cmd.Parameters.AddWithValue("@GroupId", account.ParentGroupId);
             cmd.Parameters.AddWithValue("@UserId", account.Id);
             cmd.Parameters.AddWithValue("@FolderName", folderName);
             using (var dr = cmd.ExecuteReader())
@@ -1010,7 +1011,7 @@ public class MailHandler : IMailHandler
             cmd.Parameters.AddWithValue("@GroupId", account.ParentGroupId);
 
             object? result = cmd.ExecuteScalar();
-            if(result is DateTime)
+            if ((result != null) && (result != DBNull.Value))
             {
                 return Convert.ToDateTime(result);
             } // if

@@ -90,4 +90,25 @@ public class DatabaseTests
         Assert.Equal(account.Id, accounts.FindAccount("admin", "example.com")?.Id);
         Assert.Equal("admin", accounts.FindAccount("root", "example.com")?.Id);
     }
+
+    // An account of another group with the same id and UID, and the date the message was received.
+    [Fact]
+    public async Task ImapReadsKeepToTheAccountsGroupAndGiveTheReceivedDate()
+    {
+        using var db = await TestDb.CreateAsync();
+        var (accounts, mailHandler) = Store(db);
+        await accounts.AddDomainGroupAsync("g2");
+        var other = new Account { Id = "admin", ParentGroupId = "g2", Logins = ["admin"], Password = "pw" };
+        await accounts.AddAccountAsync(other);
+        var admin = accounts.FindAccountById("_default", "admin")!;
+        await mailHandler.DeliverMailToMailboxAsync(other, "INBOX", "Subject: Other\r\n\r\nBody\r\n");
+        string uidl = await mailHandler.DeliverMailToMailboxAsync(admin, "INBOX", "Subject: Mine\r\n\r\nBody\r\n");
+        new SqliteCommand("UPDATE messages SET Received='2020-01-02 03:04:05'", db.Conn).ExecuteNonQuery();
+
+        mailHandler.GetSimpleFetchItems("Uid=1", admin, "INBOX", mailHandler.GetImapItems(admin, "INBOX"), out var fetchItems, out var orphaned);
+
+        Assert.Equal(uidl, Assert.Single(fetchItems).Uidl);
+        Assert.Empty(orphaned);
+        Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5), mailHandler.GetInternalDate(admin, 1, "INBOX"));
+    }
 }
