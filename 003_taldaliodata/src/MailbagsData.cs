@@ -83,13 +83,16 @@ namespace taldalio.data
         /// <summary>
         /// Makes a single read of up to 1024 bytes, so a longer or split server reply is cut to
         /// whatever arrived in that read. Zero bytes, as on a closed stream, yields an empty
-        /// string.
+        /// string. The read is bounded at 5000 ms, as the connect in CheckMailServer is.
         /// </summary>
         internal static async Task<string> ReceiveMessageAsync(Stream stream)
         {
             byte[] buffer = new byte[1024];
-            int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length);
-            return Encoding.UTF8.GetString(buffer, 0, bytesRead).Trim();
+            using (var cts = new CancellationTokenSource(5000))
+            {
+                int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length, cts.Token);
+                return Encoding.UTF8.GetString(buffer, 0, bytesRead).Trim();
+            }
         }
 
         internal static async Task SendMessageAsync(Stream stream, string str)
@@ -102,7 +105,7 @@ namespace taldalio.data
         /// <summary>
         /// Counts the server as online once its greeting has been read. A failure after that point,
         /// such as during QUIT, still returns true. A failure before it, including the connect
-        /// timeout, returns false.
+        /// or greeting timeout, returns false.
         /// </summary>
         private async Task<bool> CheckMailServer(string host, int port)
         {

@@ -142,4 +142,18 @@ public class DeliveryTests
         Assert.Empty(Directory.GetFiles(outbox));
         Assert.Equal(0, db.Count("SELECT COUNT(*) FROM deliveryqueue"));
     }
+
+    // A mailbag destination that takes the connection but never greets counts as down.
+    [Fact]
+    public async Task MailbagProbeOfSilentServerEndsAsDown()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var mailbag = new Mailbag { AcceptOnlyIfDown = true, DestinationServer = "127.0.0.1", DestinationPort = ((IPEndPoint)listener.LocalEndpoint).Port };
+
+        var probe = Task.Run(() => new MailbagsData(NullLogger<MailbagsData>.Instance, null!).DeliveryServerIsUp(mailbag));
+
+        Assert.False(await probe.WaitAsync(TimeSpan.FromSeconds(20)));
+        listener.Stop();
+    }
 }
