@@ -44,13 +44,15 @@ namespace taldalio.data
                         if (parts[1].Trim() == "*")
                         {
                             second = maxNumber;
+                            // "n:*" with n above the highest number is that highest number.
+                            if (first > second && second > 0) first = second;
                         }
                         else
                         {
                             second = Convert.ToInt64(parts[1].Trim());
                         }
                         // Only the upper bound is clamped; a lower bound above maxNumber is left
-                        // as it is.
+                        // as it is unless the upper bound is "*".
                         if (second > maxNumber) second = maxNumber; // Ensure we do not exceed the max number
 
                         // Map UIDs to RecNos when list is supplied
@@ -137,6 +139,7 @@ namespace taldalio.data
                         if (parts[1].Trim() == "*")
                         {
                             second = maxNumber;
+                            if (first > second && second > 0) first = second;
                         }
                         else
                         {

@@ -11,6 +11,7 @@ public class SequenceParserTests
     [InlineData("8:*", 10, new long[] { 8, 9, 10 })]
     [InlineData("3:20", 5, new long[] { 3, 4, 5 })]
     [InlineData("5:3", 10, new long[0])]
+    [InlineData("15:*", 10, new long[] { 10 })]
     public void GetNumbersFromSequenceExpandsRanges(string sequence, long max, long[] expected)
     {
         Assert.Equal(expected, parser.GetNumbersFromSequence(sequence, max));
@@ -21,6 +22,7 @@ public class SequenceParserTests
     [InlineData("2", true, "(RecNo=12)")]
     [InlineData("1:2", true, "(RecNo BETWEEN 11 AND 12)")]
     [InlineData("2:*", true, "(RecNo BETWEEN 12 AND 13)")]
+    [InlineData("5:*", true, "(RecNo BETWEEN 13 AND 13)")]
     public void SequenceToSqlMapsPositionsToRecNos(string sequence, bool positions, string expected)
     {
         var items = new List<ImapItem> { new() { RecNo = 11 }, new() { RecNo = 12 }, new() { RecNo = 13 } };
