@@ -71,9 +71,10 @@ namespace taldalio.data
                 await command.ExecuteNonQueryAsync();
                 logger.LogInformation("AbuseIPDb settings upserted successfully.");
             }
-            catch
+            catch (Exception ex)
             {
-                logger.LogError("Failed to upsert AbuseIPDb settings in database. Will load defaults.");
+                logger.LogError(ex, "Failed to upsert AbuseIPDb settings in database.");
+                throw;
             }
         }
     }

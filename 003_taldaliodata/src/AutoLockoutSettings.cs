@@ -69,11 +69,12 @@ namespace taldalio.data
                 command.Parameters.AddWithValue("@LockOutFor", LockOutFor);
 
                 await command.ExecuteNonQueryAsync();
-                logger.LogInformation("OpenAI settings upserted successfully.");
+                logger.LogInformation("Autolockout settings upserted successfully.");
             }
-            catch
+            catch (Exception ex)
             {
-                logger.LogError("Failed to upsert OpenAI settings in database. Will load defaults.");
+                logger.LogError(ex, "Failed to upsert Autolockout settings in database.");
+                throw;
             }
         }
     }

@@ -113,9 +113,10 @@ namespace taldalio.data
                 }
                 logger.LogInformation("OpenAI settings upserted successfully.");
             }
-            catch 
+            catch (Exception ex)
             {
-                logger.LogError("Failed to upsert OpenAI settings in database. Will load defaults.");
+                logger.LogError(ex, "Failed to upsert OpenAI settings in database.");
+                throw;
             }
         }
     }
