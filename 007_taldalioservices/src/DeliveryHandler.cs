@@ -343,8 +343,10 @@ public class DeliveryHandler : IDeliveryHandler
     public async Task DeliverItemAsync(IDeliveryItem item)
     {
         // Registered before any work so the delivery loop counts it against the thread limit. The
-        // finally block removes it even when a step throws.
-        deliveryConnections.DeliveryItems.Add(item);
+        // finally block removes it even when a step throws. Items are delivered on threads of their
+        // own, so each change of the shared list holds its lock.
+        lock (deliveryConnections.DeliveryItems)
+            deliveryConnections.DeliveryItems.Add(item);
         try
         {
             DeliveryStatus status = DeliveryStatus.None;
@@ -366,7 +368,8 @@ public class DeliveryHandler : IDeliveryHandler
         }
         finally
         {
-            deliveryConnections.DeliveryItems.Remove(item);
+            lock (deliveryConnections.DeliveryItems)
+                deliveryConnections.DeliveryItems.Remove(item);
         }
     }
 }
