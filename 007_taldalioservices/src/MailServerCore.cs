@@ -125,9 +125,16 @@ namespace taldalio.services
             CancelRunningTasks();
 
             // The old tasks must end before the list is cleared and new listeners take the same
-            // bindings. This await is outside the try, so an exception from a cancelled task ends
-            // RestartAsync here.
-            await Task.WhenAll(tasks);
+            // bindings. A task that ended in failure or cancellation is only logged, so the
+            // restart goes on.
+            try
+            {
+                await Task.WhenAll(tasks);
+            }
+            catch (Exception ex)
+            {
+                logger.LogError(ex, "One or more background tasks failed before restart.");
+            }
             tasks.Clear();
 
             logger.LogInformation("Restarting mail server core...");

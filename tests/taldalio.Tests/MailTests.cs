@@ -195,7 +195,10 @@ public class MailTests
     [Fact]
     public async Task ProtocolLogsAndRestartFromServicesPage()
     {
-        await using var host = await ProgramHost.StartAsync(settings: new() { ["Storage:UseProtocolLogs"] = "true" });
+        // A binding whose port is out of range (mistyped on the Services page) fails at every start;
+        // the restart still brings the other listeners back
+        await using var host = await ProgramHost.StartAsync("INSERT INTO bindings (ServiceType, IPAddress, Port, Secure, DualMode, Secondary) VALUES ('pop3', '127.0.0.1', 70000, 0, 0, 0);",
+            new() { ["Storage:UseProtocolLogs"] = "true" });
         await using (var smtp = await LineClient.OpenAsync(host.SmtpPort))
         {
             await smtp.SmtpAsync("EHLO client.test");
