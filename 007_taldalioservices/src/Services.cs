@@ -36,7 +36,7 @@ public class Services : IServices
                     {
                         svc.ServiceType = reader.GetString(0);
                         svc.Enable = reader.GetBoolean(1);
-                        svc.Greeting = reader.GetString(2) ?? "Welcome";
+                        svc.Greeting = reader.IsDBNull(2) ? "Welcome" : reader.GetString(2);
                         svc.Limit = reader.GetInt32(3);
                     }
                 }

@@ -31,14 +31,17 @@ public class StartTests
     [Fact]
     public async Task ListenersGreetOnTheirBindings()
     {
-        await using var host = await ProgramHost.StartAsync();
+        await using var host = await ProgramHost.StartAsync("UPDATE services SET Greeting=NULL, LimitConnections=1 WHERE ServiceType='pop3';");
 
         await using var smtp = await LineClient.OpenAsync(host.SmtpPort);
         await using var pop = await LineClient.OpenAsync(host.PopPort);
         await using var imaps = await LineClient.OpenAsync(host.ImapsPort, tls: true);
 
         Assert.StartsWith("220 ", smtp.Greeting);
-        Assert.StartsWith("+OK ", pop.Greeting);
+        Assert.StartsWith("+OK Welcome", pop.Greeting);
         Assert.StartsWith("* OK", imaps.Greeting);
+        // A service without a greeting keeps its limit, here of one connection
+        await using var second = await LineClient.OpenAsync(host.PopPort);
+        Assert.StartsWith("-ERR Server busy", second.Greeting);
     }
 }
