@@ -124,9 +124,9 @@ namespace taldalio.services
                 asciiStr = asciiStr.Replace("\n", "\r\n");
             }
             // Byte-stuffs lines that begin with a dot, so the client does not read them as the end
-            // of the message. For example, "a\r\n.\r\nb" becomes "a\r\n..\r\nb". Only a dot line
-            // that has CRLF before it is matched.
-            asciiStr = asciiStr.Replace("\r\n.", "\r\n..");
+            // of the message. For example, "a\r\n.\r\nb" becomes "a\r\n..\r\nb". The CRLF put
+            // before the text for the match makes the first line count too.
+            asciiStr = ("\r\n" + asciiStr).Replace("\r\n.", "\r\n..")[2..];
 
             bytes = Encoding.UTF8.GetBytes(asciiStr);
 

@@ -76,9 +76,9 @@ public class MailTests
             Assert.StartsWith("+OK", await pop.PopAsync("PASS pw-bob"));
             Assert.Matches(@"^\+OK\r\n1 \d+\r\n2 \d+\r\n\.$", await pop.PopAsync("LIST", true));
             Assert.Equal($"+OK\r\n1 {uidls[0]}\r\n2 {uidls[1]}\r\n.", await pop.PopAsync("UIDL", true));
-            var top = await pop.PopAsync("TOP 1 0", true);
+            var top = await pop.PopAsync("TOP 1 1", true);
             Assert.Contains("\r\nSubject: one\r\n", top);
-            Assert.EndsWith("\r\n\r\n.", top);
+            Assert.EndsWith("\r\n\r\n..leading dot\r\n.", top);
             Assert.EndsWith("\r\n\r\n..leading dot\r\nline 2\r\n.", await pop.PopAsync("RETR 1", true));
             await pop.PopAsync("DELE 1");
             await pop.PopAsync("RSET");
