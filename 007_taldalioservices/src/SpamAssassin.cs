@@ -78,7 +78,8 @@ namespace taldalio.services
                 byte[] utf8Data = Encoding.UTF8.GetBytes(data);
                 NetworkStream stream = new(socket);
 
-                using (StreamWriter writer = new(stream, Encoding.UTF8))
+                // UTF-8 without a byte order mark, which would come before the request line
+                using (StreamWriter writer = new(stream, new UTF8Encoding(false)))
                 {
                     using StreamReader reader = new(stream, Encoding.UTF8);
 
