@@ -447,7 +447,7 @@ namespace taldalio.services
                 var line = ReceiveLine(true);
                 if (line != null && line != ".")
                 {
-                    sb.Append(line.TrimEnd() + "\r\n");
+                    sb.Append((line.StartsWith("..") ? line[1..] : line) + "\r\n");
                 }
                 else
                 {
@@ -693,8 +693,16 @@ namespace taldalio.services
                                     if (accountList.IsLocalAddress(accountr.ForwardTo))
                                     {
                                         var accountTo = accountList.FindAccountByEmailAddress(accountr.ForwardTo);
-                                        rcptTo.Add(accountTo!);
-                                        logger.LogDebug("Will be forwarding to local account {id}", accountTo!.Id);
+                                        if (accountTo is not null)
+                                        {
+                                            rcptTo.Add(accountTo);
+                                            logger.LogDebug("Will be forwarding to local account {id}", accountTo.Id);
+                                        }
+                                        else if (!accountr.KeepCopies)
+                                        {
+                                            // No account has the forward address: the account keeps the message instead
+                                            rcptTo.Add(accountr);
+                                        }
                                     }
                                     else
                                     {

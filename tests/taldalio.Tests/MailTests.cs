@@ -19,6 +19,7 @@ public class MailTests
         await AddAccountAsync(host, "bob");
         await AddAccountAsync(host, "carol", "bob@example.com", "on");
         await AddAccountAsync(host, "dave", "someone@remote.test");
+        await AddAccountAsync(host, "erin", "nobody@example.com");
 
         await using (var smtp = await LineClient.OpenAsync(host.SmtpPort))
         {
@@ -32,12 +33,15 @@ public class MailTests
             await smtp.SmtpAsync("MAIL FROM:<x@remote.test>");
             await smtp.SmtpAsync("RCPT TO:<carol@example.com>");
             await smtp.SmtpAsync("RCPT TO:<dave@example.com>");
+            // erin forwards to a local address that no account has: erin keeps the message
+            Assert.StartsWith("250", await smtp.SmtpAsync("RCPT TO:<erin@example.com>"));
             await smtp.SmtpAsync("DATA");
             Assert.StartsWith("250", await smtp.SmtpAsync("Subject: two\r\n\r\nhello\r\n."));
             Assert.Equal("221 Goodbye", await smtp.SmtpAsync("QUIT"));
         }
         Assert.Equal("one,two", Text(host, "SELECT group_concat(Subject) FROM messages WHERE UserId='bob'"));
         Assert.Equal("two", Text(host, "SELECT group_concat(Subject) FROM messages WHERE UserId='carol'"));
+        Assert.Equal("two", Text(host, "SELECT group_concat(Subject) FROM messages WHERE UserId='erin'"));
         Assert.Equal("someone@remote.test", Text(host, "SELECT group_concat(ToAddress) FROM deliveryqueue"));
         var uidl = Text(host, "SELECT UIDL FROM messages WHERE UserId='bob' AND FolderName='INBOX' AND Uid=1");
         Assert.EndsWith("\r\n\r\n.leading dot\r\ntrailing  \r\n", File.ReadAllText($"{host.Db.DataFolder}mail/_default/bob/INBOX/{uidl}.eml"));
@@ -54,6 +58,13 @@ public class MailTests
             Assert.StartsWith("235", await submission.SmtpAsync(Base64("pw-bob")));
             Assert.StartsWith("250", await submission.SmtpAsync("MAIL FROM:<bob@example.com>"));
             Assert.StartsWith("551 We don't relay", await submission.SmtpAsync("RCPT TO:<far@remote.test>"));
+        }
+        // Every answer ends in CRLF, QUIT's too
+        using (var raw = new TcpClient())
+        {
+            await raw.ConnectAsync(IPAddress.Loopback, host.SmtpPort);
+            await raw.GetStream().WriteAsync(Encoding.ASCII.GetBytes("QUIT\r\n"));
+            Assert.Matches("^220 [^\r\n]*\r\n221 Goodbye\r\n$", await new StreamReader(raw.GetStream()).ReadToEndAsync());
         }
     }
 
