@@ -868,9 +868,6 @@ namespace taldalio.services
                         {
                             msgData = InsertAuthResultHeader(msgData);
                         }
-                        SendLine($"250 Message accepted for delivery ({msgData.Length} bytes)");
-                        connectionStats.IncrementSuccessful(ProtocolType).GetAwaiter().GetResult();
-
                         foreach (var item in rcptTo)
                         {
                             var folder = deliverToSpam ? options.SpamFolderName : "INBOX";
@@ -888,6 +885,9 @@ namespace taldalio.services
                             mailHandler.AppendToMailbagDeliveryQueue(reversePath, item, msgData);
                             logger.LogInformation("The message for mailbag {Address} has been appended to delivery queue", item.EmailAddress);
                         }
+                        // Accepted only once stored: a failed delivery throws before this and ends the session
+                        SendLine($"250 Message accepted for delivery ({msgData.Length} bytes)");
+                        connectionStats.IncrementSuccessful(ProtocolType).GetAwaiter().GetResult();
                         reversePath = nullReversePath;
                         break;
                     case "noop":
