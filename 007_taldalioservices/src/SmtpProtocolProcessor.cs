@@ -553,6 +553,10 @@ namespace taldalio.services
                             heloParameter = cmd.Arguments[0];
                         }
                         break;
+                    case "auth_login" or "auth_plain" when certificate.Cert is not null && !IsSecure && !startTlsActive:
+                        // Where TLS is to be had, the plain-text mechanisms wait for it (RFC 4954)
+                        SendLine("538 Encryption required for requested authentication mechanism");
+                        break;
                     case "auth_login":
                         // This may carry a value
                         string user = "";

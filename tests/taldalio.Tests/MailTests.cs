@@ -52,6 +52,10 @@ public class MailTests
         }
         await using (var submission = await LineClient.OpenAsync(host.SubmissionPort))
         {
+            // With a certificate, AUTH waits for STARTTLS
+            Assert.StartsWith("538", await submission.SmtpAsync("AUTH LOGIN"));
+            await submission.SmtpAsync("STARTTLS");
+            await submission.TlsAsync();
             Assert.StartsWith("535", await submission.SmtpAsync("AUTH PLAIN " + Base64("\0bob\0wrong")));
             await submission.SmtpAsync("AUTH LOGIN");
             await submission.SmtpAsync(Base64("bob"));
