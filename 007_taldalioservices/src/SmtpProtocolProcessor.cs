@@ -447,7 +447,7 @@ namespace taldalio.services
                 var line = ReceiveLine(true);
                 if (line != null && line != ".")
                 {
-                    sb.Append(line.TrimEnd() + "\r\n");
+                    sb.Append((line.StartsWith("..") ? line[1..] : line) + "\r\n");
                 }
                 else
                 {
@@ -552,6 +552,10 @@ namespace taldalio.services
                         {
                             heloParameter = cmd.Arguments[0];
                         }
+                        break;
+                    case "auth_login" or "auth_plain" when certificate.Cert is not null && !IsSecure && !startTlsActive:
+                        // Where TLS is to be had, the plain-text mechanisms wait for it (RFC 4954)
+                        SendLine("538 Encryption required for requested authentication mechanism");
                         break;
                     case "auth_login":
                         // This may carry a value
@@ -693,8 +697,16 @@ namespace taldalio.services
                                     if (accountList.IsLocalAddress(accountr.ForwardTo))
                                     {
                                         var accountTo = accountList.FindAccountByEmailAddress(accountr.ForwardTo);
-                                        rcptTo.Add(accountTo!);
-                                        logger.LogDebug("Will be forwarding to local account {id}", accountTo!.Id);
+                                        if (accountTo is not null)
+                                        {
+                                            rcptTo.Add(accountTo);
+                                            logger.LogDebug("Will be forwarding to local account {id}", accountTo.Id);
+                                        }
+                                        else if (!accountr.KeepCopies)
+                                        {
+                                            // No account has the forward address: the account keeps the message instead
+                                            rcptTo.Add(accountr);
+                                        }
                                     }
                                     else
                                     {
@@ -860,9 +872,6 @@ namespace taldalio.services
                         {
                             msgData = InsertAuthResultHeader(msgData);
                         }
-                        SendLine($"250 Message accepted for delivery ({msgData.Length} bytes)");
-                        connectionStats.IncrementSuccessful(ProtocolType).GetAwaiter().GetResult();
-
                         foreach (var item in rcptTo)
                         {
                             var folder = deliverToSpam ? options.SpamFolderName : "INBOX";
@@ -880,6 +889,9 @@ namespace taldalio.services
                             mailHandler.AppendToMailbagDeliveryQueue(reversePath, item, msgData);
                             logger.LogInformation("The message for mailbag {Address} has been appended to delivery queue", item.EmailAddress);
                         }
+                        // Accepted only once stored: a failed delivery throws before this and ends the session
+                        SendLine($"250 Message accepted for delivery ({msgData.Length} bytes)");
+                        connectionStats.IncrementSuccessful(ProtocolType).GetAwaiter().GetResult();
                         reversePath = nullReversePath;
                         break;
                     case "noop":

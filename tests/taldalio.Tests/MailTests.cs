@@ -19,6 +19,7 @@ public class MailTests
         await AddAccountAsync(host, "bob");
         await AddAccountAsync(host, "carol", "bob@example.com", "on");
         await AddAccountAsync(host, "dave", "someone@remote.test");
+        await AddAccountAsync(host, "erin", "nobody@example.com");
 
         await using (var smtp = await LineClient.OpenAsync(host.SmtpPort))
         {
@@ -32,12 +33,15 @@ public class MailTests
             await smtp.SmtpAsync("MAIL FROM:<x@remote.test>");
             await smtp.SmtpAsync("RCPT TO:<carol@example.com>");
             await smtp.SmtpAsync("RCPT TO:<dave@example.com>");
+            // erin forwards to a local address that no account has: erin keeps the message
+            Assert.StartsWith("250", await smtp.SmtpAsync("RCPT TO:<erin@example.com>"));
             await smtp.SmtpAsync("DATA");
             Assert.StartsWith("250", await smtp.SmtpAsync("Subject: two\r\n\r\nhello\r\n."));
             Assert.Equal("221 Goodbye", await smtp.SmtpAsync("QUIT"));
         }
         Assert.Equal("one,two", Text(host, "SELECT group_concat(Subject) FROM messages WHERE UserId='bob'"));
         Assert.Equal("two", Text(host, "SELECT group_concat(Subject) FROM messages WHERE UserId='carol'"));
+        Assert.Equal("two", Text(host, "SELECT group_concat(Subject) FROM messages WHERE UserId='erin'"));
         Assert.Equal("someone@remote.test", Text(host, "SELECT group_concat(ToAddress) FROM deliveryqueue"));
         var uidl = Text(host, "SELECT UIDL FROM messages WHERE UserId='bob' AND FolderName='INBOX' AND Uid=1");
         Assert.EndsWith("\r\n\r\n.leading dot\r\ntrailing  \r\n", File.ReadAllText($"{host.Db.DataFolder}mail/_default/bob/INBOX/{uidl}.eml"));
@@ -48,12 +52,23 @@ public class MailTests
         }
         await using (var submission = await LineClient.OpenAsync(host.SubmissionPort))
         {
+            // With a certificate, AUTH waits for STARTTLS
+            Assert.StartsWith("538", await submission.SmtpAsync("AUTH LOGIN"));
+            await submission.SmtpAsync("STARTTLS");
+            await submission.TlsAsync();
             Assert.StartsWith("535", await submission.SmtpAsync("AUTH PLAIN " + Base64("\0bob\0wrong")));
             await submission.SmtpAsync("AUTH LOGIN");
             await submission.SmtpAsync(Base64("bob"));
             Assert.StartsWith("235", await submission.SmtpAsync(Base64("pw-bob")));
             Assert.StartsWith("250", await submission.SmtpAsync("MAIL FROM:<bob@example.com>"));
             Assert.StartsWith("551 We don't relay", await submission.SmtpAsync("RCPT TO:<far@remote.test>"));
+        }
+        // Every answer ends in CRLF, QUIT's too
+        using (var raw = new TcpClient())
+        {
+            await raw.ConnectAsync(IPAddress.Loopback, host.SmtpPort);
+            await raw.GetStream().WriteAsync(Encoding.ASCII.GetBytes("QUIT\r\n"));
+            Assert.Matches("^220 [^\r\n]*\r\n221 Goodbye\r\n$", await new StreamReader(raw.GetStream()).ReadToEndAsync());
         }
     }
 
@@ -76,9 +91,9 @@ public class MailTests
             Assert.StartsWith("+OK", await pop.PopAsync("PASS pw-bob"));
             Assert.Matches(@"^\+OK\r\n1 \d+\r\n2 \d+\r\n\.$", await pop.PopAsync("LIST", true));
             Assert.Equal($"+OK\r\n1 {uidls[0]}\r\n2 {uidls[1]}\r\n.", await pop.PopAsync("UIDL", true));
-            var top = await pop.PopAsync("TOP 1 0", true);
+            var top = await pop.PopAsync("TOP 1 1", true);
             Assert.Contains("\r\nSubject: one\r\n", top);
-            Assert.EndsWith("\r\n\r\n.", top);
+            Assert.EndsWith("\r\n\r\n..leading dot\r\n.", top);
             Assert.EndsWith("\r\n\r\n..leading dot\r\nline 2\r\n.", await pop.PopAsync("RETR 1", true));
             await pop.PopAsync("DELE 1");
             await pop.PopAsync("RSET");
@@ -199,7 +214,10 @@ public class MailTests
     [Fact]
     public async Task ProtocolLogsAndRestartFromServicesPage()
     {
-        await using var host = await ProgramHost.StartAsync(settings: new() { ["Storage:UseProtocolLogs"] = "true" });
+        // A binding whose port is out of range (mistyped on the Services page) fails at every start;
+        // the restart still brings the other listeners back
+        await using var host = await ProgramHost.StartAsync("INSERT INTO bindings (ServiceType, IPAddress, Port, Secure, DualMode, Secondary) VALUES ('pop3', '127.0.0.1', 70000, 0, 0, 0);",
+            new() { ["Storage:UseProtocolLogs"] = "true" });
         await using (var smtp = await LineClient.OpenAsync(host.SmtpPort))
         {
             await smtp.SmtpAsync("EHLO client.test");
