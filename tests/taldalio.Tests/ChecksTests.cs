@@ -114,6 +114,8 @@ public class ChecksTests
         }
         await using (var smtp = await LineClient.OpenAsync(host.SmtpPort, source: locked))
         {
+            await smtp.SmtpAsync("STARTTLS");
+            await smtp.TlsAsync();
             Assert.StartsWith("535 ", await smtp.SmtpAsync(AuthPlain("admin", "wrong")));
             Assert.StartsWith("535 ", await smtp.SmtpAsync(AuthPlain("admin", "wrong")));
             Assert.Null(await smtp.LineAsync());
@@ -159,6 +161,8 @@ public class ChecksTests
 
         await using (var smtp = await LineClient.OpenAsync(host.SmtpPort))
         {
+            await smtp.SmtpAsync("STARTTLS");
+            await smtp.TlsAsync();
             for (int i = 0; i < 3; i++)
             {
                 Assert.StartsWith("535 ", await smtp.SmtpAsync(AuthPlain("admin", "wrong")));

@@ -14,7 +14,8 @@ public class OutboundTests
 {
     // Delivery on, the queue checked every second; relay for signed-in users
     const string Delivery = "UPDATE delivery SET Enable=1, DeliveryQueuePeriod=1; UPDATE options SET AllowRelay=1;";
-    // A receiving instance without a certificate: the delivery accepts only a valid one over STARTTLS
+    // An instance without a certificate: the delivery accepts only a valid one over STARTTLS, and the
+    // tests' SmtpClient signs in to a sending instance without TLS (with a certificate, AUTH waits for STARTTLS)
     static readonly Dictionary<string, string?> NoTls = new() { ["Certificate:Path"] = "" };
 
     /// <summary>SQL for an account with password "secret" in the default group (and its domain).</summary>
@@ -64,7 +65,7 @@ INSERT INTO logins (Login, GroupId, AccountId) VALUES ('{login}', '_default', '{
             "INSERT INTO bindings (ServiceType, IPAddress, Port, Secure, DualMode, Secondary) VALUES ('smtp', '127.0.0.25', 25, 0, 0, 0);", NoTls);
         await using var host = await ProgramHost.StartAsync(Delivery + Account("alice", "example.test") +
             "INSERT INTO dkim (DomainName, Enable, Algorithm, Canonicalization, PrivateKey, Selector) VALUES ('example.test', 1, 'rsa-sha256', 'relaxed/relaxed', '" +
-            File.ReadAllText(Path.Combine(ProgramHost.RepoRoot, "tests", "dkim-test.key")) + "', 'sel');");
+            File.ReadAllText(Path.Combine(ProgramHost.RepoRoot, "tests", "dkim-test.key")) + "', 'sel');", NoTls);
 
         await SendAsync(host.SubmissionPort, "alice@example.test", "bob@remote.test", "By MX");
 
@@ -79,7 +80,7 @@ INSERT INTO logins (Login, GroupId, AccountId) VALUES ('{login}', '_default', '{
     {
         // smart.test has no MX record: only the smart host (its submission binding needs AUTH) takes it
         await using var smart = await ProgramHost.StartAsync(Account("bob", "smart.test"), NoTls);
-        await using var host = await ProgramHost.StartAsync(Delivery + Account("alice", "example.com"));
+        await using var host = await ProgramHost.StartAsync(Delivery + Account("alice", "example.com"), NoTls);
         Assert.Contains("true", await host.PostAsync("/auth/SmartServer", "UpdateSettings", new()
         {
             ["SsEnable"] = "on", ["SmartServer.Domains"] = "smart.test", ["SmartServer.Host"] = "127.0.0.1",
@@ -140,7 +141,7 @@ INSERT INTO logins (Login, GroupId, AccountId) VALUES ('{login}', '_default', '{
             }
         });
         await using var host = await ProgramHost.StartAsync(Delivery + Account("alice", "example.com") +
-            $"UPDATE smartserver SET Enable=1, Host='127.0.0.26', Port={((IPEndPoint)listener.LocalEndpoint).Port};");
+            $"UPDATE smartserver SET Enable=1, Host='127.0.0.26', Port={((IPEndPoint)listener.LocalEndpoint).Port};", NoTls);
 
         await SendAsync(host.SubmissionPort, "alice@example.com", "later@remote.test", "Later");
         await SendAsync(host.SubmissionPort, "alice@example.com", "nobody@remote.test", "Nobody");
