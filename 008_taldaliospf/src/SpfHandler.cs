@@ -366,6 +366,7 @@ namespace taldalio.spf
 
                 if (result == SPFResult.Pass || result == SPFResult.PermError)
                 {
+                    result = result == SPFResult.Pass ? MakeResult(prefix) : result;
                     match = true;
                     return;
                 }
@@ -523,21 +524,21 @@ namespace taldalio.spf
             foreach (IPAddress address in addresses)
             {
                 _cidrLength = cidrLength;
-                if (_cidrLength == -1)
+                if (_cidrLength == -1 || address.AddressFamily == AddressFamily.InterNetworkV6)
                 {
                     _cidrLength = address.AddressFamily == AddressFamily.InterNetworkV6 ? 128 : 32;
                 }
                 string range = address.ToString() + "/" + _cidrLength.ToString();
                 if (address.AddressFamily == AddressFamily.InterNetworkV6)
                 {
-                    if (CIDRProcessor.InRangeIPv6(range, ipAddress))
+                    if (IsIpV6() && CIDRProcessor.InRangeIPv6(range, ipAddress))
                     {
                         return true;
                     }
                 }
                 else
                 {
-                    if (CIDRProcessor.InRange(range, ipAddress))
+                    if (!IsIpV6() && CIDRProcessor.InRange(range, ipAddress))
                     {
                         return true;
                     }
@@ -576,7 +577,9 @@ namespace taldalio.spf
                     IPAddress[] addresses = Dns.GetHostAddresses((string)mxRecords[i].Exchange);
                     foreach (IPAddress iPAddress in addresses)
                     {
-                        if (CIDRProcessor.InRange(iPAddress.ToString() + "/" + cidrLength.ToString(), ipAddress))
+                        if (iPAddress.AddressFamily == AddressFamily.InterNetworkV6
+                            ? IsIpV6() && CIDRProcessor.InRangeIPv6(iPAddress.ToString(), ipAddress)
+                            : !IsIpV6() && CIDRProcessor.InRange(iPAddress.ToString() + "/" + cidrLength.ToString(), ipAddress))
                         {
                             return true;
                         }
@@ -602,13 +605,13 @@ namespace taldalio.spf
                 targetName = domain;
             }
             var host = _dnsProcessor.GetHostEntry(ipAddress);
-            string ptr = host.HostName;
-            while (ptr.Length > targetName.Length)
+            string ptr = "." + host?.HostName;
+            while (ptr.Length > targetName.Length + 1)
             {
                 ptr = ptr[1..];
             }
             
-            return string.Compare(ptr, targetName, true) == 0;
+            return string.Compare(ptr, "." + targetName, true) == 0 && _dnsProcessor.GetHostEntry(host!.HostName).AddressList.Contains(IPAddress.Parse(ipAddress));
         }
 
         /// <summary>

@@ -44,14 +44,15 @@ public class ChecksTests
 
         // pass.checks.test allows 127.0.0.0/8 and has no DMARC record; example.test allows only
         // 192.0.2.0/24 and publishes p=reject, so its mail passes on the DKIM signature alone
-        // The next message of the session, unsigned, gets no DKIM result of the first
+        // The next message of the session, unsigned, gets no DKIM result of the first; mx.checks.test
+        // allows its mail exchangers, the first of which has an IPv6 address as well
         Assert.StartsWith("250 ", await SendMailAsync(host, Sign(Message("bob@pass.checks.test", "Altered", "Hello")).Replace("Hello", "Changed"),
-            next: Message("cid@pass.checks.test", "Unsigned", "Hello")));
+            next: Message("cid@mx.checks.test", "Unsigned", "Hello")));
         Assert.StartsWith("250 ", await SendMailAsync(host, signed));
         Assert.Equal("554 Rejecting according by DMARC policy for domain example.test", await SendMailAsync(host, signed.Replace("Hello", "Changed")));
 
         Assert.Matches(@"\r\n    spf=pass \(.*\) smtp.mailfrom=bob@pass.checks.test;\r\n    dkim=fail \(body hash did not verify\)", Delivered(host, "INBOX", "Altered"));
-        Assert.Contains("\r\n    dkim=none (no checking performed)\r\n", Delivered(host, "INBOX", "Unsigned"));
+        Assert.Matches(@"\r\n    spf=pass \(.*\) smtp.mailfrom=cid@mx.checks.test;\r\n    dkim=none \(no checking performed\)\r\n", Delivered(host, "INBOX", "Unsigned"));
         Assert.Matches(@"\r\n    spf=fail \(.*\) smtp.mailfrom=ann@example.test;\r\n    dkim=pass \(good signature\) header.d=example.test header.s=sel;\r\n" +
             @"    dmarc=pass \(p=reject dis=none\) header.from=example.test\r\n", Delivered(host, "INBOX", "Signed"));
         Assert.Equal("1/1/0/0", await SpamStatsAsync(host, "DMARC"));
