@@ -49,7 +49,7 @@ namespace taldalio.dmarc
             header = "";
             if (options.CheckDMARC)
             {
-                if (spfResult == SPFResult.None && dkimResult == DKIMResult.None)
+                if (!options.CheckSpf && !options.CheckDKIM)
                     return;
 
                 DMARCRecord? dmarcRecord;

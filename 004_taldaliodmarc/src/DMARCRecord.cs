@@ -81,7 +81,7 @@ namespace taldalio.dmarc
             List<string> GetEmails(string inStr)
             {
                 List<string> ret = new List<string>();
-                var arr = inStr.Split(',');
+                var arr = inStr.Split(',', StringSplitOptions.TrimEntries);
                 foreach (string item in arr)
                 {
                     if (item.ToLower().StartsWith("mailto:"))

@@ -6,6 +6,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using taldalio.data;
 using taldalio.dkim;
+using taldalio.dmarc;
 using taldalio.utils;
 
 namespace taldalio.Tests;
@@ -50,12 +51,18 @@ public class ChecksTests
             next: Message("cid@mx.checks.test", "Unsigned", "Hello")));
         Assert.StartsWith("250 ", await SendMailAsync(host, signed));
         Assert.Equal("554 Rejecting according by DMARC policy for domain example.test", await SendMailAsync(host, signed.Replace("Hello", "Changed")));
+        // nospf.checks.test publishes p=reject and no SPF record: its unsigned mail fails DMARC
+        Assert.Equal("554 Rejecting according by DMARC policy for domain nospf.checks.test", await SendMailAsync(host, Message("eve@nospf.checks.test", "Spoofed", "Hello")));
 
         Assert.Matches(@"\r\n    spf=pass \(.*\) smtp.mailfrom=bob@pass.checks.test;\r\n    dkim=fail \(body hash did not verify\)", Delivered(host, "INBOX", "Altered"));
         Assert.Matches(@"\r\n    spf=pass \(.*\) smtp.mailfrom=cid@mx.checks.test;\r\n    dkim=none \(no checking performed\)\r\n", Delivered(host, "INBOX", "Unsigned"));
         Assert.Matches(@"\r\n    spf=fail \(.*\) smtp.mailfrom=ann@example.test;\r\n    dkim=pass \(good signature\) header.d=example.test header.s=sel;\r\n" +
             @"    dmarc=pass \(p=reject dis=none\) header.from=example.test\r\n", Delivered(host, "INBOX", "Signed"));
-        Assert.Equal("1/1/0/0", await SpamStatsAsync(host, "DMARC"));
+        Assert.Equal("1/2/0/0", await SpamStatsAsync(host, "DMARC"));
+
+        string error = "";
+        Assert.Equal(new[] { "a@example.test", "b@example.test" },
+            DMARCRecord.Parse("v=DMARC1; p=none; rua=mailto:a@example.test, mailto:b@example.test", ref error)!.AggregateRecipients);
     }
 
     [Fact]
