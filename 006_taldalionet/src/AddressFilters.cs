@@ -65,8 +65,7 @@ public class AddressFilters : IAddressFilters
         {
             using var cmd = new SqliteCommand(
                 "SELECT COUNT(*) FROM ipfilters WHERE Address = @address AND IsTrusted = @isTrusted AND FilterType=@FilterType", _connection);
-            // The match is on the exact text form of the address, so a stored entry written in a
-            // different textual form of the same address will not be found.
+            // The match is on the text form of the address, the form AddEntryAsync stores.
             cmd.Parameters.AddWithValue("@address", address.ToString());
             cmd.Parameters.AddWithValue("@isTrusted", isTrusted ? 1 : 0);
             cmd.Parameters.AddWithValue("@FilterType", filterType);
@@ -266,9 +265,9 @@ public class AddressFilters : IAddressFilters
             }
             using var cmd = new SqliteCommand(
                 "INSERT INTO ipfilters (Address, FilterType, Created, IsTrusted) VALUES (@address, @filterType, @created, @isTrusted)", _connection);
-            // The address is stored exactly as given, without trimming or normalising, and nothing
-            // here prevents the same address being added twice.
-            cmd.Parameters.AddWithValue("@address", address);
+            // An IP address is stored in the text form lookups compare against; anything else is
+            // stored exactly as given. Nothing here prevents the same address being added twice.
+            cmd.Parameters.AddWithValue("@address", filterType is IpFilterType.IPv4 or IpFilterType.IPv6 ? IPAddress.Parse(address).ToString() : address);
             cmd.Parameters.AddWithValue("@filterType", filterType);
             cmd.Parameters.AddWithValue("@created", DateTime.Now);
             cmd.Parameters.AddWithValue("@isTrusted", tusted ? 1 : 0);

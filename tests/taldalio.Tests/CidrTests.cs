@@ -56,6 +56,7 @@ public class CidrTests
     [InlineData("2001:db8::1", true)]
     [InlineData("198.51.100.1", false)]
     [InlineData("c000:200::1", false)]
+    [InlineData("2001:db9::1", true)]
     public async Task BannedCidrRowsOfBothFamilies(string address, bool expected)
     {
         using var conn = new SqliteConnection("Data Source=:memory:");
@@ -67,6 +68,7 @@ public class CidrTests
         var filters = new AddressFilters(NullLogger<IAddressFilters>.Instance, conn);
         await filters.AddEntryAsync("2001:db8::/32", false);
         await filters.AddEntryAsync("192.0.2.0/24", false);
+        await filters.AddEntryAsync("2001:0DB9::0001", false);
 
         Assert.Equal(expected, filters.IsBanned(address));
         Assert.False(filters.IsTrusted(address));
