@@ -125,9 +125,7 @@ public static class IpUtils
 
     public static bool EmailIsValid(string email)
     {
-        // The pattern is not anchored, so any string that merely contains a matching address
-        // passes.
-        Regex rx = new(@"\w+([-+.']\w+)*@\w+([-.]\w+)*\.\w+([-.]\w+)*");
+        Regex rx = new(@"^\w+([-+.']\w+)*@\w+([-.]\w+)*\.\w+([-.]\w+)*$");
         return rx.IsMatch(email);
     }
 

@@ -73,12 +73,12 @@ namespace taldalio.utils
             if (ts.TotalHours >= 1)
             {
                 if (sb.Length > 0) sb.Append(", ");
-                sb.Append($"{ts.Hours} hour{(ts.Hours > 1 ? "s" : "")}");
+                sb.Append($"{ts.Hours} hour{(ts.Hours != 1 ? "s" : "")}");
             }
             if (ts.TotalMinutes > 0)
             {
                 if (sb.Length > 0) sb.Append(", ");
-                sb.Append($"{ts.Minutes} minute{(ts.Minutes > 1 ? "s" : "")}");
+                sb.Append($"{ts.Minutes} minute{(ts.Minutes != 1 ? "s" : "")}");
             }
             if (appendAgo)
             {
