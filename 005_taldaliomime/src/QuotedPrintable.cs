@@ -8,8 +8,8 @@ namespace taldalio.mime
     public class QuotedPrintable
 	{
         /// <summary>
-        /// Hard-splits each line every pos characters and adds a soft break "=". The split can fall
-        /// inside an "=XX" escape.
+        /// Hard-splits each line every pos characters and adds a soft break "=". A split that would
+        /// fall inside an "=XX" escape moves back to before its '='.
         /// </summary>
         private static string WrapText(string s, int pos)
         {
@@ -20,8 +20,9 @@ namespace taldalio.mime
                 string txt = line;
                 while (txt.Length > pos)
                 {
-                    sb.AppendLine(txt.Substring(0, pos) + "=");
-                    txt = txt.Substring(pos);
+                    int cut = txt[pos - 1] == '=' ? pos - 1 : txt[pos - 2] == '=' ? pos - 2 : pos;
+                    sb.AppendLine(txt.Substring(0, cut) + "=");
+                    txt = txt.Substring(cut);
                 }
                 // AppendLine adds a break after the last line as well, so the output always ends
                 // with a newline.
@@ -80,12 +81,15 @@ namespace taldalio.mime
 			for(int i=0;i<buf.Length;)
 			{
 				byte b = (byte)buf[i];
-				if(b == (byte)'=')
+				if(b == (byte)'=' && i + 1 < buf.Length && buf[i + 1] == (byte)'\n')
+				{
+					// A soft line break ending in a bare LF adds no byte either.
+					i += 2;
+				}
+				else if(b == (byte)'=' && i + 2 < buf.Length)
 				{
 					string s = "";
 					i++;
-					// A '=' in the last two bytes reads past the end and throws
-					// IndexOutOfRangeException.
 					s += (char)buf[i];
 					i++;
 					s += (char)buf[i];
@@ -94,11 +98,14 @@ namespace taldalio.mime
 					{
 						try
 						{
-							byte bb = byte.Parse(s, NumberStyles.HexNumber);
+							byte bb = byte.Parse(s, NumberStyles.AllowHexSpecifier);
 							bytes.Add(bb);
 						}
 						catch(FormatException)
 						{
+							// Not an escape: the '=' is kept, and the two bytes after it are read again.
+							bytes.Add(b);
+							i -= 2;
 						}
 					}
 					i++;
@@ -124,24 +131,26 @@ namespace taldalio.mime
 		public static string FromQPString(string s)
 		{
             string x = s.Replace("=\r\n", "");   // quoted line break. rfc 2045 6.7 (5)
-            // Every char from 128 to 255 is written as one char per byte, so the result is
+            // Every code from 00 to FF is written as one char per byte, so the result is
             // effectively Latin-1 whatever the charset. Lower-case codes are replaced before
-            // upper-case ones.
-            for (int i = 128; i < 256; i++)
+            // upper-case ones, and "=3D" after all others, so the '=' it gives never starts a code.
+            for (int i = 0; i < 256; i++)
 			{
-				string up = "=" + i.ToString("X");
-				string low = "=" + i.ToString("x");
+				if (i == '=')
+					continue;
+				string up = "=" + i.ToString("X2");
+				string low = "=" + i.ToString("x2");
 				string ff = new string((char)i,1);
 				x = x.Replace(low,ff);
 				x = x.Replace(up,ff);
 			}
-			x = x.Replace("=3D","=");
-			x = x.Replace("=3d", "=");
 			x = x.Replace("=2E", ".");
             x = x.Replace("=2e", ".");
             x = x.Replace("=20", " ");
             x = x.Replace("=3F", "?");
             x = x.Replace("=3f", "?");
+			x = x.Replace("=3D","=");
+			x = x.Replace("=3d", "=");
 			return x;
 		}
 	}

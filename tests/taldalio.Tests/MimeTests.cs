@@ -88,10 +88,26 @@ public class MimeTests
     [InlineData("caf=c3=a9", "café")]
     [InlineData("soft =\r\nbreak", "soft break")]
     [InlineData("a=3Db", "a=b")]
-    [InlineData("bad=ZZcode", "badcode")]
+    [InlineData("bad=ZZcode", "bad=ZZcode")]
+    [InlineData("soft =\nbreak", "soft break")]
+    [InlineData("ends=", "ends=")]
+    [InlineData("ends=4", "ends=4")]
     public void FromQuotedPrintable(string encoded, string expected)
     {
         Assert.Equal(expected, QuotedPrintable.FromQPString(Encoding.ASCII.GetBytes(encoded), "utf-8"));
+    }
+
+    [Fact]
+    public void QuotedPrintableStringDecodesEveryCode()
+    {
+        Assert.Equal("a\tb \"c\"", QuotedPrintable.FromQPString("a=09b=20=22c=22"));
+    }
+
+    [Fact]
+    public void LongQuotedPrintableLineIsWrappedBetweenCodes()
+    {
+        string text = new('é', 14);
+        Assert.Equal(text, QuotedPrintable.FromQPString(Encoding.ASCII.GetBytes(QuotedPrintable.ToQPString(Encoding.UTF8.GetBytes(text))), "utf-8").TrimEnd());
     }
 
     [Theory]
