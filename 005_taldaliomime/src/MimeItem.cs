@@ -313,7 +313,8 @@ namespace taldalio.mime
 			if(contentStream != null)
 			{
 				contentStream?.Seek(0, SeekOrigin.Begin);
-				using(TextReader tr = new StreamReader(contentStream))
+				// The stream is left open, so the item can be written or saved again.
+				using(TextReader tr = new StreamReader(contentStream, leaveOpen: true))
 				{
 					string? s;
 					while((s = tr.ReadLine()) != null)
@@ -326,8 +327,14 @@ namespace taldalio.mime
 		{
 			if(ItemEncoding == MimeEncoding.QuotedPrintable)
 				WriteQuotedPrintableStream(sw);
-			else
+			else if(ItemEncoding == MimeEncoding.Base64)
 				WriteBase64Stream(sw);
+			else {
+				// 7bit and 8bit content is written as it is, as the header says.
+				contentStream.Seek(0, SeekOrigin.Begin);
+				using(TextReader tr = new StreamReader(contentStream, Encoding.UTF8, leaveOpen: true))
+					sw.Write(tr.ReadToEnd());
+			}
 		}
 
 		/// <summary>
@@ -434,8 +441,12 @@ namespace taldalio.mime
 								byte[] decodedBytes = Convert.FromBase64String(line);
 								contentStream.Write(decodedBytes, 0, decodedBytes.Length);
 							} else {
-								byte[] asciiBytes = Encoding.ASCII.GetBytes(line);
-								contentStream.Write(asciiBytes, 0, asciiBytes.Length);
+								// Each line keeps its line break and its UTF-8 bytes; quoted-printable
+								// lines are decoded, byte for byte, as base64 lines are.
+								byte[] lineBytes = Encoding.UTF8.GetBytes(line + "\r\n");
+								if(ItemEncoding == MimeEncoding.QuotedPrintable)
+									lineBytes = Encoding.Latin1.GetBytes(QuotedPrintable.FromQPString(lineBytes, "iso-8859-1"));
+								contentStream.Write(lineBytes, 0, lineBytes.Length);
 							}
 							ContentLines.Add(line);
 						}

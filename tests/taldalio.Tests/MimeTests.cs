@@ -63,6 +63,23 @@ public class MimeTests
     }
 
     [Fact]
+    public void NonTextPartsKeepTheirContentAndAreWrittenAgain()
+    {
+        var message = new MimeMessage();
+        message.Read(new StringReader("Content-Type: multipart/mixed; boundary=\"XYZ\"\r\n\r\n--XYZ\r\nContent-Type: application/json\r\nContent-Transfer-Encoding: 8bit\r\n\r\n" +
+            "{\"a\":\r\n\"é\"}\r\n--XYZ\r\nContent-Type: application/json\r\nContent-Transfer-Encoding: quoted-printable\r\n\r\n{\"b\":=\r\n\"x=3Dy\"}\r\n--XYZ--\r\n"));
+        string Content(MimeItem item) => Encoding.UTF8.GetString(((MemoryStream)item.ContentStream!).ToArray());
+        Assert.Equal(["{\"a\":\r\n\"é\"}\r\n", "{\"b\":\"x=y\"}\r\n"], message.Content.SubItems.Select(Content));
+
+        string written = message.ToString();
+        Assert.Equal(written, message.ToString());
+        var again = new MimeMessage();
+        again.Read(new StringReader(written));
+        Assert.StartsWith("{\"a\":\r\n\"é\"}\r\n", Content(again.Content.SubItems[0]));
+        Assert.StartsWith("{\"b\":\"x=y\"}\r\n", Content(again.Content.SubItems[1]));
+    }
+
+    [Fact]
     public void HeadersUnfoldAndEndAtBlankLine()
     {
         var message = MimeMessage.LoadHeaders("Subject: re_port\r\n two\r\nX-A: 1\r\n\r\nX-B: body\r\n");
