@@ -183,7 +183,8 @@ namespace taldalio.mime {
             foreach (var item in mimeItem.SubItems) {
                 if (item.IsTextPlain) return item;
                 if (item.IsMultipart) {
-                    return FindTextPlainPart(item);
+                    var part = FindTextPlainPart(item);
+                    if (part != null) return part;
                 }
             }
             return null;
@@ -224,7 +225,8 @@ namespace taldalio.mime {
             foreach (var item in mimeItem.SubItems) {
                 if (item.IsTextHtml) return item;
                 if (item.IsMultipart) {
-                    return FindTextHtmlPart(item);
+                    var part = FindTextHtmlPart(item);
+                    if (part != null) return part;
                 }
             }
             return null;
@@ -428,7 +430,7 @@ namespace taldalio.mime {
                     sw.WriteLine("<html>");
                     sw.WriteLine("<body>");
                     sw.WriteLine("<pre>");
-                    sw.WriteLine(plainItem.Text);
+                    sw.WriteLine(System.Net.WebUtility.HtmlEncode(plainItem.Text));
                     sw.WriteLine("</pre>");
                     sw.WriteLine("</body>");
                     sw.WriteLine("</html>");

@@ -63,6 +63,25 @@ public class MimeTests
     }
 
     [Fact]
+    public void TextPartsAreFoundAfterANestedMultipartAndPlainTextIsSavedEscaped()
+    {
+        var message = new MimeMessage();
+        message.Read(new StringReader("Content-Type: multipart/mixed; boundary=\"o\"\r\n\r\n--o\r\nContent-Type: multipart/related; boundary=\"i\"\r\n\r\n" +
+            "--i\r\nContent-Type: image/png\r\nContent-Transfer-Encoding: base64\r\n\r\nAAEC\r\n--i--\r\n--o\r\nContent-Type: text/plain\r\n\r\n1 < 2\r\n" +
+            "--o\r\nContent-Type: text/html\r\n\r\n<p>hi</p>\r\n--o--\r\n"));
+        Assert.Equal(("1 < 2\r\n", "<p>hi</p>\r\n"), (message.GetTextPlainPart(), message.GetTextHtmlPart()));
+
+        string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".html");
+        var attachments = new List<string>();
+        var plain = new MimeMessage();
+        plain.Read(new StringReader("Content-Type: text/plain\r\n\r\n1 < 2\r\n"));
+        plain.SaveAsHtml(file, ref attachments);
+        string html = File.ReadAllText(file);
+        File.Delete(file);
+        Assert.Contains("<pre>\n1 &lt; 2", html.ReplaceLineEndings("\n"));
+    }
+
+    [Fact]
     public void NonTextPartsKeepTheirContentAndAreWrittenAgain()
     {
         var message = new MimeMessage();
