@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Text.RegularExpressions;
 
 namespace taldalio.mime
 {
@@ -42,9 +43,9 @@ namespace taldalio.mime
                 }
             }
             // Soft line breaks are removed before plain CRLFs, so a "=" at the end of a line never
-            // survives as a stray character.
+            // survives as a stray character. A plain CRLF separates words, so it becomes a space.
             str = str.Replace("=\r\n", "");
-            str = str.Replace("\r\n", "");
+            str = str.Replace("\r\n", " ");
             // This repeats until no double space is left, so any run of spaces becomes one space.
             while (str.Contains("  "))
                 str = str.Replace("  ", " ");
@@ -56,12 +57,13 @@ namespace taldalio.mime
             str = str.Replace("&zwnj;", "");
             str = str.Replace("&trade;", "");
             str = str.Replace("&reg;", "");
-            // Only decimal references from 32 to 254 with no trailing ';' are matched. "&#65;"
-            // becomes "A;" because the semicolon is kept.
+            // Only decimal references from 32 to 254 are matched, with their trailing ';' first and
+            // then without it, so "&#65;" and "&#65" both become "A".
             for (var c = 32; c < 255; c++)
             {
                 var what = "&#" + c.ToString();
                 var by = new string(new[] { (char)c });
+                str = str.Replace(what + ";", by);
                 // Shorter numbers are replaced first, so "&#100" is matched as "&#10" plus "0".
                 // Since 10 is below 32, it is "&#32" to "&#99" that can split longer numbers this
                 // way.
@@ -228,14 +230,18 @@ namespace taldalio.mime
         }
 
         /// <summary>
-        /// Pads a one-character second field with a leading zero, so "Wed, 7 Sep" becomes "Wed, 07
-        /// Sep" and matches "dd". Any exception returns the input unchanged.
+        /// Drops a trailing zone comment such as "(PDT)" and pads a one-character second field with
+        /// a leading zero, so "Wed, 7 Sep" becomes "Wed, 07 Sep" and matches "dd". Any exception
+        /// returns the input unchanged.
         /// </summary>
         public static string preProcess(string str)
         {
             try
             {
                 string res = str.Trim();
+                int comment = res.LastIndexOf(" (");
+                if (comment > 0 && res.EndsWith(")"))
+                    res = res.Substring(0, comment).TrimEnd();
                 // Only one pass is made, so a run of three spaces still leaves two.
                 res = res.Replace("  "," ");
                 string[] ss = res.Split(' ');
@@ -338,11 +344,11 @@ namespace taldalio.mime
         public static string DateTimeToImapDateTime(DateTime dateTime)
         {
             string ss = dateTime.ToString("dd-MMM-yyyy HH:mm:ss", new System.Globalization.CultureInfo("en-US"));
-            // The offset comes from the local zone at the current moment, not from dateTime. Dates
-            // on the other side of a DST change get today's offset.
-            TimeSpan tz = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
-            // A positive TimeSpan prints without a '+', so "05:00:00" becomes "0500" with no sign.
-            string t = tz.ToString();
+            // The offset is the local zone's at dateTime, so dates on the other side of a DST change
+            // get their own offset.
+            TimeSpan tz = TimeZoneInfo.Local.GetUtcOffset(dateTime);
+            // A positive TimeSpan prints without a '+', so one is added: "05:00:00" becomes "+0500".
+            string t = (tz < TimeSpan.Zero ? "" : "+") + tz.ToString();
             //   -05:00:00  -> -0500
             t = t.Replace(":", "");
             // Removing the colons gives "-050000", and dropping the last two characters gives
@@ -571,6 +577,9 @@ namespace taldalio.mime
                             {
                                 int httpPos = dlink.IndexOf("http://", StringComparison.OrdinalIgnoreCase);
                                 string href = httpPos > 0 ? dlink.Substring(httpPos) : dlink;
+                                // A "www" token with no http:// or https:// at its start links to http:// and its www part.
+                                if (httpPos == -1 && !dlink.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+                                    href = "http://" + dlink.Substring(dlink.IndexOf("www", StringComparison.OrdinalIgnoreCase));
                                 msgBody = msgBody.Replace(inTxt, String.Format("<a href=\"{0}\" target=\"_blank\">{1}</a>", WebUtility.HtmlEncode(href), shown));
                             }
                         }
@@ -793,11 +802,20 @@ namespace taldalio.mime
 
         /// <summary>
         /// Decodes every encoded word in turn. Line breaks become spaces, and a space is added at
-        /// the end.
+        /// the end. The space between two encoded words is dropped, and adjacent words of the same
+        /// charset and encoding are joined first, so a character split between them decodes whole.
         /// </summary>
         private static string DecodeQBStrings(string str)
         {
-            str = str.Replace("\r\n", " ") + " ";
+            str = Regex.Replace(str.Replace("\r\n", " ") + " ", @"\?=\s+=\?", "?==?");
+            string joined;
+            do
+            {
+                joined = str;
+                str = Regex.Replace(str, @"=\?([^?]+)\?([BQ])\?([^?]*)\?==\?\1\?\2\?([^?]*)\?=", m => "=?" + m.Groups[1].Value + "?" + m.Groups[2].Value + "?" +
+                    (m.Groups[2].Value.ToUpper() == "Q" ? m.Groups[3].Value + m.Groups[4].Value
+                    : Convert.ToBase64String(Convert.FromBase64String(m.Groups[3].Value).Concat(Convert.FromBase64String(m.Groups[4].Value)).ToArray())) + "?=", RegexOptions.IgnoreCase);
+            } while (str != joined);
             while (str.Contains("=?"))
             {
                 int first = str.IndexOf("=?");

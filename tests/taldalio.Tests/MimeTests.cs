@@ -99,6 +99,13 @@ public class MimeTests
     }
 
     [Fact]
+    public void HtmlBecomesTextAndTextLinksBecomeAnchors()
+    {
+        Assert.Equal("one two AB", MimeUtils.DeHtml("<p>one\r\ntwo &#65;&#66;</p>"));
+        Assert.Contains("href=\"http://www.example.com\"", MimeUtils.AddHyperLinks("Site:www.example.com"));
+    }
+
+    [Fact]
     public void HeadersUnfoldAndEndAtBlankLine()
     {
         var message = MimeMessage.LoadHeaders("Subject: re_port\r\n two\r\nX-A: 1\r\n\r\nX-B: body\r\n");
@@ -159,6 +166,8 @@ public class MimeTests
     [InlineData("=?iso-8859-1?Q?caf=E9_au_lait?=", "café au lait")]
     [InlineData("Re: =?utf-8?q?=C3=A9t=C3=A9?= news", "Re: été news")]
     [InlineData("=?us-ascii?Q?a_b?=", "a b")]
+    [InlineData("=?utf-8?Q?Hello_w=C3=B6?=\r\n =?utf-8?Q?rld?=", "Hello wörld")]
+    [InlineData("=?utf-8?B?ww==?= =?UTF-8?B?qQ==?=", "é")]
     [InlineData("plain text", "plain text")]
     [InlineData("=?utf-8?B?not base64?=", "=?utf-8?B?not base64?=")]
     public void InlineDecode(string header, string expected)
@@ -171,14 +180,16 @@ public class MimeTests
     [InlineData("Wed, 27 Sep 2017 12:35:18 +0230", "2017-09-27 10:05:18")]
     [InlineData("Thu, 7 Sep 2017 12:35:18 GMT", "2017-09-07 12:35:18")]
     [InlineData("27 Sep 2017 12:35:18 EST", "2017-09-27 17:35:18")]
+    [InlineData("Wed, 27 Sep 2017 12:35:18 -0700 (PDT)", "2017-09-27 19:35:18")]
     public void Rfc822DateIsShiftedToUtc(string date, string expected)
     {
         Assert.Equal(DateTime.Parse(expected), MimeUtils.Rfc822DateTimeToDateTime(date));
     }
 
     [Fact]
-    public void Rfc822DateIsWrittenWithItsOffset()
+    public void DatesAreWrittenWithTheirOffset()
     {
         Assert.Matches(@"^Wed, 27 Sep 2017 12:35:18 [+-]\d{4}$", MimeUtils.DateTimeToRfc822DateTime(new DateTime(2017, 9, 27, 12, 35, 18)));
+        Assert.Matches(@"^05-Dec-2024 10:00:00 [+-]\d{4}$", MimeUtils.DateTimeToImapDateTime(new DateTime(2024, 12, 5, 10, 0, 0)));
     }
 }
