@@ -30,9 +30,8 @@ namespace taldalio.mime
 			return ret;
 		}
 		/// <summary>
-		/// Commas inside double quotes are masked as '%' so they do not split the list, then
-		/// restored. A literal '%' anywhere in the input also turns into a comma. An empty input
-		/// still yields one entry.
+		/// Commas inside double quotes are masked as '\0' so they do not split the list, then
+		/// restored. An empty input still yields one entry.
 		/// </summary>
 		public void Parse(string str)
 		{
@@ -47,7 +46,7 @@ namespace taldalio.mime
 				}
 				if (c == ',' && inQuotes)
 				{
-					stb.Append('%');
+					stb.Append('\0');
 				}
 				else
 				{
@@ -57,7 +56,7 @@ namespace taldalio.mime
 			string[] allAddr = stb.ToString().Split(',');
 			foreach (string s in allAddr)
 			{
-				EmailAddress e = new(s.Replace('%', ',').Trim());
+				EmailAddress e = new(s.Replace('\0', ',').Trim());
 				Add(e);
 			}
 		}
