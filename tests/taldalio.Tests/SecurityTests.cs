@@ -1,3 +1,5 @@
+using Microsoft.Extensions.Configuration;
+using taldalio.models;
 using taldalio.utils;
 
 namespace taldalio.Tests;
@@ -30,5 +32,15 @@ public class SecurityTests
         byte[] data = Convert.FromBase64String(Security.Encrypt("secret"));
         data[^1] ^= 1;
         Assert.Null(Security.Decrypt(Convert.ToBase64String(data)));
+    }
+
+    [Fact]
+    public void AdminSignsInOnlyWithTheConfiguredNameAndPassword()
+    {
+        var login = new UserLogin { UserName = "Admin", Password = "admin" };
+        var configured = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Admin:UserName"] = "Admin", ["Admin:Password"] = "admin" }).Build();
+
+        Assert.True(new Authentication(configured).IsAuthenticated(login));
+        Assert.False(new Authentication(new ConfigurationBuilder().Build()).IsAuthenticated(login));
     }
 }

@@ -19,14 +19,13 @@ namespace taldalio.models
         {
             // Local Admin:
             // 1. Environment Variables (Highest Priority)
-            // 2. Configuration (Fallback)
-            // 3. Defaults: "Admin" / "admin"
+            // 2. Configuration (Fallback; appsettings.json ships "Admin" / "admin")
 
             string adminUser = Environment.GetEnvironmentVariable("ADMIN_USERNAME") ?? "";
             string adminPass = Environment.GetEnvironmentVariable("ADMIN_PASSWORD") ?? "";
 
-            string configUser = !string.IsNullOrEmpty(adminUser) ? adminUser : (_config.GetValue<string>("Admin:UserName") ?? "Admin");
-            string configPass = !string.IsNullOrEmpty(adminPass) ? adminPass : (_config.GetValue<string>("Admin:Password") ?? "admin");
+            string configUser = !string.IsNullOrEmpty(adminUser) ? adminUser : (_config.GetValue<string>("Admin:UserName") ?? "");
+            string configPass = !string.IsNullOrEmpty(adminPass) ? adminPass : (_config.GetValue<string>("Admin:Password") ?? "");
 
             // Safety check - configured values may be empty
             if (string.IsNullOrEmpty(configUser) || string.IsNullOrEmpty(configPass))
