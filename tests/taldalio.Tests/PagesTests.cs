@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Json;
 
 namespace taldalio.Tests;
@@ -48,8 +49,10 @@ public class PagesTests
         Assert.Equal(Ok, await host.PostAsync("/auth/Mailbags", "AddMailbag", new() { ["NewId"] = "backup", ["NewDomains"] = "backup.test", ["NewDestinationServer"] = "127.0.0.1", ["NewDestinationPort"] = "2525" }));
         Assert.Contains("value=\"backup.test\"", await host.Http.GetStringAsync("/auth/Mailbags"));
 
-        Assert.Equal(Ok, await host.Http.GetStringAsync($"/auth/Mailbags?handler=DeleteMailbag&recNo={host.Db.Count("SELECT RecNo FROM mailbags")}"));
-        Assert.DoesNotContain("backup.test", await host.Http.GetStringAsync("/auth/Mailbags"));
+        long recNo = host.Db.Count("SELECT RecNo FROM mailbags");
+        Assert.Equal(Ok, await host.Http.GetStringAsync($"/auth/Mailbags?handler=DeleteMailbag&recNo={recNo}"));
+        Assert.DoesNotContain("backup.test", await host.Http.GetStringAsync($"/auth/Mailbags?RecNo={recNo}"));
+        Assert.DoesNotContain("Error fetching mailbags", host.Output);
     }
 
     [Fact]
@@ -82,6 +85,7 @@ public class PagesTests
     {
         await using var host = await ProgramHost.StartAsync("INSERT INTO autolockout (IpAddress, FailedAt, LockedUntil) VALUES ('127.0.0.7', '2026-01-01 10:00:00', '2099-01-01 10:00:00'), ('127.0.0.8', '2026-01-01 11:00:00', '2099-01-01 11:00:00');");
 
+        Assert.DoesNotContain("127.0.0.8", await host.Http.GetStringAsync("/auth/AutoLockoutDb?Filter=127.0.0.7"));
         var response = await host.Http.PostAsJsonAsync("/auth/AutoLockoutDb?handler=DeleteIpAddresses", new { recNos = new[] { host.Db.Count("SELECT RecNo FROM autolockout WHERE IpAddress='127.0.0.7'") } });
         Assert.Equal(Ok, await response.Content.ReadAsStringAsync());
 
@@ -113,5 +117,6 @@ public class PagesTests
 
         Assert.StartsWith("taldalio-", response.Content.Headers.ContentDisposition!.FileName);
         Assert.Contains("[INF]", await response.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.NotFound, (await host.Http.GetAsync("/auth/ViewLogs?handler=LogContent&fileName=resolv.conf")).StatusCode);
     }
 }

@@ -473,9 +473,9 @@ namespace taldalio.models
         public async Task<List<LockedOutIpAddress>> GetLockedOutIpAddressesAsync(string? filter = null, int page = 1, int pageSize = 1000)
         {
             _logger.LogInformation("Fetching locked out IP addresses");
-            // The filter, page and pageSize parameters are not passed on; every call fetches the
-            // full list regardless of their values.
-            var result = await _autoLockout.GetLockedOutIpAddressesAsync(null);
+            // The page and pageSize parameters are not passed on; every call fetches the full
+            // list of addresses that contain the filter.
+            var result = await _autoLockout.GetLockedOutIpAddressesAsync(filter);
             return result;
         }
 
@@ -819,9 +819,9 @@ namespace taldalio.models
             if (recNo == null || recNo <= 0) return null;
             _logger.LogInformation("Fetching mailbag by RecNo: {RecNo}", recNo);
 
-            // The result is used without a null check, so a record number with no matching mailbag
-            // would fail during mapping.
+            // A record number with no matching mailbag gives null too
             var mailbag = await _mailbagData.GetMailbagByRecNoAsync(recNo);
+            if (mailbag == null) return null;
 
             // Map the entity to a DTO
             return new MailbagDto

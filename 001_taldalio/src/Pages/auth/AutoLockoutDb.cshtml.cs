@@ -22,7 +22,7 @@ public class AutoLockoutDbModel : PageModel
    [BindProperty]
    public List<LockedOutIpAddress> LockedOutIPs { get; set; }
 
-   [BindProperty]
+   [BindProperty( SupportsGet = true )]
    public string Filter { get; set; }
 
    public int Count { get; set; }

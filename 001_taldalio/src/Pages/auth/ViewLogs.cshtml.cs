@@ -33,6 +33,12 @@ namespace taldalio.Pages.auth
         {
             _logger.LogInformation("ViewLogsModel OnGetLogContentAsync called for file {FileName}:", fileName);
 
+            // Only the log files the page lists, those in the log folder, are read
+            if (!_qualetroApiInterface.GetLogFileInfoList().Any(log => log.FileName == fileName))
+            {
+                return NotFound($"Log file \"{fileName}\" not found.");
+            }
+
             try
             {
                 string fileContent = await System.IO.File.ReadAllTextAsync(fileName);
