@@ -6,7 +6,6 @@ using taldalio.models;
 namespace taldalio.Pages.auth;
 
 [Authorize]
-[IgnoreAntiforgeryToken]
 public class AbuseIPDbModel : PageModel
 {
    private readonly ILogger<AbuseIPDbModel> _logger;

@@ -8,7 +8,6 @@ using System.ComponentModel.DataAnnotations;
 namespace taldalio.Pages.auth;
 
 [Authorize]
-[IgnoreAntiforgeryToken]
 public class AccountsModel : PageModel
 {
    private readonly ILogger<AccountsModel> _logger;
@@ -60,7 +59,7 @@ public class AccountsModel : PageModel
       }
    }
 
-   public async Task<IActionResult> OnGetDeleteDomainGroupAsync( string groupId )
+   public async Task<IActionResult> OnPostDeleteDomainGroupAsync( string groupId )
    {
       try
       {
@@ -81,7 +80,7 @@ public class AccountsModel : PageModel
       }
    }
 
-   public async Task<IActionResult> OnGetDeleteDomainAsync( string groupId, string domainName )
+   public async Task<IActionResult> OnPostDeleteDomainAsync( string groupId, string domainName )
    {
       try
       {
@@ -192,7 +191,7 @@ public class AccountsModel : PageModel
    }
 
 
-   public async Task<IActionResult> OnGetDeleteAccountAsync( string groupId, string accountId )
+   public async Task<IActionResult> OnPostDeleteAccountAsync( string groupId, string accountId )
    {
       if( string.IsNullOrEmpty( groupId ) || string.IsNullOrEmpty( accountId ) )
       {

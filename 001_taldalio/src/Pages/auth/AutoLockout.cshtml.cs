@@ -6,7 +6,6 @@ using taldalio.models;
 namespace taldalio.Pages.auth;
 
 [Authorize]
-[IgnoreAntiforgeryToken]
 public class AutoLockoutModel : PageModel
 {
    private readonly QualetroApiInterface _qualetroApiInterface;

@@ -7,7 +7,6 @@ using taldalio.services;
 namespace taldalio.Pages.auth;
 
 [Authorize]
-[IgnoreAntiforgeryToken]
 public class AutoLockoutDbModel : PageModel
 {
    private readonly ILogger<AutoLockoutDbModel> _logger;

@@ -41,7 +41,7 @@ public class DeliveryQueueModel : PageModel
       }
    }
 
-   public async Task<IActionResult> OnGetDeleteItemAsync(int recNo)
+   public async Task<IActionResult> OnPostDeleteItemAsync(int recNo)
    {
       try
       {

@@ -7,7 +7,6 @@ using taldalio.models;
 namespace taldalio.Pages.auth;
 
 [Authorize]
-[IgnoreAntiforgeryToken]
 public class DkimModel : PageModel
 {
    private readonly ILogger<DkimModel> _logger;

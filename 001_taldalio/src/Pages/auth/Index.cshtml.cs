@@ -12,7 +12,6 @@ using taldalio.utils;
 namespace taldalio.Pages.auth
 {
     [Authorize]
-	[IgnoreAntiforgeryToken]
 	public class IndexModel : PageModel
     {
         private readonly ILogger<IndexModel> _logger;

@@ -8,7 +8,6 @@ using taldalio.utils;
 
 namespace taldalio.Pages.auth
 {
-	[IgnoreAntiforgeryToken]
 	[Authorize]
 	public class IpFiltersModel : PageModel
 	{
@@ -57,8 +56,8 @@ namespace taldalio.Pages.auth
 			}
 		}
 
-		// Handle GET request for deleting an item
-		public async Task<IActionResult> OnGetDeleteEntryAsync(int recNo)
+		// Handle POST request for deleting an item
+		public async Task<IActionResult> OnPostDeleteEntryAsync(int recNo)
 		{
 			try
 			{

@@ -8,7 +8,6 @@ using taldalio.utils;
 namespace taldalio.Pages.auth
 {
 	[Authorize]
-	[IgnoreAntiforgeryToken]
 	public class MailbagsModel : PageModel
 	{
 		private readonly ILogger<DkimModel> _logger;
@@ -142,10 +141,10 @@ namespace taldalio.Pages.auth
             }
         }
 
-        // Handle GET request for deleting a mailbag
-        public async Task<IActionResult> OnGetDeleteMailbagAsync(int recNo)
+        // Handle POST request for deleting a mailbag
+        public async Task<IActionResult> OnPostDeleteMailbagAsync(int recNo)
         {
-			_logger.LogInformation("OnGetDeleteMailbagAsync was called for mailbag: {RecNo}", recNo);
+			_logger.LogInformation("OnPostDeleteMailbagAsync was called for mailbag: {RecNo}", recNo);
 			try
             {
                 if (recNo <= 0)

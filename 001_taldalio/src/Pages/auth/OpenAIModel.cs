@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Mvc.RazorPages;
 namespace taldalio.Pages.auth
 {
 	[Authorize]
-	[IgnoreAntiforgeryToken]
 	public class OpenAIModel : PageModel
 	{
 		private readonly QualetroApiInterface _qualetroApiInterface;

@@ -7,7 +7,6 @@ using taldalio.net;
 namespace taldalio.Pages.auth
 {
     [Authorize]
-    [IgnoreAntiforgeryToken]
     public class ServicesModel : PageModel
     {
         private QualetroApiInterface _qualetroApiInterface;
@@ -181,7 +180,7 @@ namespace taldalio.Pages.auth
             }
         }
 
-        public IActionResult OnGetRestartServerAsync()
+        public IActionResult OnPostRestartServerAsync()
         {
             _logger.LogInformation("Restarting server");
 

@@ -6,7 +6,6 @@ using taldalio.models;
 namespace taldalio.Pages.auth
 {
     [Authorize]
-    [IgnoreAntiforgeryToken]
     public class SmartServerModel : PageModel
     {
         private ILogger<AbuseIPDbModel> _logger;

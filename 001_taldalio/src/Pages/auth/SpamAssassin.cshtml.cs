@@ -6,7 +6,6 @@ using taldalio.models;
 namespace taldalio.Pages.auth
 {
     [Authorize]
-    [IgnoreAntiforgeryToken]
     public class SpamAssassinModel : PageModel
     {
         private readonly ILogger<SpamAssassinModel> logger;
