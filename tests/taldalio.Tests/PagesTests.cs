@@ -11,6 +11,7 @@ namespace taldalio.Tests;
 public class PagesTests
 {
     private const string Ok = "{\"success\":true}";
+    private const string TokenHeader = "RequestVerificationToken";
 
     /// <summary>The program, its client sending the antiforgery token as the pages' scripts do.</summary>
     private static async Task<ProgramHost> StartAsync(string prepare = "")
@@ -20,8 +21,12 @@ public class PagesTests
         return host;
     }
 
-    private static async Task SendTokenAsync(ProgramHost host) =>
-        host.Http.DefaultRequestHeaders.Add("RequestVerificationToken", Regex.Match(await host.Http.GetStringAsync("/auth/Index"), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value);
+    private static async Task SendTokenAsync(ProgramHost host)
+    {
+        string page = await host.Http.GetStringAsync("/auth/Index");
+        host.Http.DefaultRequestHeaders.Remove(TokenHeader);
+        host.Http.DefaultRequestHeaders.Add(TokenHeader, Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value);
+    }
 
     private static async Task<string> PostUrlAsync(ProgramHost host, string url) =>
         await (await host.Http.PostAsync(url, null)).Content.ReadAsStringAsync();
@@ -60,6 +65,7 @@ public class PagesTests
     public async Task MailbagIsAddedAndDeletedOnlyByPostsWithTheToken()
     {
         await using var host = await ProgramHost.StartAsync();
+        host.Http.DefaultRequestHeaders.Remove(TokenHeader);
         var mailbag = new Dictionary<string, string> { ["NewId"] = "backup", ["NewDomains"] = "backup.test", ["NewDestinationServer"] = "127.0.0.1", ["NewDestinationPort"] = "2525" };
 
         Assert.Equal(HttpStatusCode.BadRequest, (await host.Http.PostAsync("/auth/Mailbags?handler=AddMailbag", new FormUrlEncodedContent(mailbag))).StatusCode);
