@@ -7,7 +7,6 @@ using taldalio.services;
 namespace taldalio.Pages.auth;
 
 [Authorize]
-[IgnoreAntiforgeryToken]
 public class AutoLockoutDbModel : PageModel
 {
    private readonly ILogger<AutoLockoutDbModel> _logger;
@@ -22,7 +21,7 @@ public class AutoLockoutDbModel : PageModel
    [BindProperty]
    public List<LockedOutIpAddress> LockedOutIPs { get; set; }
 
-   [BindProperty]
+   [BindProperty( SupportsGet = true )]
    public string Filter { get; set; }
 
    public int Count { get; set; }
