@@ -132,7 +132,7 @@ public class ChecksTests
         Assert.Equal("1/1/0/0", await SpamStatsAsync(host, "AbuseIPDb"));
 
         // The blacklist is downloaded when the server starts, here from the Services page
-        Assert.Contains("\"success\":true", await host.Http.GetStringAsync("/auth/Services?handler=RestartServer"));
+        Assert.Contains("\"success\":true", await host.PostAsync("/auth/Services", "RestartServer", new()));
         for (int i = 0; host.Db.Count("SELECT COUNT(*) FROM abusedb WHERE ipaddress IN ('127.0.0.66', '192.0.2.10')") < 2; i++)
         {
             Assert.True(i < 100, "abusedb was not filled");

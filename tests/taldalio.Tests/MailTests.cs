@@ -228,7 +228,7 @@ public class MailTests
         Assert.Contains("] 220 ", log);
         Assert.Contains("] EHLO client.test", log);
 
-        Assert.Contains("\"success\":true", await host.Http.GetStringAsync("/auth/Services?handler=RestartServer"));
+        Assert.Contains("\"success\":true", await host.PostAsync("/auth/Services", "RestartServer", new()));
         for (int i = 0; i < 100 && CountOf(host.Output, "Starting Imap service at 127.0.0.1:" + host.ImapsPort) < 2; i++)
         {
             await Task.Delay(100);
