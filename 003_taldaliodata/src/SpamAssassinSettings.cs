@@ -102,9 +102,10 @@ namespace taldalio.data
                 }
                 logger.LogInformation("SpamAssassin settings upserted successfully.");
             }
-            catch
+            catch (Exception ex)
             {
-                logger.LogError("Failed to upsert SpamAssassin settings in database. Will load defaults.");
+                logger.LogError(ex, "Failed to upsert SpamAssassin settings in database.");
+                throw;
             }
         }
     }

@@ -102,11 +102,10 @@ public class SmartServer : ISmartServer
             }
             logger.LogInformation("Smart Server data upserted successfully.");
         }
-        catch
+        catch (Exception ex)
         {
-            // The failure is not passed to the caller. The in-memory values keep the unsaved
-            // changes.
-            logger.LogError("Failed to upsert Smart Server data in database. Will load defaults.");
+            logger.LogError(ex, "Failed to upsert Smart Server data in database.");
+            throw;
         }
     }
 }
