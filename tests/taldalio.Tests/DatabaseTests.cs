@@ -53,18 +53,11 @@ public class DatabaseTests
         Assert.Equal("s1", (await accounts.FindDKIMByDomainNameAsync("Legacy.example")).Selector);
     }
 
-    static (DbAccountList, MailHandler) Store(TestDb db)
-    {
-        var helpers = new Helpers(TestDb.Log<IHelpers>(), db.Config, new Options(TestDb.Log<Options>(), db.Conn), db.Conn);
-        var accounts = new DbAccountList(db.Conn, helpers);
-        return (accounts, new MailHandler(db.Config, helpers, TestDb.Log<MailHandler>(), accounts, db.Conn));
-    }
-
     [Fact]
     public async Task FirstDeliveryIntoNewFolderLandsAsFileAndRow()
     {
         using var db = await TestDb.CreateAsync();
-        var (accounts, mailHandler) = Store(db);
+        var (accounts, mailHandler) = db.Store();
         var admin = accounts.FindAccountById("_default", "admin")!;
 
         string uidl = await mailHandler.DeliverMailToMailboxAsync(admin, "Spam", "Subject: Hello\r\n\r\nBody\r\n");
@@ -78,7 +71,7 @@ public class DatabaseTests
     public async Task NewAccountWhoseLoginIsAnotherAccountsIdGetsAnIdOfItsOwn()
     {
         using var db = await TestDb.CreateAsync();
-        var (accounts, _) = Store(db);
+        var (accounts, _) = db.Store();
         var admin = accounts.FindAccountById("_default", "admin")!;
         admin.Logins = ["postmaster", "root"];
         await accounts.UpdateAccountAsync(admin);
@@ -96,7 +89,7 @@ public class DatabaseTests
     public async Task ImapReadsKeepToTheAccountsGroupAndGiveTheReceivedDate()
     {
         using var db = await TestDb.CreateAsync();
-        var (accounts, mailHandler) = Store(db);
+        var (accounts, mailHandler) = db.Store();
         await accounts.AddDomainGroupAsync("g2");
         var other = new Account { Id = "admin", ParentGroupId = "g2", Logins = ["admin"], Password = "pw" };
         await accounts.AddAccountAsync(other);

@@ -133,8 +133,7 @@ public class DeliveryTests
         using var db = await TestDb.CreateAsync();
         string outbox = Path.Combine(db.DataFolder, "outbox");
         Directory.CreateDirectory(outbox);
-        var helpers = new Helpers(TestDb.Log<IHelpers>(), db.Config, new Options(TestDb.Log<Options>(), db.Conn), db.Conn);
-        var mailHandler = new MailHandler(db.Config, helpers, TestDb.Log<MailHandler>(), new DbAccountList(db.Conn, helpers), db.Conn);
+        var (_, mailHandler) = db.Store();
         mailHandler.AppendToDeliveryQueue("admin@example.com", "joe@remote.test", "Subject: Hi\r\n\r\nBody\r\n");
 
         await mailHandler.EndDeliveryAsync(Assert.Single(await mailHandler.GetDeliveryItemsAsync(5)), true);

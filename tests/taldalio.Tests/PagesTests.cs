@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Text.RegularExpressions;
 
 namespace taldalio.Tests;
 
@@ -11,22 +10,6 @@ namespace taldalio.Tests;
 public class PagesTests
 {
     private const string Ok = "{\"success\":true}";
-    private const string TokenHeader = "RequestVerificationToken";
-
-    /// <summary>The program, its client sending the antiforgery token as the pages' scripts do.</summary>
-    private static async Task<ProgramHost> StartAsync(string prepare = "")
-    {
-        var host = await ProgramHost.StartAsync(prepare);
-        await SendTokenAsync(host);
-        return host;
-    }
-
-    private static async Task SendTokenAsync(ProgramHost host)
-    {
-        string page = await host.Http.GetStringAsync("/auth/Index");
-        host.Http.DefaultRequestHeaders.Remove(TokenHeader);
-        host.Http.DefaultRequestHeaders.Add(TokenHeader, Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value);
-    }
 
     private static async Task<string> PostUrlAsync(ProgramHost host, string url) =>
         await (await host.Http.PostAsync(url, null)).Content.ReadAsStringAsync();
@@ -34,7 +17,7 @@ public class PagesTests
     [Fact]
     public async Task AccountIsAddedAndShownButNotItsPassword()
     {
-        await using var host = await StartAsync();
+        await using var host = await ProgramHost.StartAsync();
         var account = new Dictionary<string, string> { ["groupId"] = "_default", ["logins"] = "bob, robert", ["password"] = "Secret-1", ["confirmPassword"] = "Secret-2", ["firstName"] = "Bob" };
 
         Assert.Contains("\"message\":\"Passwords do not match.\"", await host.PostAsync("/auth/Accounts", "AddAccount", account));
@@ -49,7 +32,7 @@ public class PagesTests
     [Fact]
     public async Task DeletedDomainGroupLeavesNoLoginsSoItsLoginsCanBeAddedAgain()
     {
-        await using var host = await StartAsync();
+        await using var host = await ProgramHost.StartAsync();
         for (int i = 0; i < 2; i++)
         {
             Assert.Equal(Ok, await host.PostAsync("/auth/Accounts", "AddDomainGroup", new() { ["domainGroupId"] = "team" }));
@@ -65,11 +48,11 @@ public class PagesTests
     public async Task MailbagIsAddedAndDeletedOnlyByPostsWithTheToken()
     {
         await using var host = await ProgramHost.StartAsync();
-        host.Http.DefaultRequestHeaders.Remove(TokenHeader);
+        host.Http.DefaultRequestHeaders.Remove("RequestVerificationToken");
         var mailbag = new Dictionary<string, string> { ["NewId"] = "backup", ["NewDomains"] = "backup.test", ["NewDestinationServer"] = "127.0.0.1", ["NewDestinationPort"] = "2525" };
 
         Assert.Equal(HttpStatusCode.BadRequest, (await host.Http.PostAsync("/auth/Mailbags?handler=AddMailbag", new FormUrlEncodedContent(mailbag))).StatusCode);
-        await SendTokenAsync(host);
+        await host.SendTokenAsync();
         Assert.Equal(Ok, await host.PostAsync("/auth/Mailbags", "AddMailbag", mailbag));
         Assert.Contains("value=\"backup.test\"", await host.Http.GetStringAsync("/auth/Mailbags"));
 
@@ -85,7 +68,7 @@ public class PagesTests
     [Fact]
     public async Task ServiceAndBindingAreSavedAndShown()
     {
-        await using var host = await StartAsync();
+        await using var host = await ProgramHost.StartAsync();
 
         Assert.Equal(Ok, await host.PostAsync("/auth/Services", "UpdateService", new() { ["serviceType"] = "pop3", ["enable"] = "on", ["greeting"] = "Hello from POP", ["limit"] = "5" }));
         Assert.Equal(Ok, await host.PostAsync("/auth/Services", "AddBinding", new() { ["serviceType"] = "imap", ["ipAddress"] = "127.0.0.1", ["port"] = "1" }));
@@ -101,7 +84,7 @@ public class PagesTests
     [InlineData("/auth/AutoLockout", "AutoLockout.ErrorCount", "42")]
     public async Task SettingIsSavedAndShownAgain(string page, string field, string value)
     {
-        await using var host = await StartAsync();
+        await using var host = await ProgramHost.StartAsync();
 
         Assert.Equal(Ok, await host.PostAsync(page, "UpdateSettings", new() { [field] = value }));
         Assert.Contains($"name=\"{field}\" value=\"{value}\"", await host.Http.GetStringAsync(page));
@@ -110,7 +93,7 @@ public class PagesTests
     [Fact]
     public async Task ChosenLockedOutAddressIsDeleted()
     {
-        await using var host = await StartAsync("INSERT INTO autolockout (IpAddress, FailedAt, LockedUntil) VALUES ('127.0.0.7', '2026-01-01 10:00:00', '2099-01-01 10:00:00'), ('127.0.0.8', '2026-01-01 11:00:00', '2099-01-01 11:00:00');");
+        await using var host = await ProgramHost.StartAsync("INSERT INTO autolockout (IpAddress, FailedAt, LockedUntil) VALUES ('127.0.0.7', '2026-01-01 10:00:00', '2099-01-01 10:00:00'), ('127.0.0.8', '2026-01-01 11:00:00', '2099-01-01 11:00:00');");
 
         Assert.DoesNotContain("127.0.0.8", await host.Http.GetStringAsync("/auth/AutoLockoutDb?Filter=127.0.0.7"));
         var response = await host.Http.PostAsJsonAsync("/auth/AutoLockoutDb?handler=DeleteIpAddresses", new { recNos = new[] { host.Db.Count("SELECT RecNo FROM autolockout WHERE IpAddress='127.0.0.7'") } });
@@ -124,7 +107,7 @@ public class PagesTests
     [Fact]
     public async Task QueuedItemShowsItsHistoryAndIsDeleted()
     {
-        await using var host = await StartAsync("INSERT INTO deliveryqueue (Created, NextAttemptTime, FromAddress, ToAddress, Subject, FileName, History) VALUES ('2026-01-01 10:00:00', '2099-01-01 10:00:00', 'a@example.com', 'b@remote.test', 'Queued subject', 'none.eml', '451 try later');");
+        await using var host = await ProgramHost.StartAsync("INSERT INTO deliveryqueue (Created, NextAttemptTime, FromAddress, ToAddress, Subject, FileName, History) VALUES ('2026-01-01 10:00:00', '2099-01-01 10:00:00', 'a@example.com', 'b@remote.test', 'Queued subject', 'none.eml', '451 try later');");
         long recNo = host.Db.Count("SELECT RecNo FROM deliveryqueue");
 
         Assert.Contains("Queued subject", await host.Http.GetStringAsync("/auth/DeliveryQueue"));
@@ -136,7 +119,7 @@ public class PagesTests
     [Fact]
     public async Task LogFileIsListedAndDownloads()
     {
-        await using var host = await StartAsync();
+        await using var host = await ProgramHost.StartAsync();
 
         var page = await host.Http.GetStringAsync("/auth/ViewLogs");
         var link = System.Text.RegularExpressions.Regex.Match(page, "href=\"(/auth/ViewLogs\\?[^\"]*handler=LogContent)\"").Groups[1].Value;

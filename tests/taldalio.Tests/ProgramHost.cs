@@ -103,10 +103,18 @@ UPDATE options SET DnsServers='127.0.0.2';
             }
         }
         await host.SignInAsync("Admin", "admin");
-        // The admin pages check the antiforgery token on every post: Http sends it as the pages' scripts do
-        var overview = await host.Http.GetStringAsync("/auth/Index");
-        host.Http.DefaultRequestHeaders.Add("RequestVerificationToken", System.Text.RegularExpressions.Regex.Match(overview, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value);
+        await host.SendTokenAsync();
         return host;
+    }
+
+    /// <summary>
+    /// The admin pages check the antiforgery token on every post: Http sends it as the pages' scripts do.
+    /// </summary>
+    public async Task SendTokenAsync()
+    {
+        var overview = await Http.GetStringAsync("/auth/Index");
+        Http.DefaultRequestHeaders.Remove("RequestVerificationToken");
+        Http.DefaultRequestHeaders.Add("RequestVerificationToken", System.Text.RegularExpressions.Regex.Match(overview, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value);
     }
 
     public Task<HttpResponseMessage> SignInAsync(string userName, string password) =>

@@ -1,6 +1,7 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
+using taldalio.data;
 using taldalio.models;
 
 namespace taldalio.Tests;
@@ -55,6 +56,14 @@ public sealed class TestDb : IDisposable
     {
         using var cmd = new SqliteCommand(sql, Conn);
         return (long)cmd.ExecuteScalar()!;
+    }
+
+    /// <summary>The account list and the mail handler on this database, wired as the program wires them.</summary>
+    public (DbAccountList, MailHandler) Store()
+    {
+        var helpers = new Helpers(Log<IHelpers>(), Config, new Options(Log<Options>(), Conn), Conn);
+        var accounts = new DbAccountList(Conn, helpers);
+        return (accounts, new MailHandler(Config, helpers, Log<MailHandler>(), accounts, Conn));
     }
 
     /// <summary>A logger that fails the test on any error the code logs (the code catches and logs most faults).</summary>
