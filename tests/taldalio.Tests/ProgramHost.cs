@@ -74,7 +74,7 @@ UPDATE options SET DnsServers='127.0.0.2';
             psi.ArgumentList.Add(arg);
         }
         psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "taldalio.dll"));
-        psi.ArgumentList.Add($"--contentRoot={Path.Combine(RepoRoot, "001_taldalio", "src")}");
+        psi.ArgumentList.Add($"--contentRoot={Path.Combine(RepoRoot, "taldalio")}");
         psi.ArgumentList.Add($"--Urls=http://127.0.0.1:{host.HttpPort}");
         foreach (var kv in db.Config.AsEnumerable().Where(kv => kv.Value != null))
         {
@@ -150,7 +150,7 @@ UPDATE options SET DnsServers='127.0.0.2';
     private static string FindRepoRoot()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(dir.FullName, "001_taldalio")))
+        while (!File.Exists(Path.Combine(dir.FullName, "taldalio", "taldalio.csproj")))
         {
             dir = dir.Parent!;
         }
