@@ -1,6 +1,6 @@
 // Stand-in for the AbuseIPDB API v2 (check, blacklist, report, reports, check-block under /api/v2/),
 // which cannot be reached here. Every request needs a non-empty Key header. It answers, in the JSON
-// shapes of 002_taldalioabuseipdb's response classes, from the reports it has been sent (kept in
+// shapes of taldalio/abuseipdb's response classes, from the reports it has been sent (kept in
 // memory) and from data.json beside this file: known addresses with their country and score.
 // An address's score is the larger of its data.json score and 25 per report within maxAgeInDays.
 // Start: dotnet run --project stubs/abuseipdb -- 18082  (listens on 127.0.0.1:18082; the setting
