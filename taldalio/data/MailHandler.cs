@@ -362,10 +362,10 @@ public class MailHandler : IMailHandler
 
         }//using
     } // AppendToDeliveryQueue
-    public void AppendToMailbagDeliveryQueue(string mailFrom, MailbagRecipient recipient, string msgDate)
+    public void AppendToMailbagDeliveryQueue(string mailFrom, MailbagRecipient recipient, string msgData)
     {
         string fileName = Path.Combine(outbox, Guid.NewGuid().ToString("n") + ".eml");
-        RetrieveHeadersAndSubject(msgDate, out string subject, out _);
+        RetrieveHeadersAndSubject(msgData, out string subject, out _);
         using (var cmd = conn.CreateCommand())
         {
             cmd.CommandText = "INSERT INTO deliveryqueue (Created,NextAttemptTime,FromAddress,ToAddress,FileName,IsMailbagDelivery,MailbagServer,MailbagPort,Subject) VALUES (@Created,@NextAttemptTime,@FromAddress,@ToAddress,@FileName,1,@MailbagServer,@MailbagPort,@Subject)";
@@ -380,7 +380,7 @@ public class MailHandler : IMailHandler
 
             cmd.ExecuteNonQuery();
 
-            File.WriteAllText(fileName, msgDate);
+            File.WriteAllText(fileName, msgData);
 
         } //using
     } // AppendToMailbagDeliveryQueue
