@@ -593,13 +593,13 @@ namespace taldalio.data
                 }
                 foreach (string login in account.Logins)
                 {
-                    using (SqliteCommand deleteCmd = connection.CreateCommand())
+                    using (SqliteCommand insertCmd = connection.CreateCommand())
                     {
-                        deleteCmd.CommandText = "INSERT INTO logins (Login, GroupId, AccountId) VALUES (@Login, @GroupId, @AccountId)";
-                        deleteCmd.Parameters.AddWithValue("@Login", login);
-                        deleteCmd.Parameters.AddWithValue("@GroupId", account.ParentGroupId);
-                        deleteCmd.Parameters.AddWithValue("@AccountId", account.Id);
-                        await deleteCmd.ExecuteNonQueryAsync();
+                        insertCmd.CommandText = "INSERT INTO logins (Login, GroupId, AccountId) VALUES (@Login, @GroupId, @AccountId)";
+                        insertCmd.Parameters.AddWithValue("@Login", login);
+                        insertCmd.Parameters.AddWithValue("@GroupId", account.ParentGroupId);
+                        insertCmd.Parameters.AddWithValue("@AccountId", account.Id);
+                        await insertCmd.ExecuteNonQueryAsync();
                     }
                 }
             }
