@@ -39,7 +39,7 @@ namespace taldalio.Pages.auth
 					throw new Exception("OaSettings object is null");
 				}
 				
-				var uaRequest = new OpenAIDto{
+				var openAIDto = new OpenAIDto{
 					Enable = OaEnable == "on",
 					SpamAction = OaSettings.SpamAction,
 					Model = OaSettings.Model,
@@ -48,7 +48,7 @@ namespace taldalio.Pages.auth
 					MaxSize = OaSettings.MaxSize
 				};
 				
-				await _qualetroApiInterface.UpdateOpenAISettingsAsync(uaRequest);
+				await _qualetroApiInterface.UpdateOpenAISettingsAsync(openAIDto);
 				return new JsonResult(new { success = true });
 			}
 			catch (Exception ex)

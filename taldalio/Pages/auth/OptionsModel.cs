@@ -52,7 +52,7 @@ namespace taldalio.Pages.auth
 					throw new Exception("Options object is null");
 				}
 				
-				var uaRequest = new OptionsDto{
+				var optionsDto = new OptionsDto{
 					LocalHost = Options.LocalHost,
 					DnsServers = Options.DnsServers,
 					ServerName = Options.ServerName,
@@ -68,7 +68,7 @@ namespace taldalio.Pages.auth
                     SpamFolderName = Options.SpamFolderName
                 };
 				
-				await _qualetroApiInterface.UpdateOptionsAsync(uaRequest);
+				await _qualetroApiInterface.UpdateOptionsAsync(optionsDto);
 				return new JsonResult(new { success = true });
 			}
 			catch (Exception ex)
