@@ -52,12 +52,12 @@ namespace taldalio.Pages.auth
                 {
                     Content = $"The log file \"{fileName}\" is currently in use and cannot be read. Please try again later.",
                     ContentType = "text/plain",
-                    StatusCode = 423 // Locked
+                    StatusCode = StatusCodes.Status423Locked
                 };
             }
             catch (FileNotFoundException)
             {
-                _logger.LogWarning("Log file {FileleName} not found.", fileName);
+                _logger.LogWarning("Log file {FileName} not found.", fileName);
                 return NotFound($"Log file \"{fileName}\" not found.");
             }
             catch (Exception ex)
@@ -67,7 +67,7 @@ namespace taldalio.Pages.auth
                 {
                     Content = $"An error occurred while reading the log file: {ex.Message}",
                     ContentType = "text/plain",
-                    StatusCode = 500
+                    StatusCode = StatusCodes.Status500InternalServerError
                 };
             }
         }
