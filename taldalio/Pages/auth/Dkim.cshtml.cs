@@ -96,8 +96,8 @@ public class DkimModel : PageModel
             throw new Exception("DKIM selector cannot be empty");
 
          var dkimResult = _qualetroApiInterface.GenerateDkimResult(Domain, Selector, keyLength);
-         var controlEntry = $"v=DKIM1; k=rsa; p={dkimResult.PublicKey}";
-         return new JsonResult(new { success = true, dkim = dkimResult, dnsrecord = controlEntry });
+         var dnsRecord = $"v=DKIM1; k=rsa; p={dkimResult.PublicKey}";
+         return new JsonResult(new { success = true, dkim = dkimResult, dnsrecord = dnsRecord });
       }
       catch (Exception ex)
       {
