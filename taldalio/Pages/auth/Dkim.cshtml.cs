@@ -72,7 +72,7 @@ public class DkimModel : PageModel
          if(string.IsNullOrEmpty(selectedDomain))
             throw new Exception("Domain cannot be empty");
 
-         var match = _qualetroApiInterface.TestkDomainKeys(selectedDomain, dkimSelector, privateKey);
+         var match = _qualetroApiInterface.TestDomainKeys(selectedDomain, dkimSelector, privateKey);
          if (!match)
             return new JsonResult(new { success = false, message = "The key published in DNS does not match the private key." });
          return new JsonResult(new { success = true, message = "DKIM keys are valid." });
@@ -96,8 +96,8 @@ public class DkimModel : PageModel
             throw new Exception("DKIM selector cannot be empty");
 
          var dkimResult = _qualetroApiInterface.GenerateDkimResult(Domain, Selector, keyLength);
-         var controlEntry = $"v=DKIM1; k=rsa; p={dkimResult.PublicKey}";
-         return new JsonResult(new { success = true, dkim = dkimResult, dnsrecord = controlEntry });
+         var dnsRecord = $"v=DKIM1; k=rsa; p={dkimResult.PublicKey}";
+         return new JsonResult(new { success = true, dkim = dkimResult, dnsrecord = dnsRecord });
       }
       catch (Exception ex)
       {
