@@ -357,8 +357,8 @@ namespace taldalio.abuseipdb
 		/// </summary>
 		public async Task RecreateAbuseDB(BlacklistResponse blacklistResponse)
 		{
-			int countryRecord = blacklistResponse.data.Length;
-			logger.LogInformation("Recreating the table abusedb. Will insert {count} records.", countryRecord);
+			int recordCount = blacklistResponse.data.Length;
+			logger.LogInformation("Recreating the table abusedb. Will insert {count} records.", recordCount);
 			using (var trans = conn.BeginTransaction())
 			{
 				await DeleteTableAsync();
@@ -371,7 +371,7 @@ namespace taldalio.abuseipdb
 				}
 				await trans.CommitAsync();
 			}
-			logger.LogInformation("abusedb table has been updated. {count} records have been added.", countryRecord);
+			logger.LogInformation("abusedb table has been updated. {count} records have been added.", recordCount);
 
 		}
 
