@@ -123,8 +123,7 @@ namespace taldalio.dmarc
                 }
 
                 // https://tools.ietf.org/html/rfc7001#section-2.8.2
-                string dd = "p=" + dmarcRecord.Policy + " dis=" + disposition;
-                header = header + " (" + dd + ") header.from=" + fromDomain;
+                header = header + " (p=" + dmarcRecord.Policy + " dis=" + disposition + ") header.from=" + fromDomain;
             }
         }
 
