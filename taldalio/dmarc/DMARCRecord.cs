@@ -51,7 +51,7 @@ namespace taldalio.dmarc
             }
             StringBuilder sb = new StringBuilder();
             sb.Append($"v={Version}; ");
-            sb.Append($"p={Policy.ToString().ToLower()}; ");
+            sb.Append($"p={Policy.ToLower()}; ");
             sb.Append($"fo={FailureReporting}; ");
             if (ADKIM == "s")
                 sb.Append($"adkim=s; ");
