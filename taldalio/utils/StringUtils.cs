@@ -604,7 +604,7 @@ namespace taldalio.utils
             return str + "/";
         }
 
-        public static string RemoveTrailingBackSlash(string str)
+        public static string RemoveTrailingSlash(string str)
         {
             if (string.IsNullOrEmpty(str))
                 return str;
@@ -632,7 +632,7 @@ namespace taldalio.utils
         /// </summary>
         public static string GetFolderAbove(string str)
 		{
-            str = RemoveTrailingBackSlash(NormalizePath(str));
+            str = RemoveTrailingSlash(NormalizePath(str));
             int i = str.LastIndexOf('/');
             if (i <= 0) // If '/' not found or only at first posn, return ""
                 return "";
