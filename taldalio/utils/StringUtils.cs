@@ -426,12 +426,12 @@ namespace taldalio.utils
             using (StringReader sr = new StringReader(data))
             {
                 var sb = new StringBuilder();
-                bool notDone = false;
-                while (sr.Peek() != -1 && !notDone)
+                bool done = false;
+                while (sr.Peek() != -1 && !done)
                 {
                     var str = sr.ReadLine();
-                    notDone = (str == "");
-                    if (!notDone)
+                    done = (str == "");
+                    if (!done)
                         sb.AppendLine(str);
                 }
                 return sb.ToString();
