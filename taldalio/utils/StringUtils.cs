@@ -237,7 +237,7 @@ namespace taldalio.utils
 			var list = new List<string>();
             if (str == null)
                 return list;
-            var regExStr = "";
+            var masked = "";
 			// Char 255 stands in for spaces inside brackets so the plain Split(' ') keeps a
 			// bracketed group whole; it is turned back into a space afterwards. Input that already
 			// holds char 255 comes out with spaces there too.
@@ -252,11 +252,11 @@ namespace taldalio.utils
 				if (str[i] == ')')
 					inBracket = false;
 				if (inBracket && str[i]==' ')
-					regExStr = regExStr + placeHolder;
+					masked = masked + placeHolder;
 				else
-					regExStr = regExStr + str[i];
+					masked = masked + str[i];
 			}
-            var arr = regExStr.Split(' ');
+            var arr = masked.Split(' ');
             foreach(var str1 in arr)
             {
                 if (str1.Trim() != "")
@@ -274,7 +274,7 @@ namespace taldalio.utils
             var list = new List<string>();
             if (str == null)
                 return list;
-            string regExStr = "";
+            string masked = "";
             char placeHolder = Convert.ToChar(255);
             bool inBracket = false;
             bool inQuote = false;
@@ -287,11 +287,11 @@ namespace taldalio.utils
                 if (str[i] == ')')
                     inBracket = false;
                 if ((inBracket || inQuote) && str[i] == ' ')
-                    regExStr = regExStr + placeHolder;
+                    masked = masked + placeHolder;
                 else
-                    regExStr = regExStr + str[i];
+                    masked = masked + str[i];
             }
-            var arr = regExStr.Split(' ');
+            var arr = masked.Split(' ');
             foreach (var str1 in arr)
             {
                 if (str1.Trim() != "")
