@@ -547,14 +547,14 @@ namespace taldalio.utils
             if (string.IsNullOrEmpty(aData))
                 return "";
             var src = aData.ToLower();
-            var digits = new StringBuilder();
+            var letters = new StringBuilder();
             foreach (char chr in src)
             {
                 if (chr >= 'a' && chr <= 'z')
-                    digits.Append(chr);
+                    letters.Append(chr);
             }
 			// only keep alpha
-            string str = digits.ToString();
+            string str = letters.ToString();
             if (str == "")
                 return "";
 
