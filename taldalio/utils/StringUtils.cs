@@ -164,7 +164,7 @@ namespace taldalio.utils
         public static string Quote(string str)
 		{
 			if (IsQuoted(str) == false)
-				return "\"" + str.Trim().ToString() + "\"";
+				return "\"" + str.Trim() + "\"";
 			return str;
         }
 
