@@ -574,7 +574,7 @@ namespace taldalio.spf
                 //loop through mx records
                 for (int i = 0; i < mxRecords.Count; i++)
                 {
-                    IPAddress[] addresses = Dns.GetHostAddresses((string)mxRecords[i].Exchange);
+                    IPAddress[] addresses = Dns.GetHostAddresses(mxRecords[i].Exchange);
                     foreach (IPAddress iPAddress in addresses)
                     {
                         if (iPAddress.AddressFamily == AddressFamily.InterNetworkV6
