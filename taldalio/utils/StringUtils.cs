@@ -164,7 +164,7 @@ namespace taldalio.utils
         public static string Quote(string str)
 		{
 			if (IsQuoted(str) == false)
-				return "\"" + str.Trim().ToString() + "\"";
+				return "\"" + str.Trim() + "\"";
 			return str;
         }
 
@@ -237,7 +237,7 @@ namespace taldalio.utils
 			var list = new List<string>();
             if (str == null)
                 return list;
-            var regExStr = "";
+            var masked = "";
 			// Char 255 stands in for spaces inside brackets so the plain Split(' ') keeps a
 			// bracketed group whole; it is turned back into a space afterwards. Input that already
 			// holds char 255 comes out with spaces there too.
@@ -252,11 +252,11 @@ namespace taldalio.utils
 				if (str[i] == ')')
 					inBracket = false;
 				if (inBracket && str[i]==' ')
-					regExStr = regExStr + placeHolder;
+					masked = masked + placeHolder;
 				else
-					regExStr = regExStr + str[i];
+					masked = masked + str[i];
 			}
-            var arr = regExStr.Split(' ');
+            var arr = masked.Split(' ');
             foreach(var str1 in arr)
             {
                 if (str1.Trim() != "")
@@ -274,7 +274,7 @@ namespace taldalio.utils
             var list = new List<string>();
             if (str == null)
                 return list;
-            string regExStr = "";
+            string masked = "";
             char placeHolder = Convert.ToChar(255);
             bool inBracket = false;
             bool inQuote = false;
@@ -287,11 +287,11 @@ namespace taldalio.utils
                 if (str[i] == ')')
                     inBracket = false;
                 if ((inBracket || inQuote) && str[i] == ' ')
-                    regExStr = regExStr + placeHolder;
+                    masked = masked + placeHolder;
                 else
-                    regExStr = regExStr + str[i];
+                    masked = masked + str[i];
             }
-            var arr = regExStr.Split(' ');
+            var arr = masked.Split(' ');
             foreach (var str1 in arr)
             {
                 if (str1.Trim() != "")
@@ -426,12 +426,12 @@ namespace taldalio.utils
             using (StringReader sr = new StringReader(data))
             {
                 var sb = new StringBuilder();
-                bool notDone = false;
-                while (sr.Peek() != -1 && !notDone)
+                bool done = false;
+                while (sr.Peek() != -1 && !done)
                 {
                     var str = sr.ReadLine();
-                    notDone = (str == "");
-                    if (!notDone)
+                    done = (str == "");
+                    if (!done)
                         sb.AppendLine(str);
                 }
                 return sb.ToString();
@@ -547,14 +547,14 @@ namespace taldalio.utils
             if (string.IsNullOrEmpty(aData))
                 return "";
             var src = aData.ToLower();
-            var digits = new StringBuilder();
+            var letters = new StringBuilder();
             foreach (char chr in src)
             {
                 if (chr >= 'a' && chr <= 'z')
-                    digits.Append(chr);
+                    letters.Append(chr);
             }
 			// only keep alpha
-            string str = digits.ToString();
+            string str = letters.ToString();
             if (str == "")
                 return "";
 
@@ -604,7 +604,7 @@ namespace taldalio.utils
             return str + "/";
         }
 
-        public static string RemoveTrailingBackSlash(string str)
+        public static string RemoveTrailingSlash(string str)
         {
             if (string.IsNullOrEmpty(str))
                 return str;
@@ -632,7 +632,7 @@ namespace taldalio.utils
         /// </summary>
         public static string GetFolderAbove(string str)
 		{
-            str = RemoveTrailingBackSlash(NormalizePath(str));
+            str = RemoveTrailingSlash(NormalizePath(str));
             int i = str.LastIndexOf('/');
             if (i <= 0) // If '/' not found or only at first posn, return ""
                 return "";
