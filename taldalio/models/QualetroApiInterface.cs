@@ -537,7 +537,7 @@ namespace taldalio.models
             }
         }
 
-        public bool TestkDomainKeys(string domain, string selector, string privateKey)
+        public bool TestDomainKeys(string domain, string selector, string privateKey)
         {
             _logger.LogInformation("Checking domain keys for domain: {Domain}", domain);
             if (string.IsNullOrEmpty(domain))

@@ -72,7 +72,7 @@ public class DkimModel : PageModel
          if(string.IsNullOrEmpty(selectedDomain))
             throw new Exception("Domain cannot be empty");
 
-         var match = _qualetroApiInterface.TestkDomainKeys(selectedDomain, dkimSelector, privateKey);
+         var match = _qualetroApiInterface.TestDomainKeys(selectedDomain, dkimSelector, privateKey);
          if (!match)
             return new JsonResult(new { success = false, message = "The key published in DNS does not match the private key." });
          return new JsonResult(new { success = true, message = "DKIM keys are valid." });
