@@ -196,8 +196,8 @@ namespace taldalio.models
 				// changed are never overwritten. Each table has its own try/catch: one failed
 				// insert is logged and the rest still run. Order matters: the '_default' group is
 				// created before the domain, account and login rows that refer to it.
-				bool isEmpy = await IsTableEmptyAsync("domaingroups");
-				if (isEmpy)
+				bool isEmpty = await IsTableEmptyAsync("domaingroups");
+				if (isEmpty)
 				{
 					try
 					{
@@ -213,8 +213,8 @@ namespace taldalio.models
 						logger?.LogError(ex, "Error inserting default values into the domaingroups table.");
 					}
 				}
-				isEmpy = await IsTableEmptyAsync("domains");
-				if (isEmpy)
+				isEmpty = await IsTableEmptyAsync("domains");
+				if (isEmpty)
 				{
 					try
 					{
@@ -230,8 +230,8 @@ namespace taldalio.models
 						logger?.LogError(ex, "Error inserting default values into the domains table.");
 					}
 				}
-				isEmpy = await IsTableEmptyAsync("accounts");
-				if (isEmpy)
+				isEmpty = await IsTableEmptyAsync("accounts");
+				if (isEmpty)
 				{
 					try
 					{
@@ -250,8 +250,8 @@ namespace taldalio.models
 						logger?.LogError(ex, "Error inserting default values into the accounts table.");
 					}
 				}
-				isEmpy = await IsTableEmptyAsync("logins");
-				if (isEmpy)
+				isEmpty = await IsTableEmptyAsync("logins");
+				if (isEmpty)
 				{
 					try
 					{
@@ -277,8 +277,8 @@ namespace taldalio.models
 						logger?.LogError(ex, "Error inserting default values into the accounts table.");
 					}
 				}
-				isEmpy = await IsTableEmptyAsync("options");
-				if (isEmpy)
+				isEmpty = await IsTableEmptyAsync("options");
+				if (isEmpty)
 				{
 					try
 					{
@@ -311,8 +311,8 @@ namespace taldalio.models
 						logger?.LogError(ex, "Error inserting default values into the options table.");
 					}
 				}
-				isEmpy = await IsTableEmptyAsync("abuseip");
-				if (isEmpy)
+				isEmpty = await IsTableEmptyAsync("abuseip");
+				if (isEmpty)
 				{
 					try
 					{
@@ -329,8 +329,8 @@ namespace taldalio.models
 						logger?.LogError(ex, "Error inserting default values into the abuseip table.");
 					}
 				}
-				isEmpy = await IsTableEmptyAsync("autolockoutsettings");
-				if (isEmpy)
+				isEmpty = await IsTableEmptyAsync("autolockoutsettings");
+				if (isEmpty)
 				{
 					try
 					{
@@ -346,8 +346,8 @@ namespace taldalio.models
 						logger?.LogError(ex, "Error inserting default values into the autolockoutsettings table.");
 					}
 				}
-				isEmpy = await IsTableEmptyAsync("openai");
-				if (isEmpy)
+				isEmpty = await IsTableEmptyAsync("openai");
+				if (isEmpty)
 				{
 					try
 					{
@@ -367,8 +367,8 @@ namespace taldalio.models
 						logger?.LogError(ex, "Error inserting default values into the openai table.");
 					}
 				}
-				isEmpy = await IsTableEmptyAsync("smartserver");
-				if (isEmpy)
+				isEmpty = await IsTableEmptyAsync("smartserver");
+				if (isEmpty)
 				{
 					try
 					{
@@ -384,8 +384,8 @@ namespace taldalio.models
 						logger?.LogError(ex, "Error inserting default values into the smartserver table.");
 					}
 				}
-				isEmpy = await IsTableEmptyAsync("spamassassin");
-				if (isEmpy)
+				isEmpty = await IsTableEmptyAsync("spamassassin");
+				if (isEmpty)
 				{
 					try
 					{
@@ -401,8 +401,8 @@ namespace taldalio.models
 						logger?.LogError(ex, "Error inserting default values into the spamassassin table.");
 					}
 				}
-				isEmpy = await IsTableEmptyAsync("connectionstats");
-				if (isEmpy)
+				isEmpty = await IsTableEmptyAsync("connectionstats");
+				if (isEmpty)
 				{
 					try
 					{
@@ -426,8 +426,8 @@ namespace taldalio.models
 						logger?.LogError(ex, "Error inserting default values into the connectionstats table.");
 					}
 				}
-				isEmpy = await IsTableEmptyAsync("services");
-				if (isEmpy)
+				isEmpty = await IsTableEmptyAsync("services");
+				if (isEmpty)
 				{
 					try
 					{
@@ -449,8 +449,8 @@ namespace taldalio.models
 						logger?.LogError(ex, "Error inserting default values into the services table.");
 					}
 				}
-				isEmpy = await IsTableEmptyAsync("bindings");
-				if (isEmpy)
+				isEmpty = await IsTableEmptyAsync("bindings");
+				if (isEmpty)
 				{
 					try
 					{
@@ -477,8 +477,8 @@ namespace taldalio.models
 						logger?.LogError(ex, "Error inserting default values into the bindings table.");
 					}
 				}
-				isEmpy = await IsTableEmptyAsync("delivery");
-				if (isEmpy)
+				isEmpty = await IsTableEmptyAsync("delivery");
+				if (isEmpty)
 				{
 					try
 					{
@@ -507,7 +507,7 @@ namespace taldalio.models
 		{
 			// Reads the accounts from the older file through AccountList using the same
 			// configuration. This is called only while the connection is open.
-			var accounList = (AccountList)AccountList.Load(config);
+			var accountList = (AccountList)AccountList.Load(config);
 
 			logger?.LogInformation("Moving the domain groups to the database.");
 
@@ -515,7 +515,7 @@ namespace taldalio.models
 			// of it is. Disposing the transaction without committing rolls it back, which is what
 			// happens when an exception leaves this method.
 			using var transaction = (SqliteTransaction)await conn.BeginTransactionAsync();
-			foreach (var dg in accounList.DomainGroups)
+			foreach (var dg in accountList.DomainGroups)
 			{
 				// Insert DomainGroup
 				using (var cmd = conn.CreateCommand())
