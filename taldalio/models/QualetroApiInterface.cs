@@ -89,27 +89,23 @@ namespace taldalio.models
         {
             // These three getters fall back to ISO-style patterns when the DateTimeFormats section
             // is missing. For example, "yyyy-MM-dd HH:mm:ss" renders as 2000-01-31 13:05:09.
-            string dateFormat = _config.GetValue<string>("DateTimeFormats:Date") ?? "yyyy-MM-dd";
-            return dateFormat;
+            return _config.GetValue<string>("DateTimeFormats:Date") ?? "yyyy-MM-dd";
         }
 
         public string GetTimeFormat()
         {
-            string dateFormat = _config.GetValue<string>("DateTimeFormats:Time") ?? "HH:mm:ss zzz";
-            return dateFormat;
+            return _config.GetValue<string>("DateTimeFormats:Time") ?? "HH:mm:ss zzz";
         }
 
         public string GetDateTimeFormat()
         {
-            string dateFormat = _config.GetValue<string>("DateTimeFormats:DateTime") ?? "yyyy-MM-dd HH:mm:ss";
-            return dateFormat;
+            return _config.GetValue<string>("DateTimeFormats:DateTime") ?? "yyyy-MM-dd HH:mm:ss";
         }
 
         public async Task<List<string>> GetDomainGroupsIds()
         {
             _logger.LogInformation("Fetching domain group IDs");
-            var result = await _accountList.GetDistinctDomainGroupsAsync();
-            return result;
+            return await _accountList.GetDistinctDomainGroupsAsync();
         }
         public async Task<DomainGroup> GetDomainGroupAsync(string groupId)
         {
@@ -119,9 +115,7 @@ namespace taldalio.models
             }
 
             _logger.LogInformation("Fetching domain group for groupId {GroupId}", groupId);
-            var result = await _accountList.GetDomainGroupAsync(groupId);
-
-            return result;
+            return await _accountList.GetDomainGroupAsync(groupId);
         }
 
         public async Task<List<string>> GetDomainNamesForGroup(string groupId)
@@ -131,8 +125,7 @@ namespace taldalio.models
                 throw new ArgumentException("groupId cannot be empty", nameof(groupId));
             }
             _logger.LogInformation("Fetching domain names");
-            var result = await _accountList.GetDomainNamesForGroupIdAsync(groupId);
-            return result;
+            return await _accountList.GetDomainNamesForGroupIdAsync(groupId);
         }
 
         public async Task<List<Account>> GetAccountsForDomainGroup(string groupId)
@@ -142,8 +135,7 @@ namespace taldalio.models
                 throw new ArgumentException("groupId cannot be empty", nameof(groupId));
             }
             _logger.LogInformation("Fetching accounts for domain group: {DomainGroupId}", groupId);
-            var result = await _accountList.GetAccountsForDomainGroupAsync(groupId);
-            return result;
+            return await _accountList.GetAccountsForDomainGroupAsync(groupId);
         }
 
         public async Task DeleteDomainGroupAsync(string groupId)
@@ -270,8 +262,7 @@ namespace taldalio.models
         public async Task<List<string>> GetAllDomainsAsync()
         {
             _logger.LogInformation("Fetching all domains");
-            var result = await _accountList.GetAllDomainsAsync();
-            return result;
+            return await _accountList.GetAllDomainsAsync();
         }
 
         public async Task<DKIM> GetDkimRecordAsync(string domain)
@@ -281,8 +272,7 @@ namespace taldalio.models
                 throw new ArgumentException("Domain name cannot be empty.", nameof(domain));
             }
             _logger.LogInformation("Fetching DKIM record for domain: {Domain}", domain);
-            var result = await _accountList.FindDKIMByDomainNameAsync(domain);
-            return result;
+            return await _accountList.FindDKIMByDomainNameAsync(domain);
         }
 
         public async Task UpdateDkimRecordAsync(string domain, DKIM dkim)
@@ -475,8 +465,7 @@ namespace taldalio.models
             _logger.LogInformation("Fetching locked out IP addresses");
             // The page and pageSize parameters are not passed on; every call fetches the full
             // list of addresses that contain the filter.
-            var result = await _autoLockout.GetLockedOutIpAddressesAsync(filter);
-            return result;
+            return await _autoLockout.GetLockedOutIpAddressesAsync(filter);
         }
 
         public async Task DeleteLockedOutIpAddressAsync(int recNo) 
@@ -527,8 +516,7 @@ namespace taldalio.models
             // Call the SpamAssassin service to check the server
             try
             {
-                var result = await _spamAssassin.CheckServerAsync(server, port);
-                return result;
+                return await _spamAssassin.CheckServerAsync(server, port);
             }
             catch (Exception ex)
             {
@@ -708,8 +696,7 @@ namespace taldalio.models
         public async Task<List<taldalio.net.AddressFilter>> GetTrustedAddressesAsync()
         {
             _logger.LogInformation("Fetching trusted addresses");
-            var result = await _addressFilters.GetEntriesAsync(true);
-            return result;
+            return await _addressFilters.GetEntriesAsync(true);
         }
 
         public async Task<List<taldalio.net.AddressFilter>> GetBannedAddressesAsync()
@@ -717,8 +704,7 @@ namespace taldalio.models
             // This method passes false to GetEntriesAsync, so it returns the banned entries even
             // though the log text says trusted.
             _logger.LogInformation("Fetching trusted addresses");
-            var result = await _addressFilters.GetEntriesAsync(false);
-            return result;
+            return await _addressFilters.GetEntriesAsync(false);
         }
 
         public async Task AddAddressFilterAsync (string address, bool isTrusted)
@@ -773,8 +759,7 @@ namespace taldalio.models
         public async Task<List<DisplayDeliveryItem>> GetDisplayDeliveryItemsAsync()
         {
             _logger.LogInformation("Fetching display delivery items");
-            var result = await _mailHandler.GetDisplayDeliveryItemsAsync();
-            return result;
+            return await _mailHandler.GetDisplayDeliveryItemsAsync();
         }
 
         public async Task RemoveDisplayDeliveryItemAsync(int recNo)
@@ -793,8 +778,7 @@ namespace taldalio.models
         public async Task<List<string>> GetMailbagIdsAsync()
         {
             _logger.LogInformation($"Fetching mailbag IDs");
-            var result = await _mailbagData.GetMailbagIdsAsync();
-            return result;
+            return await _mailbagData.GetMailbagIdsAsync();
     }
 
         public async Task<List<MailbagDto>> GetMailbagsAsync()
@@ -863,7 +847,7 @@ namespace taldalio.models
             };
 
             // Call the data access layer to insert the mailbag
-            var recNo = await _mailbagData.InsertMailbag(mailbagEntity);
+            await _mailbagData.InsertMailbag(mailbagEntity);
         }
 
         public async Task<int> UpdateMailbagAsync(MailbagDto mailbag)
@@ -887,8 +871,7 @@ namespace taldalio.models
             };
 
             // Call the data access layer to update the mailbag
-            var result =  await _mailbagData.UpdateMailbagAsync(mailbagEntity);
-            return result;
+            return await _mailbagData.UpdateMailbagAsync(mailbagEntity);
         }
 
         public async Task<ConnStatsItem> GetConnectionStatsAsync(ServerProtocols protocol)
@@ -1110,8 +1093,7 @@ namespace taldalio.models
             {
                 throw new ArgumentException("Selector cannot be null or empty.", nameof(selector));
             }
-            var result = await _domainKeys.GetDnsDkimRecordAsync(domain, selector);
-            return result;
+            return await _domainKeys.GetDnsDkimRecordAsync(domain, selector);
         }
 
         public async Task<string> GetDeliveryHistoryAsync(int recNo)
@@ -1123,8 +1105,7 @@ namespace taldalio.models
             {
                 throw new ArgumentException("Record number must be greater than zero.", nameof(recNo));
             }
-            var result = await _mailHandler.GetDeliveryHistoryAsync(recNo);
-            return result;
+            return await _mailHandler.GetDeliveryHistoryAsync(recNo);
         }
 
         public string GetCertificateInfo()
