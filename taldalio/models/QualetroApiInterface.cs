@@ -509,7 +509,7 @@ namespace taldalio.models
             }
             // TCP ports range from 1 to 65535; zero and negative values are rejected before any
             // connection is attempted.
-            if (port <= 0 || port > 65535)
+            if (port <= 0 || port > System.Net.IPEndPoint.MaxPort)
             {
                 throw new ArgumentOutOfRangeException(nameof(port), "Port must be between 1 and 65535.");
             }
