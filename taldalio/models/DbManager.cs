@@ -130,7 +130,7 @@ namespace taldalio.models
 				var lastVacuumDate = await GetLastVacuumDateAsync();
 				// Example: last vacuum on day 1 at 10:00 means every call is skipped until day 8
 				// at 10:00. Comparing against local time keeps the check consistent with the value
-				// stored on line 122.
+				// stored by SetLastVacuumDateAsync.
 				if (lastVacuumDate.AddDays(7) > DateTime.Now)
 				{
 					logger?.LogInformation("Skipping vacuuming, last vacuum date is within 7 days.");
