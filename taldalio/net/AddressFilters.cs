@@ -151,7 +151,7 @@ public class AddressFilters : IAddressFilters
     /// <param name="ipAddress">The IP address to check.</param>
     /// <param name="isTrusted">True to check trusted list, false to check banned list.</param>
     /// <returns>True if the address matches any domain name, otherwise false.</returns>
-    private bool InDomandList(IPAddress ipAddress, bool isTrusted)
+    private bool InDomainList(IPAddress ipAddress, bool isTrusted)
     {
         var domains = GetFiltersByType(IpFilterType.DomainName, isTrusted);
         foreach (var domain in domains)
@@ -188,7 +188,7 @@ public class AddressFilters : IAddressFilters
             _logger.LogDebug("IP address {Address} found in CIDR list, trusted: {IsTrusted}", ipAddress, isTrusted);
             return true;
         }
-        if (InDomandList(ipAddress, isTrusted))
+        if (InDomainList(ipAddress, isTrusted))
         {
             _logger.LogDebug("IP address {Address} found in domain list, trusted: {IsTrusted}", ipAddress, isTrusted);
             return true;
