@@ -242,16 +242,16 @@ public class AddressFilters : IAddressFilters
     /// Asynchronously adds an entry to the address filters with proper validation of IP, CIDR, or domain name format.
     /// </summary>
     /// <param name="address">The IP address, CIDR notation, or domain name to add.</param>
-    /// <param name="tusted">True to add as trusted, false to add as banned entry.</param>
+    /// <param name="trusted">True to add as trusted, false to add as banned entry.</param>
     /// <returns>A task representing the asynchronous add operation.</returns>
     /// <exception cref="ArgumentException">Thrown when the address format is invalid.</exception>
     /// <exception cref="InvalidOperationException">Thrown when the database operation fails.</exception>
-    public async Task AddEntryAsync(string address, bool tusted)
+    public async Task AddEntryAsync(string address, bool trusted)
     {
 
         try
         {
-            _logger.LogDebug("Adding address {Address} to filters, trusted: {IsTrusted}", address, tusted);
+            _logger.LogDebug("Adding address {Address} to filters, trusted: {IsTrusted}", address, trusted);
             // The entry type is decided once, when it is added, and stored with the row; later
             // lookups select rows by that stored type.
             var filterType = IpUtils.GetIpFilterType(address);
@@ -270,7 +270,7 @@ public class AddressFilters : IAddressFilters
             cmd.Parameters.AddWithValue("@address", filterType is IpFilterType.IPv4 or IpFilterType.IPv6 ? IPAddress.Parse(address).ToString() : address);
             cmd.Parameters.AddWithValue("@filterType", filterType);
             cmd.Parameters.AddWithValue("@created", DateTime.Now);
-            cmd.Parameters.AddWithValue("@isTrusted", tusted ? 1 : 0);
+            cmd.Parameters.AddWithValue("@isTrusted", trusted ? 1 : 0);
             await cmd.ExecuteNonQueryAsync();
         }
         catch (Exception ex)
