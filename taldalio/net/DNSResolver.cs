@@ -17,7 +17,7 @@ public class DnsResolver : IDnsResolver
 
     #region Fallback Resolvers
     //Google DNS Servers
-    private readonly IPAddress[] gServers =
+    private readonly IPAddress[] googleServers =
     [
         IPAddress.Parse("8.8.8.8"),
         IPAddress.Parse("8.8.4.4"),
@@ -40,7 +40,7 @@ public class DnsResolver : IDnsResolver
 
         if (nameServers.Count == 0)
         {
-            foreach (IPAddress server in gServers)
+            foreach (IPAddress server in googleServers)
             {
                 nameServers.Add(server);
             }
