@@ -216,14 +216,14 @@ public class ClientBase
     /// </summary>
     private async Task<string> ReadLineFromStreamAsync()
     {
-        CancellationTokenSource tct = new();
+        CancellationTokenSource cts = new();
         try
         {
             Task<string> task = SimpleReader.ReadLineAsync();
-            if (await Task.WhenAny(task, Task.Delay(1000 * Timeout, tct.Token)) == task)
+            if (await Task.WhenAny(task, Task.Delay(1000 * Timeout, cts.Token)) == task)
             {
                 // Cancelling the delay frees its timer before the source is disposed.
-                tct.Cancel();
+                cts.Cancel();
                 return await task;
             }
             else
@@ -233,7 +233,7 @@ public class ClientBase
         }
         finally
         {
-            tct.Dispose();
+            cts.Dispose();
         }
     }
 
