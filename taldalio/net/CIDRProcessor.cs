@@ -197,10 +197,10 @@ public class CIDRProcessor
     public static bool InRange(string cidrString, IPAddress ipAddress)
     {
         ProcessCIDRAddress(cidrString, out IPAddress lowIp, out IPAddress highIp);
-        uint ipInt = IpUtils.Ip2Uint(lowIp);
-        uint ip2Int = IpUtils.Ip2Uint(highIp);
+        uint lowInt = IpUtils.Ip2Uint(lowIp);
+        uint highInt = IpUtils.Ip2Uint(highIp);
         uint ip = IpUtils.Ip2Uint(ipAddress);
-        return ip >= ipInt && ip <= ip2Int;
+        return ip >= lowInt && ip <= highInt;
     }
 
     /// <summary>
