@@ -113,7 +113,7 @@ public class DnsResolver : IDnsResolver
         IDnsQueryResponse result = client.QueryReverse(ipAddress);
         if (result.Answers.PtrRecords().Any() == true)
         {
-            return result.Answers.OfType<PtrRecord>().FirstOrDefault()?.PtrDomainName ?? null;
+            return result.Answers.OfType<PtrRecord>().FirstOrDefault()?.PtrDomainName;
         }
 
         return null;
@@ -128,7 +128,7 @@ public class DnsResolver : IDnsResolver
         IDnsQueryResponse result = await client.QueryReverseAsync(ipAddress);
         if (result.Answers.PtrRecords().Any() == true)
         {
-            return result.Answers.OfType<PtrRecord>().FirstOrDefault()?.PtrDomainName ?? null;
+            return result.Answers.OfType<PtrRecord>().FirstOrDefault()?.PtrDomainName;
         }
 
         return null;
