@@ -158,8 +158,7 @@ public class AddressFilters : IAddressFilters
         {
             // Each host entry is checked in turn, so the cost grows with the number of domain
             // entries in the list.
-            var matches = IpUtils.IpMatchesHost(domain, ipAddress);
-            if (matches)
+            if (IpUtils.IpMatchesHost(domain, ipAddress))
             {
                 return true;
             }
