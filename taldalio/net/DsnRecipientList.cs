@@ -23,8 +23,7 @@ public class DsnRecipientList : List<DsnRecipient>
         string[] items = str.Split(",");
         foreach (string item in items)
         {
-            DsnRecipient recip = DsnRecipient.Parse(item);
-            Add(recip);
+            Add(DsnRecipient.Parse(item));
         }
     }
 
