@@ -37,7 +37,7 @@ namespace taldalio.services
             IHelpers helpers,
             IImapUtils imapUtils,
             IAddressFilters addressFilters,
-            IMailHandler messages,
+            IMailHandler mailHandler,
             IAutoLockout autoLockout,
             ICertificate certificate,
             ISequenceParser sequenceParser,
@@ -51,7 +51,7 @@ namespace taldalio.services
             IOpenAIProcessor openAIProcessor,
             IConnectionStats connectionStats
             )
-            : base(logger, config, connections, helpers, addressFilters, messages, autoLockout, certificate, accountList, abSettings, options, services, saSettings, openAISettings, abuseIPDBHandler, openAIProcessor, connectionStats)
+            : base(logger, config, connections, helpers, addressFilters, mailHandler, autoLockout, certificate, accountList, abSettings, options, services, saSettings, openAISettings, abuseIPDBHandler, openAIProcessor, connectionStats)
         {
             ProtocolType = ServerProtocols.Imap;
             this.imapUtils = imapUtils;
@@ -490,7 +490,7 @@ namespace taldalio.services
             }
         }
 
-        private void ProcessUnsibsribeCommand(ImapCommand imapCommand)
+        private void ProcessUnsubscribeCommand(ImapCommand imapCommand)
         {
             if (!RequireLoginAndFolder(imapCommand, false))
             {
@@ -1976,7 +1976,7 @@ namespace taldalio.services
                             ProcessSubscribeCommand(imapCommand);
                             break;
                         case "unsubscribe":
-                            ProcessUnsibsribeCommand(imapCommand);
+                            ProcessUnsubscribeCommand(imapCommand);
                             break;
                         case "create":
                             ProcessCreateCommand(imapCommand);
