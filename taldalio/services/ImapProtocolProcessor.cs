@@ -136,8 +136,7 @@ namespace taldalio.services
                 capabilities.Insert(0, "STARTTLS");
             }
 
-            string str = "* CAPABILITY " + string.Join(" ", capabilities);
-            SendLine(str);
+            SendLine("* CAPABILITY " + string.Join(" ", capabilities));
             SendLineTag(imapCommand.Tag, "OK CAPABILITY completed");
         }
 
@@ -809,7 +808,7 @@ namespace taldalio.services
             {
                 IEnumerable<ImapProtocolProcessor> processors = connectionList.GetMatchingImapProcessors(Account, CurrentFolder);
                 logger.LogDebug("Found {count} matching imap connections", processors.Count() - 1);
-                foreach (ImapProtocolProcessor proc in processors.Cast<ImapProtocolProcessor>())
+                foreach (ImapProtocolProcessor proc in processors)
                 {
                     if (proc != this)
                     {
@@ -1605,17 +1604,15 @@ namespace taldalio.services
                     throw new Exception("Invalid arguments");
                 }
 
-                string message = literal;
                 int uidValidity = mailHandler.GetUidlValidity(Account, folderName);
                 int uid = mailHandler.GetUidNext(Account, folderName);
-                string uidl = mailHandler.DeliverMailToMailboxAsync(Account, folderName, message, "").Result;
+                string uidl = mailHandler.DeliverMailToMailboxAsync(Account, folderName, literal, "").Result;
                 if (flags.Count > 0)
                 {
                     mailHandler.SetTheFlags(Account, folderName, flags.ToArray(), "UIDL='" + uidl + "'", true);
                 }
 
-                string hs = $"[APPENDUID {uidValidity} {uid}]";
-                SendLineTag(imapCommand.Tag, "OK " + hs + " APPEND completed");
+                SendLineTag(imapCommand.Tag, $"OK [APPENDUID {uidValidity} {uid}] APPEND completed");
                 SendStatusChange($"* {mailHandler.GetCountOfMessages(Account, folderName)} EXISTS");
             }
             catch (Exception ex)

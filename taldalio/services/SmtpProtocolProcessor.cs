@@ -201,9 +201,7 @@ namespace taldalio.services
             {
                 if (item.StartsWith(itemName, StringComparison.CurrentCultureIgnoreCase))
                 {
-                    string result = item;
-                    result = result[itemName.Length..];
-                    return result.Trim();
+                    return item[itemName.Length..].Trim();
                 }
             }
             return "";
@@ -426,8 +424,7 @@ namespace taldalio.services
                     {
                         try
                         {
-                            string value = argument;
-                            return Convert.ToInt64(value[5..]);
+                            return Convert.ToInt64(argument[5..]);
                         }
                         catch
                         {
@@ -466,7 +463,7 @@ namespace taldalio.services
             {
                 IEnumerable<ImapProtocolProcessor> list = connectionList.GetMatchingImapProcessors(account, folder);
                 logger.LogDebug("Found {count} matching imap connections", list.Count());
-                foreach (var item in list.Cast<ImapProtocolProcessor>())
+                foreach (var item in list)
                 {
                     logger.LogDebug("Sending status change to imap connection {id:6}", item.Id);
                     item.ProcessStatusChange($"* {mailHandler.GetCountOfMessages(account, "INBOX")} EXISTS");
@@ -538,10 +535,8 @@ namespace taldalio.services
                         {
                             heloParameter = cmd.Arguments[0];
                         }
-                        var s1 = "250-AUTH=PLAIN LOGIN";
-                        var s2 = "250-AUTH PLAIN LOGIN";
-                        SendLine(s1);
-                        SendLine(s2);
+                        SendLine("250-AUTH=PLAIN LOGIN");
+                        SendLine("250-AUTH PLAIN LOGIN");
                         if (certificate.Cert is not null && !IsSecure && !startTlsActive)
                         {
                             SendLine("250-STARTTLS");
@@ -806,7 +801,7 @@ namespace taldalio.services
                             break;
                         }
                         WriteToLog($"Received {msgData.Length} bytes");
-                        if (msgData.Length < 20 && string.Compare(msgData.ToString().Trim().Replace(".", ""), "QUIT", true) == 0)
+                        if (msgData.Length < 20 && string.Compare(msgData.Trim().Replace(".", ""), "QUIT", true) == 0)
                         {
                             SendLine("550 Message contains single word \"QUIT\". Rejecting.");
                             autoLockout.HandleAutoLockout(Peer, LockReason.InvalidContent, "Invalid message body", true);
