@@ -53,7 +53,7 @@ public class AutoLockout : IAutoLockout
         }
     }
 
-    public bool HandleAutoLockout(string ipAddress, string category = "18", string comment = "Attempts to hack a password", bool report = true)
+    public bool HandleAutoLockout(string ipAddress, string category = LockReason.Attempts, string comment = "Attempts to hack a password", bool report = true)
     {
         if (!settings.Enable)
             return false;

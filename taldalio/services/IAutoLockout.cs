@@ -10,7 +10,7 @@ namespace taldalio.services
         /// Returns a bool for the given address; the category, comment and report flag come with
         /// defaults.
         /// </summary>
-        bool HandleAutoLockout(string ipAddress, string category = "18", string comment = "Attempts to hack a password", bool report = true);
+        bool HandleAutoLockout(string ipAddress, string category = LockReason.Attempts, string comment = "Attempts to hack a password", bool report = true);
 
         /// <summary>
         /// lockExpires is set only for the caller to read when the result is true.

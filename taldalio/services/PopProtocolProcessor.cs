@@ -325,7 +325,7 @@ namespace taldalio.services
                                     // A failed login counts toward the automatic lockout. When
                                     // HandleAutoLockout returns true, the session ends after this
                                     // reply.
-                                    if (autoLockout.HandleAutoLockout(Peer, "18", "Attempts to hack a password", true))
+                                    if (autoLockout.HandleAutoLockout(Peer, LockReason.Attempts, "Attempts to hack a password", true))
                                         disconnect = true;
                                 }
                             }
@@ -374,7 +374,7 @@ namespace taldalio.services
                                 {
                                     SendLine("-ERR Send User Name first");
 
-                                    if (autoLockout.HandleAutoLockout(Peer, "18", "Attempts to hack a password", true))
+                                    if (autoLockout.HandleAutoLockout(Peer, LockReason.Attempts, "Attempts to hack a password", true))
                                         disconnect = true;
                                 }
                                 else
@@ -395,7 +395,7 @@ namespace taldalio.services
                                     {
                                         SendLine("-ERR Invalid credentials");
 
-                                        if (autoLockout.HandleAutoLockout(Peer, "18", "Attempts to hack a password", true))
+                                        if (autoLockout.HandleAutoLockout(Peer, LockReason.Attempts, "Attempts to hack a password", true))
                                             disconnect = true;
                                     }
                                 }
