@@ -121,12 +121,12 @@ public class AutoLockout : IAutoLockout
         }
     }
 
-    public async Task<List<LockedOutIpAddress>> GetLockedOutIpAddressesAsync(string? filer = null)
+    public async Task<List<LockedOutIpAddress>> GetLockedOutIpAddressesAsync(string? filter = null)
     {
         List<LockedOutIpAddress> list = new List<LockedOutIpAddress>();
         using var cmd = conn.CreateCommand();
         cmd.CommandText = "SELECT RecNo, IpAddress, FailedAt, LockedUntil FROM autolockout WHERE LockedUntil IS NOT NULL AND IpAddress LIKE '%' || @filter || '%' ORDER BY FailedAt DESC";
-        cmd.Parameters.AddWithValue("@filter", filer ?? string.Empty);
+        cmd.Parameters.AddWithValue("@filter", filter ?? string.Empty);
         using var reader = await cmd.ExecuteReaderAsync();
         while (await reader.ReadAsync())
         {

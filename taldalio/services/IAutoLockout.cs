@@ -17,7 +17,7 @@ namespace taldalio.services
         /// </summary>
         bool IsLocked(string ipAddress, out DateTime lockExpires);
 
-        Task<List<LockedOutIpAddress>> GetLockedOutIpAddressesAsync(string? filer = null);
+        Task<List<LockedOutIpAddress>> GetLockedOutIpAddressesAsync(string? filter = null);
 
         Task DeleteLockedOutIpAddressAsync(int recNo);
 
