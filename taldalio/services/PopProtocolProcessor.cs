@@ -116,19 +116,19 @@ namespace taldalio.services
 
             byte[] bytes = File.ReadAllBytes(fileName);
 
-            string asciiStr = Encoding.UTF8.GetString(bytes);
+            string text = Encoding.UTF8.GetString(bytes);
             // Only files with no CRLF anywhere get LF turned into CRLF. A file that mixes the two
             // keeps its bare LFs.
-            if (!asciiStr.Contains("\r\n"))
+            if (!text.Contains("\r\n"))
             {
-                asciiStr = asciiStr.Replace("\n", "\r\n");
+                text = text.Replace("\n", "\r\n");
             }
             // Byte-stuffs lines that begin with a dot, so the client does not read them as the end
             // of the message. For example, "a\r\n.\r\nb" becomes "a\r\n..\r\nb". The CRLF put
             // before the text for the match makes the first line count too.
-            asciiStr = ("\r\n" + asciiStr).Replace("\r\n.", "\r\n..")[2..];
+            text = ("\r\n" + text).Replace("\r\n.", "\r\n..")[2..];
 
-            bytes = Encoding.UTF8.GetBytes(asciiStr);
+            bytes = Encoding.UTF8.GetBytes(text);
 
             SendLine("+OK");
 
@@ -519,10 +519,10 @@ namespace taldalio.services
                                         // The line count is parsed only after the message number
                                         // passes the range check. A non-numeric line count goes to
                                         // the catch, and the "+OK" has not been sent by then.
-                                        int val = Convert.ToInt32(command.Arguments[1]);
+                                        int linesCount = Convert.ToInt32(command.Arguments[1]);
                                         SendLine("+OK");
 
-                                        SendTopNLines(popItems[n - 1].UIDL, val);
+                                        SendTopNLines(popItems[n - 1].UIDL, linesCount);
 
                                         SendLine(".");
                                     }
