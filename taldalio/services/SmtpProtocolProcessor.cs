@@ -596,8 +596,8 @@ namespace taldalio.services
                         }
                         break;
                     case "auth_plain":
-                        string user2;
-                        string passw2;
+                        string plainUser;
+                        string plainPassword;
                         string encodedPlain;
                         if (cmd.Arguments.Count == 0)
                         {
@@ -608,17 +608,17 @@ namespace taldalio.services
                         {
                             encodedPlain = cmd.Arguments[0];
                         }
-                        GetAuthPlainUserNamePassword(encodedPlain, out user2, out passw2);
-                        Account = accountList.AuthenticateAccount(user2, passw2);
+                        GetAuthPlainUserNamePassword(encodedPlain, out plainUser, out plainPassword);
+                        Account = accountList.AuthenticateAccount(plainUser, plainPassword);
                         if (Account is not null)
                         {
                             SendLine("235 Authentication successful");
-                            logger.LogInformation("User {AccountId}/{GroupId} has been logged in as {UserName}", Account.Id, Account.ParentGroupId, user2);
+                            logger.LogInformation("User {AccountId}/{GroupId} has been logged in as {UserName}", Account.Id, Account.ParentGroupId, plainUser);
                         }
                         else
                         {
                             SendLine("535 Authentication failed");
-                            logger.LogInformation("Authentication failed {UserName}", user2);
+                            logger.LogInformation("Authentication failed {UserName}", plainUser);
                             if (autoLockout.HandleAutoLockout(Peer, LockReason.Attempts, "Attempts to hack a password", true))
                             {
                                 quitCommandReceived = true;
@@ -677,42 +677,42 @@ namespace taldalio.services
                         if (cmd.Arguments.Count > 0)
                         {
                             var email = PickAddress(cmd.Arguments[0]);
-                            var accountr = accountList.FindAccountByEmailAddress(email);
-                            if (accountr is not null)
+                            var recipientAccount = accountList.FindAccountByEmailAddress(email);
+                            if (recipientAccount is not null)
                             {
                                 // This is a local account
-                                if (string.IsNullOrEmpty(accountr.ForwardTo))
+                                if (string.IsNullOrEmpty(recipientAccount.ForwardTo))
                                 {
-                                    rcptTo.Add(accountr);
-                                    logger.LogDebug("Local recipient {id} ", accountr.Id);
+                                    rcptTo.Add(recipientAccount);
+                                    logger.LogDebug("Local recipient {id} ", recipientAccount.Id);
                                 }
                                 else
                                 {
                                     // This is a local account with a forward address
-                                    if (accountList.IsLocalAddress(accountr.ForwardTo))
+                                    if (accountList.IsLocalAddress(recipientAccount.ForwardTo))
                                     {
-                                        var accountTo = accountList.FindAccountByEmailAddress(accountr.ForwardTo);
+                                        var accountTo = accountList.FindAccountByEmailAddress(recipientAccount.ForwardTo);
                                         if (accountTo is not null)
                                         {
                                             rcptTo.Add(accountTo);
                                             logger.LogDebug("Will be forwarding to local account {id}", accountTo.Id);
                                         }
-                                        else if (!accountr.KeepCopies)
+                                        else if (!recipientAccount.KeepCopies)
                                         {
                                             // No account has the forward address: the account keeps the message instead
-                                            rcptTo.Add(accountr);
+                                            rcptTo.Add(recipientAccount);
                                         }
                                     }
                                     else
                                     {
-                                        remoteRcptTo.Add(accountr.ForwardTo);
-                                        logger.LogDebug("Will be forwarding to remote address {address}", accountr.ForwardTo);
+                                        remoteRcptTo.Add(recipientAccount.ForwardTo);
+                                        logger.LogDebug("Will be forwarding to remote address {address}", recipientAccount.ForwardTo);
                                     }
                                     // If "Keep copies" is set, a copy is delivered
-                                    if (accountr.KeepCopies)
+                                    if (recipientAccount.KeepCopies)
                                     {
-                                        rcptTo.Add(accountr);
-                                        logger.LogDebug("Copy will be delivered to local account {id}", accountr.Id);
+                                        rcptTo.Add(recipientAccount);
+                                        logger.LogDebug("Copy will be delivered to local account {id}", recipientAccount.Id);
                                     }
                                 }
                                 SendLine("250 Recipient OK");
