@@ -350,7 +350,7 @@ namespace taldalio.services
             }
 
             string userDataPath = helpers.GetMailboxRoot(Account);
-            int threshold = userDataPath.Length;
+            int rootLength = userDataPath.Length;
             if (!string.IsNullOrEmpty(reference))
             {
                 userDataPath = CombineWithinRoot(userDataPath, SanitizeFolderName(reference));
@@ -363,7 +363,7 @@ namespace taldalio.services
             if (!string.IsNullOrEmpty(reference))
             {
                 folderName = userDataPath;
-                folderName = folderName[threshold..];
+                folderName = folderName[rootLength..];
                 if (subscribedOnly)
                 {
                     if (IsSubscribed(userDataPath))
@@ -380,7 +380,7 @@ namespace taldalio.services
             foreach (string directory in directories)
             {
                 folderName = directory;
-                folderName = folderName[threshold..];
+                folderName = folderName[rootLength..];
                 while (folderName.StartsWith('/'))
                 {
                     folderName = folderName[1..];

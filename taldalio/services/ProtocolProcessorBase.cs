@@ -427,9 +427,9 @@ public abstract class ProtocolProcessorBase : IProtocolProcessor
             // and never reaches the listener.
             Execute();
         }
-        catch (Exception ioe)
+        catch (Exception ex)
         {
-            logger.LogError("Error: {ProtocolType} {Id:d6} {Message}", this.ProtocolType, Id, StringUtils.GetExtendedExceptionMessage(ioe));
+            logger.LogError("Error: {ProtocolType} {Id:d6} {Message}", this.ProtocolType, Id, StringUtils.GetExtendedExceptionMessage(ex));
         }
         finally
         {
@@ -453,9 +453,9 @@ public abstract class ProtocolProcessorBase : IProtocolProcessor
                 logger.LogError("Current connection was not found in {ProtocolType} connections", this.ProtocolType);
             }
             logger.LogInformation("E Number of current {ProtocolType} connections: {TotalSmtp}", this.ProtocolType, connectionList.GetCount(this.ProtocolType));
-            foreach (var xconnection in connectionList.GetList(this.ProtocolType))
+            foreach (var connection in connectionList.GetList(this.ProtocolType))
             {
-                logger.LogDebug("Still active: {ProtocolType} - {id:d6} - {Span:f4}", xconnection.ProtocolType, xconnection.Id, xconnection.Span);
+                logger.LogDebug("Still active: {ProtocolType} - {id:d6} - {Span:f4}", connection.ProtocolType, connection.Id, connection.Span);
             }
         }
     }
