@@ -219,7 +219,7 @@ namespace taldalio.services
                 // including the space before the argument.
                 if (cmd.ToLower().StartsWith("auth plain"))
                 {
-                    // Translate to ASSL (AUTH=) PLAIN format
+                    // Translate to SASL (AUTH=) PLAIN format
                     cmd = "auth_plain" + cmd.Substring(10);
                 }
 
