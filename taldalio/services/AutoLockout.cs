@@ -53,7 +53,7 @@ public class AutoLockout : IAutoLockout
         }
     }
 
-    public bool HandleAutoLockout(string ipAddress, string category = "18", string comment = "Attempts to hack a password", bool report = true)
+    public bool HandleAutoLockout(string ipAddress, string category = LockReason.Attempts, string comment = "Attempts to hack a password", bool report = true)
     {
         if (!settings.Enable)
             return false;
@@ -121,12 +121,12 @@ public class AutoLockout : IAutoLockout
         }
     }
 
-    public async Task<List<LockedOutIpAddress>> GetLockedOutIpAddressesAsync(string? filer = null)
+    public async Task<List<LockedOutIpAddress>> GetLockedOutIpAddressesAsync(string? filter = null)
     {
         List<LockedOutIpAddress> list = new List<LockedOutIpAddress>();
         using var cmd = conn.CreateCommand();
         cmd.CommandText = "SELECT RecNo, IpAddress, FailedAt, LockedUntil FROM autolockout WHERE LockedUntil IS NOT NULL AND IpAddress LIKE '%' || @filter || '%' ORDER BY FailedAt DESC";
-        cmd.Parameters.AddWithValue("@filter", filer ?? string.Empty);
+        cmd.Parameters.AddWithValue("@filter", filter ?? string.Empty);
         using var reader = await cmd.ExecuteReaderAsync();
         while (await reader.ReadAsync())
         {

@@ -37,7 +37,7 @@ namespace taldalio.services
             IHelpers helpers,
             IImapUtils imapUtils,
             IAddressFilters addressFilters,
-            IMailHandler messages,
+            IMailHandler mailHandler,
             IAutoLockout autoLockout,
             ICertificate certificate,
             ISequenceParser sequenceParser,
@@ -51,7 +51,7 @@ namespace taldalio.services
             IOpenAIProcessor openAIProcessor,
             IConnectionStats connectionStats
             )
-            : base(logger, config, connections, helpers, addressFilters, messages, autoLockout, certificate, accountList, abSettings, options, services, saSettings, openAISettings, abuseIPDBHandler, openAIProcessor, connectionStats)
+            : base(logger, config, connections, helpers, addressFilters, mailHandler, autoLockout, certificate, accountList, abSettings, options, services, saSettings, openAISettings, abuseIPDBHandler, openAIProcessor, connectionStats)
         {
             ProtocolType = ServerProtocols.Imap;
             this.imapUtils = imapUtils;
@@ -136,8 +136,7 @@ namespace taldalio.services
                 capabilities.Insert(0, "STARTTLS");
             }
 
-            string str = "* CAPABILITY " + string.Join(" ", capabilities);
-            SendLine(str);
+            SendLine("* CAPABILITY " + string.Join(" ", capabilities));
             SendLineTag(imapCommand.Tag, "OK CAPABILITY completed");
         }
 
@@ -351,7 +350,7 @@ namespace taldalio.services
             }
 
             string userDataPath = helpers.GetMailboxRoot(Account);
-            int threshold = userDataPath.Length;
+            int rootLength = userDataPath.Length;
             if (!string.IsNullOrEmpty(reference))
             {
                 userDataPath = CombineWithinRoot(userDataPath, SanitizeFolderName(reference));
@@ -364,7 +363,7 @@ namespace taldalio.services
             if (!string.IsNullOrEmpty(reference))
             {
                 folderName = userDataPath;
-                folderName = folderName[threshold..];
+                folderName = folderName[rootLength..];
                 if (subscribedOnly)
                 {
                     if (IsSubscribed(userDataPath))
@@ -381,7 +380,7 @@ namespace taldalio.services
             foreach (string directory in directories)
             {
                 folderName = directory;
-                folderName = folderName[threshold..];
+                folderName = folderName[rootLength..];
                 while (folderName.StartsWith('/'))
                 {
                     folderName = folderName[1..];
@@ -490,7 +489,7 @@ namespace taldalio.services
             }
         }
 
-        private void ProcessUnsibsribeCommand(ImapCommand imapCommand)
+        private void ProcessUnsubscribeCommand(ImapCommand imapCommand)
         {
             if (!RequireLoginAndFolder(imapCommand, false))
             {
@@ -809,7 +808,7 @@ namespace taldalio.services
             {
                 IEnumerable<ImapProtocolProcessor> processors = connectionList.GetMatchingImapProcessors(Account, CurrentFolder);
                 logger.LogDebug("Found {count} matching imap connections", processors.Count() - 1);
-                foreach (ImapProtocolProcessor proc in processors.Cast<ImapProtocolProcessor>())
+                foreach (ImapProtocolProcessor proc in processors)
                 {
                     if (proc != this)
                     {
@@ -1605,17 +1604,15 @@ namespace taldalio.services
                     throw new Exception("Invalid arguments");
                 }
 
-                string message = literal;
                 int uidValidity = mailHandler.GetUidlValidity(Account, folderName);
                 int uid = mailHandler.GetUidNext(Account, folderName);
-                string uidl = mailHandler.DeliverMailToMailboxAsync(Account, folderName, message, "").Result;
+                string uidl = mailHandler.DeliverMailToMailboxAsync(Account, folderName, literal, "").Result;
                 if (flags.Count > 0)
                 {
                     mailHandler.SetTheFlags(Account, folderName, flags.ToArray(), "UIDL='" + uidl + "'", true);
                 }
 
-                string hs = $"[APPENDUID {uidValidity} {uid}]";
-                SendLineTag(imapCommand.Tag, "OK " + hs + " APPEND completed");
+                SendLineTag(imapCommand.Tag, $"OK [APPENDUID {uidValidity} {uid}] APPEND completed");
                 SendStatusChange($"* {mailHandler.GetCountOfMessages(Account, folderName)} EXISTS");
             }
             catch (Exception ex)
@@ -1976,7 +1973,7 @@ namespace taldalio.services
                             ProcessSubscribeCommand(imapCommand);
                             break;
                         case "unsubscribe":
-                            ProcessUnsibsribeCommand(imapCommand);
+                            ProcessUnsubscribeCommand(imapCommand);
                             break;
                         case "create":
                             ProcessCreateCommand(imapCommand);

@@ -201,9 +201,7 @@ namespace taldalio.services
             {
                 if (item.StartsWith(itemName, StringComparison.CurrentCultureIgnoreCase))
                 {
-                    string result = item;
-                    result = result[itemName.Length..];
-                    return result.Trim();
+                    return item[itemName.Length..].Trim();
                 }
             }
             return "";
@@ -426,8 +424,7 @@ namespace taldalio.services
                     {
                         try
                         {
-                            string value = argument;
-                            return Convert.ToInt64(value[5..]);
+                            return Convert.ToInt64(argument[5..]);
                         }
                         catch
                         {
@@ -466,7 +463,7 @@ namespace taldalio.services
             {
                 IEnumerable<ImapProtocolProcessor> list = connectionList.GetMatchingImapProcessors(account, folder);
                 logger.LogDebug("Found {count} matching imap connections", list.Count());
-                foreach (var item in list.Cast<ImapProtocolProcessor>())
+                foreach (var item in list)
                 {
                     logger.LogDebug("Sending status change to imap connection {id:6}", item.Id);
                     item.ProcessStatusChange($"* {mailHandler.GetCountOfMessages(account, "INBOX")} EXISTS");
@@ -538,10 +535,8 @@ namespace taldalio.services
                         {
                             heloParameter = cmd.Arguments[0];
                         }
-                        var s1 = "250-AUTH=PLAIN LOGIN";
-                        var s2 = "250-AUTH PLAIN LOGIN";
-                        SendLine(s1);
-                        SendLine(s2);
+                        SendLine("250-AUTH=PLAIN LOGIN");
+                        SendLine("250-AUTH PLAIN LOGIN");
                         if (certificate.Cert is not null && !IsSecure && !startTlsActive)
                         {
                             SendLine("250-STARTTLS");
@@ -601,8 +596,8 @@ namespace taldalio.services
                         }
                         break;
                     case "auth_plain":
-                        string user2;
-                        string passw2;
+                        string plainUser;
+                        string plainPassword;
                         string encodedPlain;
                         if (cmd.Arguments.Count == 0)
                         {
@@ -613,17 +608,17 @@ namespace taldalio.services
                         {
                             encodedPlain = cmd.Arguments[0];
                         }
-                        GetAuthPlainUserNamePassword(encodedPlain, out user2, out passw2);
-                        Account = accountList.AuthenticateAccount(user2, passw2);
+                        GetAuthPlainUserNamePassword(encodedPlain, out plainUser, out plainPassword);
+                        Account = accountList.AuthenticateAccount(plainUser, plainPassword);
                         if (Account is not null)
                         {
                             SendLine("235 Authentication successful");
-                            logger.LogInformation("User {AccountId}/{GroupId} has been logged in as {UserName}", Account.Id, Account.ParentGroupId, user2);
+                            logger.LogInformation("User {AccountId}/{GroupId} has been logged in as {UserName}", Account.Id, Account.ParentGroupId, plainUser);
                         }
                         else
                         {
                             SendLine("535 Authentication failed");
-                            logger.LogInformation("Authentication failed {UserName}", user2);
+                            logger.LogInformation("Authentication failed {UserName}", plainUser);
                             if (autoLockout.HandleAutoLockout(Peer, LockReason.Attempts, "Attempts to hack a password", true))
                             {
                                 quitCommandReceived = true;
@@ -682,42 +677,42 @@ namespace taldalio.services
                         if (cmd.Arguments.Count > 0)
                         {
                             var email = PickAddress(cmd.Arguments[0]);
-                            var accountr = accountList.FindAccountByEmailAddress(email);
-                            if (accountr is not null)
+                            var recipientAccount = accountList.FindAccountByEmailAddress(email);
+                            if (recipientAccount is not null)
                             {
                                 // This is a local account
-                                if (string.IsNullOrEmpty(accountr.ForwardTo))
+                                if (string.IsNullOrEmpty(recipientAccount.ForwardTo))
                                 {
-                                    rcptTo.Add(accountr);
-                                    logger.LogDebug("Local recipient {id} ", accountr.Id);
+                                    rcptTo.Add(recipientAccount);
+                                    logger.LogDebug("Local recipient {id} ", recipientAccount.Id);
                                 }
                                 else
                                 {
                                     // This is a local account with a forward address
-                                    if (accountList.IsLocalAddress(accountr.ForwardTo))
+                                    if (accountList.IsLocalAddress(recipientAccount.ForwardTo))
                                     {
-                                        var accountTo = accountList.FindAccountByEmailAddress(accountr.ForwardTo);
+                                        var accountTo = accountList.FindAccountByEmailAddress(recipientAccount.ForwardTo);
                                         if (accountTo is not null)
                                         {
                                             rcptTo.Add(accountTo);
                                             logger.LogDebug("Will be forwarding to local account {id}", accountTo.Id);
                                         }
-                                        else if (!accountr.KeepCopies)
+                                        else if (!recipientAccount.KeepCopies)
                                         {
                                             // No account has the forward address: the account keeps the message instead
-                                            rcptTo.Add(accountr);
+                                            rcptTo.Add(recipientAccount);
                                         }
                                     }
                                     else
                                     {
-                                        remoteRcptTo.Add(accountr.ForwardTo);
-                                        logger.LogDebug("Will be forwarding to remote address {address}", accountr.ForwardTo);
+                                        remoteRcptTo.Add(recipientAccount.ForwardTo);
+                                        logger.LogDebug("Will be forwarding to remote address {address}", recipientAccount.ForwardTo);
                                     }
                                     // If "Keep copies" is set, a copy is delivered
-                                    if (accountr.KeepCopies)
+                                    if (recipientAccount.KeepCopies)
                                     {
-                                        rcptTo.Add(accountr);
-                                        logger.LogDebug("Copy will be delivered to local account {id}", accountr.Id);
+                                        rcptTo.Add(recipientAccount);
+                                        logger.LogDebug("Copy will be delivered to local account {id}", recipientAccount.Id);
                                     }
                                 }
                                 SendLine("250 Recipient OK");
@@ -806,7 +801,7 @@ namespace taldalio.services
                             break;
                         }
                         WriteToLog($"Received {msgData.Length} bytes");
-                        if (msgData.Length < 20 && string.Compare(msgData.ToString().Trim().Replace(".", ""), "QUIT", true) == 0)
+                        if (msgData.Length < 20 && string.Compare(msgData.Trim().Replace(".", ""), "QUIT", true) == 0)
                         {
                             SendLine("550 Message contains single word \"QUIT\". Rejecting.");
                             autoLockout.HandleAutoLockout(Peer, LockReason.InvalidContent, "Invalid message body", true);
