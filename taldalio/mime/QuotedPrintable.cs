@@ -58,7 +58,7 @@ namespace taldalio.mime
 			StringBuilder sb = new StringBuilder(buf.Length);
 			foreach(byte b in buf)
 			{
-				if(b > 0x7F || b == (byte)'=')  //> 127 or '='
+				if(b > 0x7F || b == '=')  //> 127 or '='
 				{
 					// "{0:X}" has no padding, but only bytes of 0x3D and up reach this line, so
 					// the hex always has two digits.
@@ -80,13 +80,13 @@ namespace taldalio.mime
 			ArrayList bytes = new ArrayList();
 			for(int i=0;i<buf.Length;)
 			{
-				byte b = (byte)buf[i];
-				if(b == (byte)'=' && i + 1 < buf.Length && buf[i + 1] == (byte)'\n')
+				byte b = buf[i];
+				if(b == '=' && i + 1 < buf.Length && buf[i + 1] == '\n')
 				{
 					// A soft line break ending in a bare LF adds no byte either.
 					i += 2;
 				}
-				else if(b == (byte)'=' && i + 2 < buf.Length)
+				else if(b == '=' && i + 2 < buf.Length)
 				{
 					string s = "";
 					i++;
