@@ -44,8 +44,8 @@ namespace taldalio.mime
 			{
 				// "X" gives two digits for 128 to 255, so each code is exactly "=XX".
 				string hex = "=" + i.ToString("X");
-				string ff = new string((char)i,1);
-				tmp = tmp.Replace(ff,hex);
+				string oneChar = new string((char)i,1);
+				tmp = tmp.Replace(oneChar,hex);
 			}
 			return QuotedPrintable.WrapText(tmp,70);
 		}
@@ -140,9 +140,9 @@ namespace taldalio.mime
 					continue;
 				string up = "=" + i.ToString("X2");
 				string low = "=" + i.ToString("x2");
-				string ff = new string((char)i,1);
-				x = x.Replace(low,ff);
-				x = x.Replace(up,ff);
+				string oneChar = new string((char)i,1);
+				x = x.Replace(low,oneChar);
+				x = x.Replace(up,oneChar);
 			}
 			x = x.Replace("=2E", ".");
             x = x.Replace("=2e", ".");
