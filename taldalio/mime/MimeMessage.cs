@@ -124,14 +124,14 @@ namespace taldalio.mime {
         public void Read(TextReader sr) {
 
             String boundary = "";
-            bool decodedRequired = false;
-            bool moreRequired = false;
+            bool lastPart = false;
+            bool eos = false;
 
-            Content.Read(sr, boundary, ref decodedRequired, ref moreRequired);
+            Content.Read(sr, boundary, ref lastPart, ref eos);
 
             if ( !Content.ReadOnlyHeaders )
             {
-                if (!moreRequired)
+                if (!eos)
                 {
                     // just discard end of line
                     String line;
