@@ -146,14 +146,14 @@ namespace taldalio.mime {
         }
 
         public void Write(string fileName) {
-            using (FileStream rede = new FileStream(fileName, FileMode.Create, FileAccess.Write)) {
-                Write(rede);
+            using (FileStream fs = new FileStream(fileName, FileMode.Create, FileAccess.Write)) {
+                Write(fs);
             }
         }
 
         public void Read(string fileName) {
-            using (FileStream rede = new FileStream(fileName, FileMode.Open, FileAccess.Read)) {
-                Read(rede);
+            using (FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read)) {
+                Read(fs);
             }
         }
 
