@@ -295,21 +295,21 @@ namespace taldalio.mime {
 
                 if (item == null) break;
 
-                string extType = item.FileName;
-                if (extType == "" || Path.GetExtension(extType) == "") {
-                    extType = MakeCidFileName(cid, item.ContentType);
+                string cidFileName = item.FileName;
+                if (cidFileName == "" || Path.GetExtension(cidFileName) == "") {
+                    cidFileName = MakeCidFileName(cid, item.ContentType);
                 }
-                extType = EnsureNameValidity(extType);
+                cidFileName = EnsureNameValidity(cidFileName);
 
                 if (!Directory.Exists(attDirName)) {
                     Directory.CreateDirectory(attDirName);
                 }
 
-                string fileName = attDirName + extType;
+                string fileName = attDirName + cidFileName;
                 item.SaveContentStream(fileName);
 
                 string cidPrefix = str.Substring(pos + 1, 4);
-                str = str.Replace(cidPrefix + cid, attPart + extType);
+                str = str.Replace(cidPrefix + cid, attPart + cidFileName);
                 processed = true;
             }
 
