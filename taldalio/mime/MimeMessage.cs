@@ -378,12 +378,12 @@ namespace taldalio.mime {
                 sb.Remove(0, 1);
                 sb.Insert(0, "No");
             }
-            string test = sb.ToString();
+            string result = sb.ToString();
 
-            int myPos = test.LastIndexOfAny(new char[] { '\\', '/' });
-            if (myPos > -1) test = test.Substring(myPos + 1);
+            int lastSlash = result.LastIndexOfAny(new char[] { '\\', '/' });
+            if (lastSlash > -1) result = result.Substring(lastSlash + 1);
 
-            return test;
+            return result;
         }
 
         static String NormalizePath(String folderName, bool fileName = false) {
