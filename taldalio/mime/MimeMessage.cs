@@ -386,13 +386,13 @@ namespace taldalio.mime {
             return result;
         }
 
-        static String NormalizePath(String folderName, bool fileName = false) {
-            String normalized = folderName.Replace("\\", "/");
+        static String NormalizePath(String path, bool isFileName = false) {
+            String normalized = path.Replace("\\", "/");
             while (normalized.Contains("//")) {
                 normalized = normalized.Replace("//", "/");
             }
 
-            if (!fileName && !normalized.EndsWith("/"))
+            if (!isFileName && !normalized.EndsWith("/"))
                 normalized = normalized + "/";
 
             return normalized;
