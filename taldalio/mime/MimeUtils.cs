@@ -159,10 +159,10 @@ namespace taldalio.mime
                 else if (tz1 == "PDT")
                     tz1 = "-0700";
 
-                // Despite its name, firstPlus is true for a leading '-'. Negative zones therefore
+                // firstMinus is true for a leading '-'. Negative zones therefore
                 // come out positive and the rest negative, so "-0700" gives +7 and +0, which moves
                 // the time toward UTC.
-                bool firstPlus = (tz1[0] == '-');
+                bool firstMinus = (tz1[0] == '-');
 
                 // 0500
                 if (tz1[0] == '-' || tz1[0] == '+')
@@ -176,7 +176,7 @@ namespace taldalio.mime
                 hours = Convert.ToInt32(tz1.Substring(0, 2));
                 mins = Convert.ToInt32(tz1.Substring(2));
 
-                if (!firstPlus)
+                if (!firstMinus)
                 {
                     hours = -hours;
                     mins = -mins;
