@@ -418,14 +418,14 @@ namespace taldalio.mime
         /// </summary>
         private static string PrepareText(string s)
         {
-            string[] words = s.Split(new string[] { "\r\n" }, StringSplitOptions.None);
+            string[] lines = s.Split(new string[] { "\r\n" }, StringSplitOptions.None);
             StringBuilder sb = new StringBuilder();
-            foreach (string word in words)
+            foreach (string line in lines)
             {
-                if (word == "")
+                if (line == "")
                     sb.Append("&&**&&");
                 else
-                    sb.Append(" " + word);
+                    sb.Append(" " + line);
             }
             // A marker followed by text turns into a double line break. Markers left over, such as
             // a run of blank lines, are dropped.
