@@ -445,20 +445,20 @@ namespace taldalio.mime
                 text = s;
 
             string result;
-            ArrayList toa = new ArrayList();
-            bool farAway;
+            ArrayList lines = new ArrayList();
+            bool isLastLine;
 
             do
             {
-                farAway = text.Length < pos;
-                if (!farAway)
+                isLastLine = text.Length < pos;
+                if (!isLastLine)
                 {
                     int firstOne = text.IndexOf("\r\n");
                     // An existing line break within the width is used as it is.
                     if (firstOne != -1 && firstOne <= pos)
                     {
                         result = text.Substring(0, firstOne);
-                        toa.Add(result.Trim());
+                        lines.Add(result.Trim());
                         text = text.Substring(firstOne + 2);
                     }
                     else
@@ -469,54 +469,54 @@ namespace taldalio.mime
                         // pos up to the next space or line break.
                         if (firstOne == -1)
                         {
-                            int groan = text.IndexOf(" ");
-                            int duh = text.IndexOf("\r\n");
-                            if (groan == -1)
-                                groan = int.MaxValue;
-                            if (duh == -1)
-                                duh = int.MaxValue;
+                            int nextSpace = text.IndexOf(" ");
+                            int nextBreak = text.IndexOf("\r\n");
+                            if (nextSpace == -1)
+                                nextSpace = int.MaxValue;
+                            if (nextBreak == -1)
+                                nextBreak = int.MaxValue;
                             // If there is neither a space nor a break, both values are
                             // int.MaxValue, so the rest of the text becomes the last line.
-                            if (groan < duh)
+                            if (nextSpace < nextBreak)
                             {
-                                result = text.Substring(0, groan);
-                                toa.Add(result.Trim());
-                                text = text.Substring(groan + 1);
+                                result = text.Substring(0, nextSpace);
+                                lines.Add(result.Trim());
+                                text = text.Substring(nextSpace + 1);
                             }
-                            else if (groan > duh)
+                            else if (nextSpace > nextBreak)
                             {
-                                result = text.Substring(0, duh);
-                                toa.Add(result.Trim());
-                                text = text.Substring(duh + 2);
+                                result = text.Substring(0, nextBreak);
+                                lines.Add(result.Trim());
+                                text = text.Substring(nextBreak + 2);
                             }
                             else
                             {
                                 result = text;
-                                toa.Add(result.Trim());
+                                lines.Add(result.Trim());
                                 text = "";
                             }
                         }
                         else
                         {
                             // The trailing space stays on the line and is not trimmed.
-                            toa.Add(text.Substring(0, firstOne + 1));
+                            lines.Add(text.Substring(0, firstOne + 1));
                             text = text.Substring(firstOne + 1);
                         }
                     }
                 }
                 else
-                    toa.Add(text);
-            } while (!farAway);
+                    lines.Add(text);
+            } while (!isLastLine);
 
             string x = "";
-            for (int i = 0; i < toa.Count; i++)
+            for (int i = 0; i < lines.Count; i++)
             {
-                if (toa[i] != null)
+                if (lines[i] != null)
                 {
-                    if (i < toa.Count - 1)
-                        x += toa[i] + "\r\n";
+                    if (i < lines.Count - 1)
+                        x += lines[i] + "\r\n";
                     else
-                        x += toa[i]?.ToString() ?? "";
+                        x += lines[i]?.ToString() ?? "";
                 }
             }
 
