@@ -547,15 +547,15 @@ namespace taldalio.mime
                     }
                     else if (msgBody.ToLower().IndexOf("http://") > -1)
                     {
-                        string dub = PickStringAroundPosition(msgBody.IndexOf("http://", StringComparison.OrdinalIgnoreCase), msgBody);
-                        holder.Add(dub);
-                        msgBody = msgBody.Replace(dub, String.Format("___{0:d3}___", holder.Count - 1));
+                        string link = PickStringAroundPosition(msgBody.IndexOf("http://", StringComparison.OrdinalIgnoreCase), msgBody);
+                        holder.Add(link);
+                        msgBody = msgBody.Replace(link, String.Format("___{0:d3}___", holder.Count - 1));
                     }
                     else if (msgBody.ToLower().IndexOf("www") > -1)
                     {
-                        string ts = PickStringAroundPosition(msgBody.IndexOf("www", StringComparison.OrdinalIgnoreCase), msgBody);
-                        holder.Add(ts);
-                        msgBody = msgBody.Replace(ts, String.Format("___{0:d3}___", holder.Count - 1));
+                        string link = PickStringAroundPosition(msgBody.IndexOf("www", StringComparison.OrdinalIgnoreCase), msgBody);
+                        holder.Add(link);
+                        msgBody = msgBody.Replace(link, String.Format("___{0:d3}___", holder.Count - 1));
                     }
                     else
                         end = true;
