@@ -648,10 +648,9 @@ namespace taldalio.mime
         /// </summary>
         private static bool ContainsHighChars(string str)	// above ascii z
         {
-            string s0 = str;
-            for (int i = 0; i < s0.Length; i++)
+            for (int i = 0; i < str.Length; i++)
             {
-                if (s0[i] > 'z')
+                if (str[i] > 'z')
                     return true;
             }
             return false;
@@ -659,10 +658,9 @@ namespace taldalio.mime
 
         private static bool ContainsUnicodeChars(string str)	// above ascii 255
         {
-            string s0 = str;
-            for (int i = 0; i < s0.Length; i++)
+            for (int i = 0; i < str.Length; i++)
             {
-                if (s0[i] > 255)
+                if (str[i] > 255)
                     return true;
             }
             return false;
