@@ -738,7 +738,7 @@ namespace taldalio.mime
             {
                 // A segment before the first '=' is literal only when the text does not begin with
                 // '='.
-                bool startsWithDem = ss[2].StartsWith("=");
+                bool startsWithEquals = ss[2].StartsWith("=");
                 string[] strings = ss[2].Split(new char[] { '=' });
                 if (strings.Length > 1)
                 {
@@ -748,7 +748,7 @@ namespace taldalio.mime
                         string s = strings[i];
                         if (s != "")
                         {
-                            if (i == 0 && !startsWithDem)
+                            if (i == 0 && !startsWithEquals)
                             {
                                 //only first characters are not quoted, others are ALWAYS quoted
                                 string sq = s;
