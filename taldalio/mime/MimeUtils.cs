@@ -751,10 +751,9 @@ namespace taldalio.mime
                             if (i == 0 && !startsWithEquals)
                             {
                                 //only first characters are not quoted, others are ALWAYS quoted
-                                string sq = s;
-                                for (int x = 0; x < sq.Length; x++)
+                                for (int x = 0; x < s.Length; x++)
                                 {
-                                    char c = sq[x];
+                                    char c = s[x];
                                     bAll.Add((byte)c);
                                 }
                             }
