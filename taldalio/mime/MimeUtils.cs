@@ -822,11 +822,11 @@ namespace taldalio.mime
                 str = str.Replace("?q?=", "XXXX");
                 int last = str.Substring(first).IndexOf("?=");
                 str = str.Replace("XXXX", "?Q?=");
-                string x0 = str.Substring(first + 2, last - 2);
-                string x1 = str.Substring(first, last + 2);
-                string x2 = DecodeString(x0);
+                string innerText = str.Substring(first + 2, last - 2);
+                string encodedWord = str.Substring(first, last + 2);
+                string decodedWord = DecodeString(innerText);
                 // Every copy of the same encoded word is replaced at once.
-                str = str.Replace(x1, x2);
+                str = str.Replace(encodedWord, decodedWord);
             }
             return str;
         }
