@@ -303,8 +303,7 @@ namespace taldalio.mime
 				// The loop stops only after a read returns 0, so the output always ends with one
 				// empty line.
 				count = contentStream.Read(buffer, 0, 57);
-				string tmp = Convert.ToBase64String(buffer , 0, count);
-				sw.WriteLine(tmp);
+				sw.WriteLine(Convert.ToBase64String(buffer , 0, count));
 			}while(count != 0);
 		}
 
