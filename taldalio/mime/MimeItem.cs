@@ -187,14 +187,14 @@ namespace taldalio.mime
 			string s1 = "";
 			StringReader sr = new(s);
 			using(sr) {
-				string s2 = "";
+				string base64 = "";
 				do {
 					s1 = sr.ReadLine();
 					if(s1 != null)
-						s2 += s1;
+						base64 += s1;
 				}while(s1 != null);
 				
-				s1 = Encoding.GetEncoding(CharSet).GetString(Convert.FromBase64String(s2));
+				s1 = Encoding.GetEncoding(CharSet).GetString(Convert.FromBase64String(base64));
 			}
 					
 			return s1;
