@@ -62,19 +62,19 @@ namespace taldalio.mime
 					{
 						// With a space but no brackets, whichever side holds the '@' is the
 						// address: "a@b Bob" and "Bob a@b" both give email "a@b", name "Bob".
-						int atChar = str.IndexOf('@');
-						if (atChar > -1)
+						int atPos = str.IndexOf('@');
+						if (atPos > -1)
 						{
-							int sP = str.IndexOf(' ');
-							if (sP > atChar)
+							int spacePos = str.IndexOf(' ');
+							if (spacePos > atPos)
 							{
-								email = str[..sP].Trim();
-								name = str[sP..].Trim();
+								email = str[..spacePos].Trim();
+								name = str[spacePos..].Trim();
 							}
 							else
 							{
-								email = str[sP..].Trim();
-								name = str[..sP].Trim();
+								email = str[spacePos..].Trim();
+								name = str[..spacePos].Trim();
 							}
 						}
 						else
