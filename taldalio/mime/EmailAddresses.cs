@@ -56,8 +56,7 @@ namespace taldalio.mime
 			string[] allAddr = stb.ToString().Split(',');
 			foreach (string s in allAddr)
 			{
-				EmailAddress e = new(s.Replace('\0', ',').Trim());
-				Add(e);
+				Add(new EmailAddress(s.Replace('\0', ',').Trim()));
 			}
 		}
 		public void Parse(string str, string charSet, MimeEncoding mimeEncoding)
