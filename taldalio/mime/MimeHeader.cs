@@ -68,18 +68,18 @@ namespace taldalio.mime
 				return;
 			}
 			FieldName = str[..p].Trim();
-			string tmp = str[(p + 1)..].Trim();
-			int p2 = tmp.IndexOf(';');
+			string valueAndParams = str[(p + 1)..].Trim();
+			int p2 = valueAndParams.IndexOf(';');
 			if (p2 < 0)
 			{
-				FieldValue = tmp;
+				FieldValue = valueAndParams;
 				return;
 			}
 
 
-			FieldValue = tmp[..p2].Trim();
+			FieldValue = valueAndParams[..p2].Trim();
 			// Splitting on every ';' means a quoted parameter value that holds a ';' is cut apart.
-			string[] allParams = tmp[(p2 + 1)..].Trim().Split(';', StringSplitOptions.RemoveEmptyEntries);
+			string[] allParams = valueAndParams[(p2 + 1)..].Trim().Split(';', StringSplitOptions.RemoveEmptyEntries);
 			foreach (string curParam in allParams)
 			{
 				string curParameter = curParam.Trim();
@@ -89,7 +89,7 @@ namespace taldalio.mime
 				if (p == -1)
 				{
 					Parameters.Clear();
-					FieldValue = tmp.Trim();
+					FieldValue = valueAndParams.Trim();
 					break;
 				}
 				string head = curParameter[..p].Trim();
