@@ -353,7 +353,7 @@ namespace taldalio.mime
 		/// After you got the email structure you can generate plain text rfc 822 compliant
 		/// email sream again.
 		/// </summary>
-		/// <param name="tr">Stream to read from</param>
+		/// <param name="sr">Stream to read from</param>
 		/// <param name="endBoundary">End whit this boundary</param>
 		/// <param name="lastPart">Is this last part, set this to true if end boundary is the last one, if it is only part boundary then this is not last part</param>
 		/// <param name="eos">End of stream reached</param>
