@@ -187,14 +187,14 @@ namespace taldalio.mime
 			string s1 = "";
 			StringReader sr = new(s);
 			using(sr) {
-				string s2 = "";
+				string base64 = "";
 				do {
 					s1 = sr.ReadLine();
 					if(s1 != null)
-						s2 += s1;
+						base64 += s1;
 				}while(s1 != null);
 				
-				s1 = Encoding.GetEncoding(CharSet).GetString(Convert.FromBase64String(s2));
+				s1 = Encoding.GetEncoding(CharSet).GetString(Convert.FromBase64String(base64));
 			}
 					
 			return s1;
@@ -303,8 +303,7 @@ namespace taldalio.mime
 				// The loop stops only after a read returns 0, so the output always ends with one
 				// empty line.
 				count = contentStream.Read(buffer, 0, 57);
-				string tmp = Convert.ToBase64String(buffer , 0, count);
-				sw.WriteLine(tmp);
+				sw.WriteLine(Convert.ToBase64String(buffer , 0, count));
 			}while(count != 0);
 		}
 
@@ -354,7 +353,7 @@ namespace taldalio.mime
 		/// After you got the email structure you can generate plain text rfc 822 compliant
 		/// email sream again.
 		/// </summary>
-		/// <param name="tr">Stream to read from</param>
+		/// <param name="sr">Stream to read from</param>
 		/// <param name="endBoundary">End whit this boundary</param>
 		/// <param name="lastPart">Is this last part, set this to true if end boundary is the last one, if it is only part boundary then this is not last part</param>
 		/// <param name="eos">End of stream reached</param>

@@ -124,14 +124,14 @@ namespace taldalio.mime {
         public void Read(TextReader sr) {
 
             String boundary = "";
-            bool decodedRequired = false;
-            bool moreRequired = false;
+            bool lastPart = false;
+            bool eos = false;
 
-            Content.Read(sr, boundary, ref decodedRequired, ref moreRequired);
+            Content.Read(sr, boundary, ref lastPart, ref eos);
 
             if ( !Content.ReadOnlyHeaders )
             {
-                if (!moreRequired)
+                if (!eos)
                 {
                     // just discard end of line
                     String line;
@@ -146,14 +146,14 @@ namespace taldalio.mime {
         }
 
         public void Write(string fileName) {
-            using (FileStream rede = new FileStream(fileName, FileMode.Create, FileAccess.Write)) {
-                Write(rede);
+            using (FileStream fs = new FileStream(fileName, FileMode.Create, FileAccess.Write)) {
+                Write(fs);
             }
         }
 
         public void Read(string fileName) {
-            using (FileStream rede = new FileStream(fileName, FileMode.Open, FileAccess.Read)) {
-                Read(rede);
+            using (FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read)) {
+                Read(fs);
             }
         }
 
@@ -295,21 +295,21 @@ namespace taldalio.mime {
 
                 if (item == null) break;
 
-                string extType = item.FileName;
-                if (extType == "" || Path.GetExtension(extType) == "") {
-                    extType = MakeCidFileName(cid, item.ContentType);
+                string cidFileName = item.FileName;
+                if (cidFileName == "" || Path.GetExtension(cidFileName) == "") {
+                    cidFileName = MakeCidFileName(cid, item.ContentType);
                 }
-                extType = EnsureNameValidity(extType);
+                cidFileName = EnsureNameValidity(cidFileName);
 
                 if (!Directory.Exists(attDirName)) {
                     Directory.CreateDirectory(attDirName);
                 }
 
-                string fileName = attDirName + extType;
+                string fileName = attDirName + cidFileName;
                 item.SaveContentStream(fileName);
 
                 string cidPrefix = str.Substring(pos + 1, 4);
-                str = str.Replace(cidPrefix + cid, attPart + extType);
+                str = str.Replace(cidPrefix + cid, attPart + cidFileName);
                 processed = true;
             }
 
@@ -378,21 +378,21 @@ namespace taldalio.mime {
                 sb.Remove(0, 1);
                 sb.Insert(0, "No");
             }
-            string test = sb.ToString();
+            string result = sb.ToString();
 
-            int myPos = test.LastIndexOfAny(new char[] { '\\', '/' });
-            if (myPos > -1) test = test.Substring(myPos + 1);
+            int lastSlash = result.LastIndexOfAny(new char[] { '\\', '/' });
+            if (lastSlash > -1) result = result.Substring(lastSlash + 1);
 
-            return test;
+            return result;
         }
 
-        static String NormalizePath(String folderName, bool fileName = false) {
-            String normalized = folderName.Replace("\\", "/");
+        static String NormalizePath(String path, bool isFileName = false) {
+            String normalized = path.Replace("\\", "/");
             while (normalized.Contains("//")) {
                 normalized = normalized.Replace("//", "/");
             }
 
-            if (!fileName && !normalized.EndsWith("/"))
+            if (!isFileName && !normalized.EndsWith("/"))
                 normalized = normalized + "/";
 
             return normalized;

@@ -159,10 +159,10 @@ namespace taldalio.mime
                 else if (tz1 == "PDT")
                     tz1 = "-0700";
 
-                // Despite its name, firstPlus is true for a leading '-'. Negative zones therefore
+                // firstMinus is true for a leading '-'. Negative zones therefore
                 // come out positive and the rest negative, so "-0700" gives +7 and +0, which moves
                 // the time toward UTC.
-                bool firstPlus = (tz1[0] == '-');
+                bool firstMinus = (tz1[0] == '-');
 
                 // 0500
                 if (tz1[0] == '-' || tz1[0] == '+')
@@ -176,7 +176,7 @@ namespace taldalio.mime
                 hours = Convert.ToInt32(tz1.Substring(0, 2));
                 mins = Convert.ToInt32(tz1.Substring(2));
 
-                if (!firstPlus)
+                if (!firstMinus)
                 {
                     hours = -hours;
                     mins = -mins;
@@ -418,14 +418,14 @@ namespace taldalio.mime
         /// </summary>
         private static string PrepareText(string s)
         {
-            string[] words = s.Split(new string[] { "\r\n" }, StringSplitOptions.None);
+            string[] lines = s.Split(new string[] { "\r\n" }, StringSplitOptions.None);
             StringBuilder sb = new StringBuilder();
-            foreach (string word in words)
+            foreach (string line in lines)
             {
-                if (word == "")
+                if (line == "")
                     sb.Append("&&**&&");
                 else
-                    sb.Append(" " + word);
+                    sb.Append(" " + line);
             }
             // A marker followed by text turns into a double line break. Markers left over, such as
             // a run of blank lines, are dropped.
@@ -445,20 +445,20 @@ namespace taldalio.mime
                 text = s;
 
             string result;
-            ArrayList toa = new ArrayList();
-            bool farAway;
+            ArrayList lines = new ArrayList();
+            bool isLastLine;
 
             do
             {
-                farAway = text.Length < pos;
-                if (!farAway)
+                isLastLine = text.Length < pos;
+                if (!isLastLine)
                 {
                     int firstOne = text.IndexOf("\r\n");
                     // An existing line break within the width is used as it is.
                     if (firstOne != -1 && firstOne <= pos)
                     {
                         result = text.Substring(0, firstOne);
-                        toa.Add(result.Trim());
+                        lines.Add(result.Trim());
                         text = text.Substring(firstOne + 2);
                     }
                     else
@@ -469,54 +469,54 @@ namespace taldalio.mime
                         // pos up to the next space or line break.
                         if (firstOne == -1)
                         {
-                            int groan = text.IndexOf(" ");
-                            int duh = text.IndexOf("\r\n");
-                            if (groan == -1)
-                                groan = int.MaxValue;
-                            if (duh == -1)
-                                duh = int.MaxValue;
+                            int nextSpace = text.IndexOf(" ");
+                            int nextBreak = text.IndexOf("\r\n");
+                            if (nextSpace == -1)
+                                nextSpace = int.MaxValue;
+                            if (nextBreak == -1)
+                                nextBreak = int.MaxValue;
                             // If there is neither a space nor a break, both values are
                             // int.MaxValue, so the rest of the text becomes the last line.
-                            if (groan < duh)
+                            if (nextSpace < nextBreak)
                             {
-                                result = text.Substring(0, groan);
-                                toa.Add(result.Trim());
-                                text = text.Substring(groan + 1);
+                                result = text.Substring(0, nextSpace);
+                                lines.Add(result.Trim());
+                                text = text.Substring(nextSpace + 1);
                             }
-                            else if (groan > duh)
+                            else if (nextSpace > nextBreak)
                             {
-                                result = text.Substring(0, duh);
-                                toa.Add(result.Trim());
-                                text = text.Substring(duh + 2);
+                                result = text.Substring(0, nextBreak);
+                                lines.Add(result.Trim());
+                                text = text.Substring(nextBreak + 2);
                             }
                             else
                             {
                                 result = text;
-                                toa.Add(result.Trim());
+                                lines.Add(result.Trim());
                                 text = "";
                             }
                         }
                         else
                         {
                             // The trailing space stays on the line and is not trimmed.
-                            toa.Add(text.Substring(0, firstOne + 1));
+                            lines.Add(text.Substring(0, firstOne + 1));
                             text = text.Substring(firstOne + 1);
                         }
                     }
                 }
                 else
-                    toa.Add(text);
-            } while (!farAway);
+                    lines.Add(text);
+            } while (!isLastLine);
 
             string x = "";
-            for (int i = 0; i < toa.Count; i++)
+            for (int i = 0; i < lines.Count; i++)
             {
-                if (toa[i] != null)
+                if (lines[i] != null)
                 {
-                    if (i < toa.Count - 1)
-                        x += toa[i] + "\r\n";
+                    if (i < lines.Count - 1)
+                        x += lines[i] + "\r\n";
                     else
-                        x += toa[i]?.ToString() ?? "";
+                        x += lines[i]?.ToString() ?? "";
                 }
             }
 
@@ -547,15 +547,15 @@ namespace taldalio.mime
                     }
                     else if (msgBody.ToLower().IndexOf("http://") > -1)
                     {
-                        string dub = PickStringAroundPosition(msgBody.IndexOf("http://", StringComparison.OrdinalIgnoreCase), msgBody);
-                        holder.Add(dub);
-                        msgBody = msgBody.Replace(dub, String.Format("___{0:d3}___", holder.Count - 1));
+                        string link = PickStringAroundPosition(msgBody.IndexOf("http://", StringComparison.OrdinalIgnoreCase), msgBody);
+                        holder.Add(link);
+                        msgBody = msgBody.Replace(link, String.Format("___{0:d3}___", holder.Count - 1));
                     }
                     else if (msgBody.ToLower().IndexOf("www") > -1)
                     {
-                        string ts = PickStringAroundPosition(msgBody.IndexOf("www", StringComparison.OrdinalIgnoreCase), msgBody);
-                        holder.Add(ts);
-                        msgBody = msgBody.Replace(ts, String.Format("___{0:d3}___", holder.Count - 1));
+                        string link = PickStringAroundPosition(msgBody.IndexOf("www", StringComparison.OrdinalIgnoreCase), msgBody);
+                        holder.Add(link);
+                        msgBody = msgBody.Replace(link, String.Format("___{0:d3}___", holder.Count - 1));
                     }
                     else
                         end = true;
@@ -648,10 +648,9 @@ namespace taldalio.mime
         /// </summary>
         private static bool ContainsHighChars(string str)	// above ascii z
         {
-            string s0 = str;
-            for (int i = 0; i < s0.Length; i++)
+            for (int i = 0; i < str.Length; i++)
             {
-                if (s0[i] > 'z')
+                if (str[i] > 'z')
                     return true;
             }
             return false;
@@ -659,10 +658,9 @@ namespace taldalio.mime
 
         private static bool ContainsUnicodeChars(string str)	// above ascii 255
         {
-            string s0 = str;
-            for (int i = 0; i < s0.Length; i++)
+            for (int i = 0; i < str.Length; i++)
             {
-                if (s0[i] > 255)
+                if (str[i] > 255)
                     return true;
             }
             return false;
@@ -740,7 +738,7 @@ namespace taldalio.mime
             {
                 // A segment before the first '=' is literal only when the text does not begin with
                 // '='.
-                bool startsWithDem = ss[2].StartsWith("=");
+                bool startsWithEquals = ss[2].StartsWith("=");
                 string[] strings = ss[2].Split(new char[] { '=' });
                 if (strings.Length > 1)
                 {
@@ -750,13 +748,12 @@ namespace taldalio.mime
                         string s = strings[i];
                         if (s != "")
                         {
-                            if (i == 0 && !startsWithDem)
+                            if (i == 0 && !startsWithEquals)
                             {
                                 //only first characters are not quoted, others are ALWAYS quoted
-                                string sq = s;
-                                for (int x = 0; x < sq.Length; x++)
+                                for (int x = 0; x < s.Length; x++)
                                 {
-                                    char c = sq[x];
+                                    char c = s[x];
                                     bAll.Add((byte)c);
                                 }
                             }
@@ -825,11 +822,11 @@ namespace taldalio.mime
                 str = str.Replace("?q?=", "XXXX");
                 int last = str.Substring(first).IndexOf("?=");
                 str = str.Replace("XXXX", "?Q?=");
-                string x0 = str.Substring(first + 2, last - 2);
-                string x1 = str.Substring(first, last + 2);
-                string x2 = DecodeString(x0);
+                string innerText = str.Substring(first + 2, last - 2);
+                string encodedWord = str.Substring(first, last + 2);
+                string decodedWord = DecodeString(innerText);
                 // Every copy of the same encoded word is replaced at once.
-                str = str.Replace(x1, x2);
+                str = str.Replace(encodedWord, decodedWord);
             }
             return str;
         }

@@ -44,8 +44,8 @@ namespace taldalio.mime
 			{
 				// "X" gives two digits for 128 to 255, so each code is exactly "=XX".
 				string hex = "=" + i.ToString("X");
-				string ff = new string((char)i,1);
-				tmp = tmp.Replace(ff,hex);
+				string oneChar = new string((char)i,1);
+				tmp = tmp.Replace(oneChar,hex);
 			}
 			return QuotedPrintable.WrapText(tmp,70);
 		}
@@ -58,7 +58,7 @@ namespace taldalio.mime
 			StringBuilder sb = new StringBuilder(buf.Length);
 			foreach(byte b in buf)
 			{
-				if(b > 0x7F || b == (byte)'=')  //> 127 or '='
+				if(b > 0x7F || b == '=')  //> 127 or '='
 				{
 					// "{0:X}" has no padding, but only bytes of 0x3D and up reach this line, so
 					// the hex always has two digits.
@@ -80,13 +80,13 @@ namespace taldalio.mime
 			ArrayList bytes = new ArrayList();
 			for(int i=0;i<buf.Length;)
 			{
-				byte b = (byte)buf[i];
-				if(b == (byte)'=' && i + 1 < buf.Length && buf[i + 1] == (byte)'\n')
+				byte b = buf[i];
+				if(b == '=' && i + 1 < buf.Length && buf[i + 1] == '\n')
 				{
 					// A soft line break ending in a bare LF adds no byte either.
 					i += 2;
 				}
-				else if(b == (byte)'=' && i + 2 < buf.Length)
+				else if(b == '=' && i + 2 < buf.Length)
 				{
 					string s = "";
 					i++;
@@ -140,9 +140,9 @@ namespace taldalio.mime
 					continue;
 				string up = "=" + i.ToString("X2");
 				string low = "=" + i.ToString("x2");
-				string ff = new string((char)i,1);
-				x = x.Replace(low,ff);
-				x = x.Replace(up,ff);
+				string oneChar = new string((char)i,1);
+				x = x.Replace(low,oneChar);
+				x = x.Replace(up,oneChar);
 			}
 			x = x.Replace("=2E", ".");
             x = x.Replace("=2e", ".");
