@@ -9,10 +9,10 @@ namespace taldalio.Pages.auth;
 [Authorize]
 public class DeliveryQueueModel : PageModel
 {
-   private readonly ILogger<AutoLockoutDbModel> _logger;
+   private readonly ILogger<DeliveryQueueModel> _logger;
    private readonly QualetroApiInterface _qualetroApiInterface;
 
-   public DeliveryQueueModel( ILogger<AutoLockoutDbModel> logger, QualetroApiInterface qualetroApiInterface )
+   public DeliveryQueueModel( ILogger<DeliveryQueueModel> logger, QualetroApiInterface qualetroApiInterface )
    {
       _logger = logger;
       _qualetroApiInterface = qualetroApiInterface;

@@ -10,7 +10,7 @@ namespace taldalio.Pages.auth
 	[Authorize]
 	public class MailbagsModel : PageModel
 	{
-		private readonly ILogger<DkimModel> _logger;
+		private readonly ILogger<MailbagsModel> _logger;
 		private readonly QualetroApiInterface _qualetroApiInterface;
 
         [BindProperty(SupportsGet = true)]
@@ -25,7 +25,7 @@ namespace taldalio.Pages.auth
 		[BindProperty]
 		public string? AcceptIfDown { get; set; }
 
-		public MailbagsModel(ILogger<DkimModel> logger, QualetroApiInterface qualetroApiInterface)
+		public MailbagsModel(ILogger<MailbagsModel> logger, QualetroApiInterface qualetroApiInterface)
 		{
 			_logger = logger;
 			_qualetroApiInterface = qualetroApiInterface;

@@ -8,10 +8,10 @@ namespace taldalio.Pages.auth
     [Authorize]
     public class SmartServerModel : PageModel
     {
-        private ILogger<AbuseIPDbModel> _logger;
+        private ILogger<SmartServerModel> _logger;
         private QualetroApiInterface _qualetroApiInterface;
 
-        public SmartServerModel(ILogger<AbuseIPDbModel> logger, QualetroApiInterface qualetroApiInterface)
+        public SmartServerModel(ILogger<SmartServerModel> logger, QualetroApiInterface qualetroApiInterface)
         {
             _logger = logger;
             _qualetroApiInterface = qualetroApiInterface;
