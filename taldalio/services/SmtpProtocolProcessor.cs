@@ -320,8 +320,8 @@ namespace taldalio.services
                     logger.LogDebug("OpenAI detected spam");
                     if (abSettings.Enable)
                     {
-                        logger.LogDebug("Reporting to AbuseIPDB: IP address {ipAddress} category {category}", Peer, "11");
-                        ReportResponse? response = abuseIPDBHandler.ReportAddress(Peer, "11", "Spam reported by OpenAI.").Result;
+                        logger.LogDebug("Reporting to AbuseIPDB: IP address {ipAddress} category {category}", Peer, LockReason.InvalidContent);
+                        ReportResponse? response = abuseIPDBHandler.ReportAddress(Peer, LockReason.InvalidContent, "Spam reported by OpenAI.").Result;
                         if (response is not null)
                         {
                             logger.LogDebug("Reporting to AbuseIPDB was successful {response}", response.ToString());
@@ -356,8 +356,8 @@ namespace taldalio.services
                         logger.LogDebug("Spamassassin detected spam: {score}", score);
                         if (abSettings.Enable)
                         {
-                            logger.LogDebug("Reporting to AbuseIPDB: IP address {ipAddress} category {category}", Peer, "11");
-                            ReportResponse? response = abuseIPDBHandler.ReportAddress(Peer, "11", "Spam reported by SpamAssassin. " + score).Result;
+                            logger.LogDebug("Reporting to AbuseIPDB: IP address {ipAddress} category {category}", Peer, LockReason.InvalidContent);
+                            ReportResponse? response = abuseIPDBHandler.ReportAddress(Peer, LockReason.InvalidContent, "Spam reported by SpamAssassin. " + score).Result;
                             if (response is not null)
                             {
                                 logger.LogDebug("Reporting to AbuseIPDB was successful {response}", response.ToString());
