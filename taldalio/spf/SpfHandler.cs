@@ -129,7 +129,7 @@ namespace taldalio.spf
                 if (txtRecord == "")
                 {
                     _logger.LogWarning("Domain {domain} does not have a SPF record", domain);
-                    return SPFResult.None; ;
+                    return SPFResult.None;
                 }
                 
                 if (txtRecord.ToLower().EndsWith(domain.ToLower() + "."))
